@@ -1,0 +1,6 @@
+using System.Text.Json.Serialization;
+using Newtonsoft.Json;
+
+namespace SessionRecording.Messages
+{
+}
