@@ -4,8 +4,6 @@ using SessionRecording;
 using SessionRecording.Messages;
 using SessionRecording.NamedPipe.Interfaces;
 using SessionRecording.NamedPipe.Server;
-using SessionRecording.SRMessages.UserPolicy;
-using SessionRecordingAgent.SRMessages.Log;
 using SessionRecordingAgent.Utils;
 using System;
 using System.Collections.Concurrent;

@@ -1,9 +1,7 @@
 using Obrotro.Diagnostics.Tracing;
-using Obrotro.Logging;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Datagram;
 using Google.Protobuf;
-using SessionRecording.Http;
 using SessionRecording.Messages;
 using SessionRecordingAgent.Utils;
 using Newtonsoft.Json;

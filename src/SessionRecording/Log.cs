@@ -42,5 +42,62 @@ namespace SessionRecording
         public static string TC_StoreType { get; } = "store-Type";
         public static string TC_MessageId { get; } = "message-Id";
         public static string TC_ClientId { get; } = "client-id";
+
+        /// <summary>
+        /// Creates a trace context carrying only the caller's place.
+        /// </summary>
+        public static TC TC([CallerLineNumber] int line = 0,
+                            [CallerMemberName] string method = "",
+                            [CallerFilePath] string file = "")
+        {
+            return new TC(line, method, file);
+        }
+
+        /// <summary>
+        /// Creates a trace context tagged with a pipe client id and/or a message id.
+        /// </summary>
+        public static TC CreateTC(string clientId = null, string messageId = null,
+                                  [CallerLineNumber] int line = 0,
+                                  [CallerMemberName] string method = "",
+                                  [CallerFilePath] string file = "")
+        {
+            var tc = new TC(line, method, file);
+            if (clientId != null) tc[TC_ClientId] = clientId;
+            if (messageId != null) tc[TC_MessageId] = messageId;
+            return tc;
+        }
+
+        public static void LOG_TRACE(string message, TC traceContext = null) => TraceInformation(traceContext ?? new TC(), message);
+
+        public static void LOG_TRACE(string message, ConcurrentDictionary<string, string> logContext) => TraceInformation(CreateTC(logContext), message);
+
+        public static void LOG_WARNING(string message, TC traceContext = null) => TraceWarning(traceContext ?? new TC(), message);
+
+        public static void LOG_WARNING(string message, ConcurrentDictionary<string, string> logContext) => TraceWarning(CreateTC(logContext), message);
+
+        public static void LOG_ERROR(string message, TC traceContext = null) => TraceError(traceContext ?? new TC(), message);
+
+        public static void LOG_ERROR(string message, ConcurrentDictionary<string, string> logContext) => TraceError(CreateTC(logContext), message);
+
+        /// <summary>
+        /// Writes the message to the agent's AOT trace as well.
+        /// </summary>
+        public static void Write(string message) => AOTSupport.TraceInformation(message);
+
+        public static void TInfo(ConcurrentDictionary<string, string> logContext, string message) => TraceInformation(CreateTC(logContext), message);
+    }
+
+    static class LogContextExtensions
+    {
+        /// <summary>
+        /// Creates a trace context from a store's or request's log context.
+        /// </summary>
+        public static TC CreateTC(this ConcurrentDictionary<string, string> logContext,
+                                  [CallerLineNumber] int line = 0,
+                                  [CallerMemberName] string method = "",
+                                  [CallerFilePath] string file = "")
+        {
+            return Log.CreateTC(logContext, line, method, file);
+        }
     }
 }

@@ -155,7 +155,7 @@ namespace SessionRecording
                         // The null-conditional is needed because DataSender can already be null
                         // here. The mode is reset to Unknown only for a WebSocket sender; for
                         // other transfer methods it is kept.
-                        m_detectedWebSocketNetworkMode = DataSender?.TransferMethod == TransferMethod.WebSocket ?
+                        m_detectedWebSocketNetworkMode = DataSender?.TransferMethod == (int)TransferMethod.WebSocket ?
                                                                 C2S_StoreReachabilityMode.Unknown : m_detectedWebSocketNetworkMode;
                         DataSender?.Dispose();
                         DataSender = null;
@@ -455,7 +455,7 @@ namespace SessionRecording
             // Reset detected mode so the new DataTransfer probes H1 TLS(443)
             // instead of wss:443 once, and falls through to RETRY_GET_SR_SERVICE_MODE
             // if both H1 and wss fail. Matches the StoreType reset at sub-branch 1.2.2.
-            m_detectedWebSocketNetworkMode = DataSender?.TransferMethod == TransferMethod.WebSocket ?
+            m_detectedWebSocketNetworkMode = DataSender?.TransferMethod == (int)TransferMethod.WebSocket ?
                                                 C2S_StoreReachabilityMode.Unknown : m_detectedWebSocketNetworkMode;
             DataSender?.Dispose();
             DataSender = null;

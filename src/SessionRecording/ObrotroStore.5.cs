@@ -13,6 +13,12 @@ namespace SessionRecording
     {
         internal partial class SrCaptureTarget
         {
+            public int? captureScreenSeq { get; set; }
+            public string captureProcessName { get; set; }
+            public string captureWindowClassName { get; set; }
+            public string captureWindowTitle { get; set; }
+            public int? captureWindowGroupId { get; set; }
+
             /// <summary>
             /// Newtonsoft.Json finds these ShouldSerialize methods by name, so the suffix must
             /// match the member name exactly, lowercase first letter included, or the member is
@@ -154,6 +160,15 @@ namespace SessionRecording
             SessionStart = 1,
             SessionEnd = 2,
         }
+    }
+
+    /// <summary>
+    /// How DataTransfer sends: its int TransferMethod holds one of these values.
+    /// </summary>
+    public enum TransferMethod
+    {
+        Http = 0,
+        WebSocket = 1
     }
 
     public class DataTransferResult

@@ -46,6 +46,7 @@ namespace SessionRecording
         private bool _captureFailGaveUp = false;
         private DateTime _captureFailNextAllowedUtc = DateTime.MinValue;
         private const int CaptureFailMaxAttempts = 5;
+        private static readonly int[] CaptureFailBackoffSecs = { 2, 4, 8 };
 
         /// <summary>
         /// Counts one capture-fatal exit and sets either the next allowed relaunch time or the
@@ -611,7 +612,7 @@ namespace SessionRecording
             get
             {
                 lock (_property_lock)
-                    return m_staTickets;
+                    return m_staTickets.GetValueOrDefault();
             }
             set
             {

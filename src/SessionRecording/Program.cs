@@ -1,12 +1,8 @@
-using SessionRecording.Json;
 using SessionRecording.NamedPipe.Server;
 using SessionRecording.Utils;
-using SessionRecording.Ffmpeg;
 using Obrotro.Diagnostics.Tracing;
 using System.ServiceProcess;
 using SessionRecordingAgent.Models;
-using SessionRecordingAgent.Models.EventLaunch;
-using static SessionRecordingAgent.Models.ReturnCodes;
 using System.Net;
 using Microsoft.Extensions.Hosting;
 

@@ -14,4 +14,30 @@ namespace SessionRecording.Messages
         C2S_ManageRecording = 1005,
         C2S_UpdateSRAgent = 1006
     }
+
+    public enum C2S_StoreType
+    {
+        OnPremise,
+        Cloud,
+        Cep,
+        Hybrid
+    }
+
+    public enum C2S_StoreReachabilityMode
+    {
+        Unknown,
+        Internal,
+        External
+    }
+
+    /// <summary>
+    /// Names of the extension's actions, as they appear in logs and error replies.
+    /// </summary>
+    public enum C2S_Action
+    {
+        CEP2SR_UpdateSRAgent,
+        CEP2SR_NotifySRAgent,
+        CEP2SR_ManageRecording,
+        SR2CEP_FetchSRContext
+    }
 }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Newtonsoft.Json;
-using SessionRecording.CloudService;
 
 namespace SessionRecording.Messages
 {

@@ -19,7 +19,13 @@ namespace SessionRecording.Messages
         //New API to update cep info contains storeUrl
         UpdateFromCep,
         Exit,
-        QueryStatus
+        QueryStatus,
+        UpdateSRAgent,
+        ManageRecording,
+        SendEventToSRAgent,
+        NotifySRAgent,
+        FetchSRContext,
+        NotifyRecordingStatus
     }
     /// <summary>
     /// Messages carry this as a number by default; append new members at the end to keep existing
@@ -34,7 +40,9 @@ namespace SessionRecording.Messages
         SRAgentExit,
         UpdateSRAgentMessage,
         FetchSRContextualMessage,
-        SRAgentUpdated
+        SRAgentUpdated,
+        S2C_GetStoreInformation,
+        S2C_ReadyForExit
     }
 
     public enum S2C_ExitType
@@ -72,7 +80,15 @@ namespace SessionRecording.Messages
         E_Recording_Duplicated = 2000,
 
         [JsonProperty("3000")]
-        E_JSON_Serialization = 3000
+        E_JSON_Serialization = 3000,
+        None,
+        UnknownError,
+        InternalError,
+        InvalidCepMessage,
+        InvalidCommand,
+        InvalidSrContext,
+        RecordingNotEnabled,
+        StopSRGraphicsFailed
     }
 
     /// <summary>

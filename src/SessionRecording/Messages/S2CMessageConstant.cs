@@ -37,6 +37,20 @@ namespace SessionRecording.Messages
         Mobile
     }
 
+    public enum CEPRecordingStatus
+    {
+        Started,
+        Stopped,
+        Failed
+    }
+
+    public enum UserIdentityType
+    {
+        Unknown,
+        Domain,
+        Cloud
+    }
+
     public enum RecordingCommand
     {
         /// <summary>

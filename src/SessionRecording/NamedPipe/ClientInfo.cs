@@ -6,13 +6,10 @@ namespace SessionRecording.NamedPipe
     using System.Runtime.Versioning;
     using System.Diagnostics;
 
-    using SessionRecording.Resource;
     using SessionRecording.Tracing;
     using SessionRecording.Utils;
     using System.Security;
-    using Obrotro.EndpointmonitorAgent.MachineProvisioningCli.Common;
     using System.Text.Json;
-    using SessionRecording.Gateway.Protocol;
 
     #endregion
 

@@ -217,11 +217,11 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
                 if (!m_ReadonlyHklmRegKeys.TryGetValue(keyName, out regKey))
                 {
                     fullKeyName = GetFullKeyName(HklmBaseKey, keyName);
-                    regKey = Registry.LocalMachine.OpenSubKey(fullKeyName);
+                    regKey = Registry.LocalMachine?.OpenSubKey(fullKeyName);
                     if (regKey == null)
                     {
                         fullKeyNameWOW = GetFullKeyName(HklmBaseKeyWOW, keyName);
-                        regKey = Registry.LocalMachine.OpenSubKey(fullKeyNameWOW);
+                        regKey = Registry.LocalMachine?.OpenSubKey(fullKeyNameWOW);
                     }
                     if (regKey != null)
                     {
@@ -290,11 +290,11 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
                 if (!m_WriteableHklmRegKeys.TryGetValue(keyName, out regKey))
                 {
                     fullKeyName = GetFullKeyName(HklmBaseKey, keyName);
-                    regKey = Registry.LocalMachine.OpenSubKey(fullKeyName, true);
+                    regKey = Registry.LocalMachine?.OpenSubKey(fullKeyName, true);
                     if (regKey == null)
                     {
                         fullKeyNameWOW = GetFullKeyName(HklmBaseKeyWOW, keyName);
-                        regKey = Registry.LocalMachine.OpenSubKey(fullKeyNameWOW, true);
+                        regKey = Registry.LocalMachine?.OpenSubKey(fullKeyNameWOW, true);
                     }
                     if (regKey != null)
                     {
@@ -326,11 +326,11 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
             {
                
                 fullKeyName = GetFullKeyName(BaseKey, keyName);
-                regKey = Registry.LocalMachine.OpenSubKey(fullKeyName, true);
+                regKey = Registry.LocalMachine?.OpenSubKey(fullKeyName, true);
                 if (regKey == null)
                 {
                     fullKeyNameWOW = GetFullKeyName(HklmBaseKeyWOW, keyName);
-                    regKey = Registry.LocalMachine.OpenSubKey(fullKeyNameWOW, true);
+                    regKey = Registry.LocalMachine?.OpenSubKey(fullKeyNameWOW, true);
                 }
             }
 
@@ -409,7 +409,7 @@ TraceContextEx.Create(),
         /// </summary>
         public static object GetHklmValueFromFullName(string fullKeyName, string valueName)
         {
-            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(fullKeyName);
+            RegistryKey regKey = Registry.LocalMachine?.OpenSubKey(fullKeyName);
             return regKey?.GetValue(valueName);
         }
 

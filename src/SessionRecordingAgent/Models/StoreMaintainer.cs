@@ -64,7 +64,7 @@ namespace SessionRecordingAgent.Models
         /// On a duplicate id the passed store is discarded and the kept store's policy is queried
         /// again, but only when the last query did not succeed and a query is wanted.
         /// </summary>
-        public void TryAddStore(ObrotroStore store , bool isCWA, bool isNeedQueryPolicy)
+        public void TryAddStore(ObrotroStore store , bool isCWA = false, bool isNeedQueryPolicy = false)
         {
             if (StoresDic.ContainsKey(store.StoreId))
             {
@@ -93,7 +93,7 @@ namespace SessionRecordingAgent.Models
             }
         }
 
-        public void TryRemoveStore(ObrotroStore store, bool isCWA)
+        public void TryRemoveStore(ObrotroStore store, bool isCWA = false, bool enableStoreCreationForSession = true)
         {
             if (store == null || string.IsNullOrEmpty(store.StoreId))
             {

@@ -1,6 +1,4 @@
 using Obrotro.Diagnostics.Tracing;
-using Obrotro.Diagnostics.Tracing.Model;
-using Obrotro.Diagnostics.Tracing.Model.Annotation;
 using Newtonsoft.Json;
 using System.Text;
 using SessionRecording;
@@ -12,13 +10,13 @@ namespace SessionRecordingAgent.Utils
     /// Decodes message payloads from Base64-wrapped JSON or plain JSON. Each step logs the failure
     /// and then rethrows it or returns empty.
     /// </summary>
-    public class StringHelper
+    public static class StringHelper
     {
         /// <summary>
         /// Empty input throws, while null JSON content returns default. Bad Base64 does not throw a
         /// FormatException, because the inner decode returns empty.
         /// </summary>
-        public static T? DeserializeFromBase64String<T>(string base64String, string tracePrefix = "")
+        public static T? DeserializeFromBase64String<T>(this string base64String, string tracePrefix = "")
         {
             T? result;
             if (!string.IsNullOrEmpty(base64String))
@@ -50,7 +48,7 @@ namespace SessionRecordingAgent.Utils
         /// The JSON text "null" deserializes to default without an exception, so a non-throwing
         /// call can still return null.
         /// </summary>
-        public static T? DeserializeFromJsonString<T>(string jsonString, string tracePrefix = "")
+        public static T? DeserializeFromJsonString<T>(this string jsonString, string tracePrefix = "")
         {
             T? result;
             if (!string.IsNullOrEmpty(jsonString))
@@ -77,7 +75,7 @@ namespace SessionRecordingAgent.Utils
         /// This method never throws on bad input. Null, empty or malformed Base64 all give
         /// string.Empty. Invalid UTF-8 bytes are replaced rather than rejected.
         /// </summary>
-        public static string ConvertFromBase64ToString(string base64String, string tracePrefix = "")
+        public static string ConvertFromBase64ToString(this string base64String, string tracePrefix = "")
         {
             string deserializedString;
             if (!string.IsNullOrEmpty(base64String))

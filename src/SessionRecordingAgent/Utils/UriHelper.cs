@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using Obrotro.Diagnostics.Tracing;
-using Obrotro.Diagnostics.Tracing.Model;
 using SessionRecording;
 using static SessionRecording.SREndPointTraceModuleInstaller;
 

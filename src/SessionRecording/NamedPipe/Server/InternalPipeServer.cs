@@ -96,6 +96,15 @@ namespace SessionRecording.NamedPipe.Server
 
                 clientInfo = new ClientInfo();
 
+                // PipeSecurity is Windows-only: elsewhere the same pipe is created without it.
+                if (!OperatingSystem.IsWindows())
+                {
+                    this._pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                                                                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous, bufferSize, bufferSize);
+                    Id = Guid.NewGuid().ToString();
+                    return;
+                }
+
                 // create a new named pipe server stream
                 PipeSecurity ps = new PipeSecurity();
                 // Denies network logons any access, so only local clients can open the pipe.
