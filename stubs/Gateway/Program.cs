@@ -1,0 +1,56 @@
+// Command line of the gateway stand-in (see GatewayServer):
+//   Gateway [--port N] [--pfx FILE [--pfx-password PASSWORD]] [--map HOST=ADDRESS]... [--cert-out FILE]
+// It prints the listening port as the first line on stdout and runs until it is stopped
+// (Ctrl+C or SIGTERM). --cert-out writes the certificate (PEM, no key) for clients to trust.
+using System.Security.Cryptography.X509Certificates;
+
+namespace Gateway
+{
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			int port = 0;
+			string pfx = null;
+			string pfxPassword = null;
+			string certOut = null;
+			Dictionary<string, string> hostMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+			for (int i = 0; i < args.Length; i++)
+			{
+				string value = i + 1 < args.Length ? args[i + 1] : null;
+				switch (args[i])
+				{
+					case "--port" when value != null:
+						port = int.Parse(value);
+						break;
+					case "--pfx" when value != null:
+						pfx = value;
+						break;
+					case "--pfx-password" when value != null:
+						pfxPassword = value;
+						break;
+					case "--cert-out" when value != null:
+						certOut = value;
+						break;
+					case "--map" when value != null && value.Contains('='):
+						hostMap[value.Substring(0, value.IndexOf('='))] = value.Substring(value.IndexOf('=') + 1);
+						break;
+					default:
+						Console.Error.WriteLine("usage: Gateway [--port N] [--pfx FILE [--pfx-password PASSWORD]] [--map HOST=ADDRESS]... [--cert-out FILE]");
+						return 2;
+				}
+				i++;
+			}
+
+			X509Certificate2 certificate = pfx == null ? null : X509CertificateLoader.LoadPkcs12FromFile(pfx, pfxPassword);
+			using GatewayServer server = new GatewayServer(port, certificate, hostMap);
+			if (certOut != null)
+			{
+				File.WriteAllText(certOut, server.Certificate.ExportCertificatePem() + "\n");
+			}
+			Console.WriteLine(server.Start());
+			Thread.Sleep(Timeout.Infinite);
+			return 0;
+		}
+	}
+}
