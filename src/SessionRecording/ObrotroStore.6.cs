@@ -207,11 +207,16 @@ namespace SessionRecording
         {
             Task.Run(async () =>
             {
-                TimeSpan wait;
-                lock (_captureFailLock)
-                    wait = _captureFailNextAllowedUtc - DateTime.UtcNow;
-                if (wait > TimeSpan.Zero)
+                // A timer may fire a little early, so the time is checked again after each wait.
+                while (true)
+                {
+                    TimeSpan wait;
+                    lock (_captureFailLock)
+                        wait = _captureFailNextAllowedUtc - DateTime.UtcNow;
+                    if (wait <= TimeSpan.Zero)
+                        break;
                     await Task.Delay(wait);
+                }
                 if (m_StoreStop || !IsCaptureRelaunchAllowed() || EndPointPolicy.retPolicy == null)
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "SRGraphicsEngine is not relaunched.");

@@ -3,7 +3,8 @@
 // to 127.0.0.1:SRGraphicsPort and sends a frame at SRGraphicsEncFps until the agent tells it to
 // stop. Frames to the agent: [type:1][length:4, little-endian][payload]; type 1 is data (a
 // serialized MetaDatasType with one SRGRAPHICSDATA piece), type 2 is an exit notice (one byte:
-// 0 stopped, 1 exited by itself, 2 capture failed). Commands from the agent are single bytes:
+// 0 stopped, 1 exited by itself, 2 capture failed; after it the engine waits for the agent to
+// close the connection). Commands from the agent are single bytes:
 // 1 begin, 2 pause, 3 resume, 4 stop.
 // The environment variable SRGRAPHICSENGINE_STANDIN tunes the stand-in itself, as a ';' list:
 // autoexit=N (exit by itself after N frames), capturefail (fail capture at once),
@@ -41,13 +42,6 @@ void Send(byte type, byte[] payload)
     }
 }
 
-if (settings.ContainsKey("capturefail"))
-{
-    Console.WriteLine($"SRGraphicsEngine {uuid}: capture failed");
-    Send(2, new byte[] { 2 });
-    return 1;
-}
-
 _ = Task.Run(() =>
 {
     var command = new byte[1];
@@ -72,6 +66,21 @@ _ = Task.Run(() =>
     stopped.Cancel();
 });
 
+// After an exit notice the engine waits for the agent to close the connection, so the agent can
+// still tell which process it came from.
+int ExitWith(byte reason, int exitCode)
+{
+    Send(2, new[] { reason });
+    stopped.Token.WaitHandle.WaitOne(10000);
+    return exitCode;
+}
+
+if (settings.ContainsKey("capturefail"))
+{
+    Console.WriteLine($"SRGraphicsEngine {uuid}: capture failed");
+    return ExitWith(2, 1);
+}
+
 int frames = 0;
 try
 {
@@ -87,8 +96,7 @@ try
             if (++frames == autoExitAfter)
             {
                 Console.WriteLine($"SRGraphicsEngine {uuid}: exiting by itself after {frames} frames");
-                Send(2, new byte[] { 1 });
-                return 0;
+                return ExitWith(1, 0);
             }
         }
         await Task.Delay(1000 / fps, stopped.Token).ContinueWith(_ => { });

@@ -88,5 +88,139 @@ namespace SessionRecording.Tests
             Assert.True(Exited(pids[0]));
             Assert.Empty(SRAgentService.StoreHolder.StoresDic);
         }
+
+        /// <summary>
+        /// A Hybrid store recording with the given policy, as NotifySRAgent creates it.
+        /// </summary>
+        private ObrotroStore StartHybridRecording(RecordingServerHost server, string standIn = null)
+        {
+            Environment.SetEnvironmentVariable("SRGRAPHICSENGINE_STANDIN", standIn);
+            var cep = SRAgentService.CEP_Communicator;
+            cep.BindServer(m_pipe);
+            cep.ClientConnectedHandler(m_pipe, new ClientConnectedEventArgs { ClientId = "cep-1", ClientSessionID = 7 });
+            cep.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs
+            {
+                ClientId = "cep-1",
+                Message = AgentHarness.CepMessage("NotifySRAgent", new
+                {
+                    userDisplayName = "alice",
+                    customerID = "customer",
+                    srContext = AgentHarness.UnsignedContext(server.BaseUrl, Tickets(server), RecordingPolicy())
+                })
+            });
+            return SRAgentService.StoreHolder.StoresDic.Values.Single();
+        }
+
+        [Fact]
+        public async Task CepManageRecording_StartReplySuccess_StopEndsTheEngine()
+        {
+            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
+            var cep = SRAgentService.CEP_Communicator;
+            cep.BindServer(m_pipe);
+            cep.ClientConnectedHandler(m_pipe, new ClientConnectedEventArgs { ClientId = "cep-1", ClientSessionID = 7 });
+            var cepSession = Guid.NewGuid();
+            var store = new ObrotroStore
+            {
+                StoreId = $"7/{cepSession}/bob@example.com",
+                StoreType = C2S_StoreType.Cep,
+                SessionID = 7,
+                namedPipeClientID = "cep-1",
+                SRServerAddress = server.BaseUrl,
+                SRWSServerAddress = SessionRecordingAgent.Utils.UriHelper.BuildWebSocketUrl(server.BaseUrl),
+                StaTickets = Tickets(server)
+            };
+            SRAgentService.StoreHolder.TryAddStore(store);
+            string Manage(int command) => AgentHarness.CepMessage("ManageRecording", new { sessionID = cepSession, email = "bob@example.com", customerID = "c", command });
+
+            cep.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs { ClientId = "cep-1", Message = Manage(0) });
+            Assert.True((bool)LastReply()["payload"]["success"], m_pipe.Replies.Last());
+            var pid = EnginePids().Single();
+
+            cep.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs { ClientId = "cep-1", Message = Manage(1) });
+            Assert.True((bool)LastReply()["payload"]["success"], m_pipe.Replies.Last());
+            Assert.True(Exited(pid));
+            Assert.True(await server.WaitForAsync(s => s.Pieces.Any(p => p.TypeName == "ENDMETADATA"), TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public async Task OnPremiseCwaStore_WhosePolicyRecords_SendsItsDataOverHttp()
+        {
+            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions
+            {
+                DsToken = "ds",
+                NscAaac = "cookie",
+                Port = 80,
+                PolicyJson = JsonConvert.SerializeObject(RecordingPolicy())
+            });
+            var cwa = SRAgentService.CWA_Communicator;
+            cwa.BindServer(m_pipe);
+            cwa.ClientConnectedHandler(m_pipe, new ClientConnectedEventArgs { ClientId = "cwa-1", ClientSessionID = 7 });
+            cwa.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs
+            {
+                ClientId = "cwa-1",
+                Message = JsonConvert.SerializeObject(new
+                {
+                    messageId = 1001,
+                    storeUrl = "https://store.example.com/Citrix/Store",
+                    payload = new
+                    {
+                        username = "alice",
+                        storeType = 0,
+                        srsecondaryDSAuthToken = "ds",
+                        ngsCookie = "cookie",
+                        srpolicyEndpoint = "http://localhost/SREndpointPolicy/policy",
+                        srserverEndpoint = "http://localhost/SREndpointDataApiServiceDsAuth/api/mqdata"
+                    }
+                })
+            });
+
+            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "http" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)));
+            Assert.Equal("ObrotroAuth ds", server.Batches[0].Credential);
+        }
+
+        [Fact]
+        public async Task EngineAutoExit_ReportsToExtension_AndRemovesStore()
+        {
+            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
+            StartHybridRecording(server, "autoexit=3");
+
+            Assert.True(AgentHarness.WaitUntil(() => SRAgentService.StoreHolder.StoresDic.IsEmpty, 20000));
+            var status = JsonConvert.DeserializeObject<S2C_NotifyRecordingStatusMessagePayload>(m_pipe.Replies.Single(r => r.Contains("IsAutoExit")));
+            Assert.Equal(CepMessageActionType.NotifyRecordingStatus, status.Action);
+            Assert.True(status.Payload.IsAutoExit);
+        }
+
+        [Fact]
+        public async Task CaptureFatalExits_RelaunchWithBackoff_AndStopAtTheCap()
+        {
+            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
+            StartHybridRecording(server, "capturefail");
+            int Failures() => m_pipe.Replies.Count(r => r.Contains("IsCaptureFailure"));
+
+            Assert.True(AgentHarness.WaitUntil(() => Failures() == 2, 10000));
+            var secondAt = DateTime.UtcNow;
+            // The second failure waits 4 s before the third launch.
+            Assert.True(AgentHarness.WaitUntil(() => Failures() == 3, 10000));
+            Assert.True(DateTime.UtcNow - secondAt > TimeSpan.FromSeconds(3));
+            Assert.True(AgentHarness.WaitUntil(() => Failures() == 5, 30000));
+            Thread.Sleep(10000);
+            Assert.Equal(5, Failures());
+        }
+
+        [Fact]
+        public async Task QueueOver10MiB_PausesTheEngine_AndUnder5MiB_ResumesIt()
+        {
+            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
+            var store = StartHybridRecording(server, "framebytes=2097152");
+            int Frames() => server.Pieces.Count(p => p.TypeName == "SRGRAPHICSDATA") + store.DataQueue.Count;
+
+            Assert.True(AgentHarness.WaitUntil(() => store.DataQueue.Sum(d => (long)d.Length) >= 10485760, 30000));
+            int paused = Frames();
+            Thread.Sleep(3000);
+            Assert.InRange(Frames(), paused - 1, paused + 1);
+
+            Assert.True(AgentHarness.WaitUntil(() => Frames() > paused + 2, 40000));
+            Assert.True(store.DataQueue.Sum(d => (long)d.Length) < 10485760);
+        }
     }
 }
