@@ -121,7 +121,11 @@ namespace SessionRecording
 
             m_StoreStop = false;
             m_EndMetaDataAlreadySent = false;
-            LaunchSRGraphicsEngine(policy);
+            // One engine records a session; a policy applied again while it runs keeps it.
+            if (!_sessionIndex.ContainsKey(SessionID))
+            {
+                LaunchSRGraphicsEngine(policy);
+            }
             StartSendLoop();
         }
 
@@ -265,7 +269,7 @@ namespace SessionRecording
 
         /// <summary>
         /// Runs FlushData until the store stops, the Cep retry limit throws, or the failures in a
-        /// row reach the retry guard.
+        /// row of another store type pass that limit.
         /// </summary>
         private void StartSendLoop()
         {
@@ -281,7 +285,7 @@ namespace SessionRecording
             int currentRetryCount = 0;
             try
             {
-                while (!m_StoreStop && currentRetryCount < m_maxRetryCountInFlushData)
+                while (!m_StoreStop && currentRetryCount <= m_maxRetryCountInFlushData)
                 {
                     FlushData(5000, false, ref currentRetryCount);
                 }
