@@ -201,9 +201,9 @@ namespace SessionRecording
                     CurrentStore.UserName = peek.payload.Username;
                     CurrentStore.AddOrUpdateLogContext(Log.TC_StoreType, CurrentStore.StoreType.ToString());
                     CurrentStore.AddOrUpdateLogContext(Log.TC_CustomerId, CurrentStore.CustomerId);
-                    // The last argument tells the holder whether this is a new entry or an update
-                    // of one it already holds.
-                    SRAgentService.StoreHolder.TryAddStore(CurrentStore, true, !exist);
+                    // The holder queries the policy of a new store, and again for a held store whose
+                    // last query failed (after a 401 the client resends it with a new token).
+                    SRAgentService.StoreHolder.TryAddStore(CurrentStore, true, true);
                 }
             }
             catch (Exception ex)
