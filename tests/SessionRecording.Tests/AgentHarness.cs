@@ -1,26 +1,9 @@
-using System.Collections.Concurrent;
 using System.Text;
 using Newtonsoft.Json;
 using SessionRecording.Messages;
-using SessionRecording.NamedPipe.Server;
 
 namespace SessionRecording.Tests
 {
-    /// <summary>
-    /// The pipe server as the communicators use it; only SendMessage is overridden, to read the
-    /// replies.
-    /// </summary>
-    public class ReplyPipeServer : PipeServer
-    {
-        public ConcurrentQueue<string> Replies { get; } = new();
-
-        public ReplyPipeServer() : base("SR_TEST_" + Guid.NewGuid().ToString("N"))
-        {
-        }
-
-        public override void SendMessage(string message, string clientId) => Replies.Enqueue(message);
-    }
-
     public static class AgentHarness
     {
         public static bool WaitUntil(Func<bool> condition, int timeoutMs)
@@ -33,14 +16,6 @@ namespace SessionRecording.Tests
                 Thread.Sleep(100);
             }
             return true;
-        }
-
-        /// <summary>
-        /// An extension message as CEP sends it over the pipe.
-        /// </summary>
-        public static string CepMessage(string action, object payload, Guid? id = null)
-        {
-            return JsonConvert.SerializeObject(new { id = id ?? Guid.NewGuid(), action, payload });
         }
 
         /// <summary>

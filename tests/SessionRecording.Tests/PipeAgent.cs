@@ -92,15 +92,7 @@ namespace SessionRecording.Tests
             foreach (var store in SRAgentService.StoreHolder.StoresDic.Values.ToList())
             {
                 SRAgentService.StoreHolder.StopMonitoringStore(store.StoreId);
-                try
-                {
-                    SRAgentService.StoreHolder.TryRemoveStore(store);
-                }
-                catch (NotImplementedException)
-                {
-                    // Store.Dispose reaches recording members still being written (issue 3); the
-                    // store has left the holder by then.
-                }
+                SRAgentService.StoreHolder.TryRemoveStore(store);
             }
             SRAgentService.CWA_Communicator = _serviceCwa;
             SRAgentService.CEP_Communicator = _serviceCep;

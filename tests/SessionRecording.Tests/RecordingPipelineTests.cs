@@ -16,7 +16,8 @@ namespace SessionRecording.Tests
     [Collection("Agent")]
     public class RecordingPipelineTests : IDisposable
     {
-        private readonly ReplyPipeServer m_pipe = new();
+        private const string Client = "cep-1";
+        private readonly PipeAgent m_agent = new();
 
         public RecordingPipelineTests()
         {
@@ -25,7 +26,7 @@ namespace SessionRecording.Tests
 
         public void Dispose()
         {
-            SRAgentService.StoreHolder.TryRemoveAllCWAStore();
+            m_agent.Dispose();
             SRAgentService.LocalSocketServer.Stop();
             Environment.SetEnvironmentVariable("SRGRAPHICSENGINE_STANDIN", null);
         }
@@ -41,7 +42,9 @@ namespace SessionRecording.Tests
         private static staTickets Tickets(RecordingServerHost server) =>
             JsonConvert.DeserializeObject<staTickets>(server.IssueTickets().ToJson());
 
-        private JObject LastReply() => JObject.Parse(m_pipe.Replies.Last());
+        private static bool Succeeded(JObject reply) => (bool)reply["payload"]["success"];
+
+        private List<JObject> StatusReports() => m_agent.CepPipe.SentTo(Client).Where(m => m["payload"]?["RecordingStatus"] != null).ToList();
 
         private static int[] EnginePids() => SRAgentService.StoreHolder.srGEnginePidtoStoreDic.Keys.ToArray();
 
@@ -55,34 +58,22 @@ namespace SessionRecording.Tests
         public async Task HybridNotifySRAgent_RecordsToServerWithContextTickets_AndLogoffEndsTheFile()
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
-            var cep = SRAgentService.CEP_Communicator;
-            cep.BindServer(m_pipe);
-            cep.ClientConnectedHandler(m_pipe, new ClientConnectedEventArgs { ClientId = "cep-1", ClientSessionID = 7 });
+            m_agent.CepConnects(Client);
             var tickets = Tickets(server);
 
-            cep.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs
+            Assert.True(Succeeded(m_agent.CepAsks(Client, CepMessageActionType.NotifySRAgent, new
             {
-                ClientId = "cep-1",
-                Message = AgentHarness.CepMessage("NotifySRAgent", new
-                {
-                    userDisplayName = "alice",
-                    customerID = "customer",
-                    srContext = AgentHarness.UnsignedContext(server.BaseUrl, tickets, RecordingPolicy())
-                })
-            });
-
-            Assert.True((bool)LastReply()["payload"]["success"], m_pipe.Replies.Last());
+                userDisplayName = "alice",
+                customerID = "customer",
+                srContext = AgentHarness.UnsignedContext(server.BaseUrl, tickets, RecordingPolicy())
+            })));
             Assert.True(await server.WaitForAsync(s => s.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA"), TimeSpan.FromSeconds(40)));
             Assert.Equal("FILEHEAD", server.Pieces[0].TypeName);
             Assert.Equal(tickets.srserverSTATickets, server.Events.First(e => e.Kind == "ws-connect" && e.Status == 101).Authorization);
             var pids = EnginePids();
             Assert.Single(pids);
 
-            cep.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs
-            {
-                ClientId = "cep-1",
-                Message = AgentHarness.CepMessage("NotifySRAgent", new { userDisplayName = "alice", customerID = "customer", srContext = "" })
-            });
+            Assert.True(Succeeded(m_agent.CepAsks(Client, CepMessageActionType.NotifySRAgent, new { userDisplayName = "alice", customerID = "customer", srContext = "" })));
 
             Assert.True(await server.WaitForAsync(s => s.Pieces.Count(p => p.TypeName == "ENDMETADATA") == 1, TimeSpan.FromSeconds(20)));
             Assert.True(Exited(pids[0]));
@@ -95,19 +86,13 @@ namespace SessionRecording.Tests
         private ObrotroStore StartHybridRecording(RecordingServerHost server, string standIn = null)
         {
             Environment.SetEnvironmentVariable("SRGRAPHICSENGINE_STANDIN", standIn);
-            var cep = SRAgentService.CEP_Communicator;
-            cep.BindServer(m_pipe);
-            cep.ClientConnectedHandler(m_pipe, new ClientConnectedEventArgs { ClientId = "cep-1", ClientSessionID = 7 });
-            cep.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs
+            m_agent.CepConnects(Client);
+            Assert.True(Succeeded(m_agent.CepAsks(Client, CepMessageActionType.NotifySRAgent, new
             {
-                ClientId = "cep-1",
-                Message = AgentHarness.CepMessage("NotifySRAgent", new
-                {
-                    userDisplayName = "alice",
-                    customerID = "customer",
-                    srContext = AgentHarness.UnsignedContext(server.BaseUrl, Tickets(server), RecordingPolicy())
-                })
-            });
+                userDisplayName = "alice",
+                customerID = "customer",
+                srContext = AgentHarness.UnsignedContext(server.BaseUrl, Tickets(server), RecordingPolicy())
+            })));
             return SRAgentService.StoreHolder.StoresDic.Values.Single();
         }
 
@@ -115,29 +100,26 @@ namespace SessionRecording.Tests
         public async Task CepManageRecording_StartReplySuccess_StopEndsTheEngine()
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
-            var cep = SRAgentService.CEP_Communicator;
-            cep.BindServer(m_pipe);
-            cep.ClientConnectedHandler(m_pipe, new ClientConnectedEventArgs { ClientId = "cep-1", ClientSessionID = 7 });
+            m_agent.CepConnects(Client);
             var cepSession = Guid.NewGuid();
             var store = new ObrotroStore
             {
-                StoreId = $"7/{cepSession}/bob@example.com",
+                StoreId = $"{PipeAgent.Session}/{cepSession}/bob@example.com",
                 StoreType = C2S_StoreType.Cep,
-                SessionID = 7,
-                namedPipeClientID = "cep-1",
+                SessionID = PipeAgent.Session,
+                namedPipeClientID = Client,
                 SRServerAddress = server.BaseUrl,
                 SRWSServerAddress = SessionRecordingAgent.Utils.UriHelper.BuildWebSocketUrl(server.BaseUrl),
                 StaTickets = Tickets(server)
             };
             SRAgentService.StoreHolder.TryAddStore(store);
-            string Manage(int command) => AgentHarness.CepMessage("ManageRecording", new { sessionID = cepSession, email = "bob@example.com", customerID = "c", command });
+            JObject Manage(CepRecordingCommandType command) =>
+                m_agent.CepAsks(Client, CepMessageActionType.ManageRecording, new { sessionID = cepSession, email = "bob@example.com", customerID = "c", command });
 
-            cep.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs { ClientId = "cep-1", Message = Manage(0) });
-            Assert.True((bool)LastReply()["payload"]["success"], m_pipe.Replies.Last());
+            Assert.True(Succeeded(Manage(CepRecordingCommandType.Start)));
             var pid = EnginePids().Single();
 
-            cep.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs { ClientId = "cep-1", Message = Manage(1) });
-            Assert.True((bool)LastReply()["payload"]["success"], m_pipe.Replies.Last());
+            Assert.True(Succeeded(Manage(CepRecordingCommandType.Stop)));
             Assert.True(Exited(pid));
             Assert.True(await server.WaitForAsync(s => s.Pieces.Any(p => p.TypeName == "ENDMETADATA"), TimeSpan.FromSeconds(10)));
         }
@@ -152,13 +134,8 @@ namespace SessionRecording.Tests
                 Port = 80,
                 PolicyJson = JsonConvert.SerializeObject(RecordingPolicy())
             });
-            var cwa = SRAgentService.CWA_Communicator;
-            cwa.BindServer(m_pipe);
-            cwa.ClientConnectedHandler(m_pipe, new ClientConnectedEventArgs { ClientId = "cwa-1", ClientSessionID = 7 });
-            cwa.ClientMessageHandler(m_pipe, new MessageReceivedEventArgs
-            {
-                ClientId = "cwa-1",
-                Message = JsonConvert.SerializeObject(new
+            m_agent.CwaConnects("cwa-1");
+            m_agent.CwaSends("cwa-1", JsonConvert.SerializeObject(new
                 {
                     messageId = 1001,
                     storeUrl = "https://store.example.com/Citrix/Store",
@@ -171,8 +148,7 @@ namespace SessionRecording.Tests
                         srpolicyEndpoint = "http://localhost/SREndpointPolicy/policy",
                         srserverEndpoint = "http://localhost/SREndpointDataApiServiceDsAuth/api/mqdata"
                     }
-                })
-            });
+                }));
 
             Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "http" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)));
             Assert.Equal("ObrotroAuth ds", server.Batches[0].Credential);
@@ -185,7 +161,7 @@ namespace SessionRecording.Tests
             StartHybridRecording(server, "autoexit=3");
 
             Assert.True(AgentHarness.WaitUntil(() => SRAgentService.StoreHolder.StoresDic.IsEmpty, 20000));
-            var status = JsonConvert.DeserializeObject<S2C_NotifyRecordingStatusMessagePayload>(m_pipe.Replies.Single(r => r.Contains("IsAutoExit")));
+            var status = StatusReports().Single().ToObject<S2C_NotifyRecordingStatusMessagePayload>();
             Assert.Equal(CepMessageActionType.NotifyRecordingStatus, status.Action);
             Assert.True(status.Payload.IsAutoExit);
         }
@@ -195,7 +171,7 @@ namespace SessionRecording.Tests
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
             StartHybridRecording(server, "capturefail");
-            int Failures() => m_pipe.Replies.Count(r => r.Contains("IsCaptureFailure"));
+            int Failures() => StatusReports().Count(m => (bool?)m["payload"]["IsCaptureFailure"] == true);
 
             Assert.True(AgentHarness.WaitUntil(() => Failures() == 2, 10000));
             var secondAt = DateTime.UtcNow;
