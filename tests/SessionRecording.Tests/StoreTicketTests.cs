@@ -14,16 +14,11 @@ namespace SessionRecording.Tests
     public class StoreTicketTests : IDisposable
     {
         private const string StoreUrl = "https://storefront.example/Citrix/Store/";
-        private readonly ReplyPipeServer m_pipe = new();
-
-        public StoreTicketTests()
-        {
-            SRAgentService.CWA_Communicator.BindServer(m_pipe);
-        }
+        private readonly PipeAgent m_agent = new();
 
         public void Dispose()
         {
-            m_pipe.Stop();
+            m_agent.Dispose();
         }
 
         private static ObrotroStore CwaStore(C2S_StoreType type, C2S_StoreReachabilityMode networkType) => new()
@@ -38,7 +33,7 @@ namespace SessionRecording.Tests
         /// <summary>The token refresh: after its 5 s wait, a GetStoreInformation request for the store.</summary>
         private void AssertStoreInformationRequested()
         {
-            var request = JObject.Parse(Assert.Single(m_pipe.Replies));
+            var request = Assert.Single(m_agent.CwaPipe.SentTo("cwa-1"));
             Assert.Equal((int)S2C_Messages.S2C_GetStoreInformation, (int)request["messageId"]);
             Assert.Equal(StoreUrl, (string)request["storeUrl"]);
         }
