@@ -54,19 +54,28 @@ namespace SessionRecording.Tests
             catch (ArgumentException) { return true; }
         }
 
-        [Fact]
-        public async Task HybridNotifySRAgent_RecordsToServerWithContextTickets_AndLogoffEndsTheFile()
+        /// <summary>
+        /// A Hybrid store that records, as NotifySRAgent creates it from an internal SR server's context.
+        /// </summary>
+        private ObrotroStore StartHybridRecording(RecordingServerHost server, staTickets tickets, string standIn = null)
         {
-            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
+            Environment.SetEnvironmentVariable("SRGRAPHICSENGINE_STANDIN", standIn);
             m_agent.CepConnects(Client);
-            var tickets = Tickets(server);
-
             Assert.True(Succeeded(m_agent.CepAsks(Client, CepMessageActionType.NotifySRAgent, new
             {
                 userDisplayName = "alice",
                 customerID = "customer",
                 srContext = AgentHarness.UnsignedContext(server.BaseUrl, tickets, RecordingPolicy())
             })));
+            return SRAgentService.StoreHolder.StoresDic.Values.Single();
+        }
+
+        [Fact]
+        public async Task HybridNotifySRAgent_RecordsToServerWithContextTickets_AndLogoffEndsTheFile()
+        {
+            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
+            var tickets = Tickets(server);
+            StartHybridRecording(server, tickets);
             Assert.True(await server.WaitForAsync(s => s.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA"), TimeSpan.FromSeconds(40)));
             Assert.Equal("FILEHEAD", server.Pieces[0].TypeName);
             Assert.Equal(tickets.srserverSTATickets, server.Events.First(e => e.Kind == "ws-connect" && e.Status == 101).Authorization);
@@ -78,22 +87,6 @@ namespace SessionRecording.Tests
             Assert.True(await server.WaitForAsync(s => s.Pieces.Count(p => p.TypeName == "ENDMETADATA") == 1, TimeSpan.FromSeconds(20)));
             Assert.True(Exited(pids[0]));
             Assert.Empty(SRAgentService.StoreHolder.StoresDic);
-        }
-
-        /// <summary>
-        /// A Hybrid store recording with the given policy, as NotifySRAgent creates it.
-        /// </summary>
-        private ObrotroStore StartHybridRecording(RecordingServerHost server, string standIn = null)
-        {
-            Environment.SetEnvironmentVariable("SRGRAPHICSENGINE_STANDIN", standIn);
-            m_agent.CepConnects(Client);
-            Assert.True(Succeeded(m_agent.CepAsks(Client, CepMessageActionType.NotifySRAgent, new
-            {
-                userDisplayName = "alice",
-                customerID = "customer",
-                srContext = AgentHarness.UnsignedContext(server.BaseUrl, Tickets(server), RecordingPolicy())
-            })));
-            return SRAgentService.StoreHolder.StoresDic.Values.Single();
         }
 
         [Fact]
@@ -158,7 +151,7 @@ namespace SessionRecording.Tests
         public async Task EngineAutoExit_ReportsToExtension_AndRemovesStore()
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
-            StartHybridRecording(server, "autoexit=3");
+            StartHybridRecording(server, Tickets(server), "autoexit=3");
 
             Assert.True(AgentHarness.WaitUntil(() => SRAgentService.StoreHolder.StoresDic.IsEmpty, 20000));
             var status = StatusReports().Single().ToObject<S2C_NotifyRecordingStatusMessagePayload>();
@@ -170,7 +163,7 @@ namespace SessionRecording.Tests
         public async Task CaptureFatalExits_RelaunchWithBackoff_AndStopAtTheCap()
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
-            StartHybridRecording(server, "capturefail");
+            StartHybridRecording(server, Tickets(server), "capturefail");
             int Failures() => StatusReports().Count(m => (bool?)m["payload"]["IsCaptureFailure"] == true);
 
             Assert.True(AgentHarness.WaitUntil(() => Failures() == 2, 10000));
@@ -187,7 +180,7 @@ namespace SessionRecording.Tests
         public async Task QueueOver10MiB_PausesTheEngine_AndUnder5MiB_ResumesIt()
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
-            var store = StartHybridRecording(server, "framebytes=2097152");
+            var store = StartHybridRecording(server, Tickets(server), "framebytes=2097152");
             int Frames() => server.Pieces.Count(p => p.TypeName == "SRGRAPHICSDATA") + store.DataQueue.Count;
 
             Assert.True(AgentHarness.WaitUntil(() => store.DataQueue.Sum(d => (long)d.Length) >= 10485760, 30000));

@@ -90,7 +90,16 @@ namespace SessionRecording.Tests
                 {
                     // The server already closed its end.
                 }
-                Assert.Equal(0, client.Read(new byte[4], 0, 4));
+                int read;
+                try
+                {
+                    read = client.Read(new byte[4], 0, 4);
+                }
+                catch (IOException)
+                {
+                    read = 0; // reset rather than ended: closed all the same
+                }
+                Assert.Equal(0, read);
                 Thread.Sleep(500);
                 Assert.Equal(0, messages);
             }
