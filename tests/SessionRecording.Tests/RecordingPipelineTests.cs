@@ -31,11 +31,11 @@ namespace SessionRecording.Tests
             Environment.SetEnvironmentVariable("SRGRAPHICSENGINE_STANDIN", null);
         }
 
-        private static EndPointRecordPolicyResult RecordingPolicy() => new()
+        private static EndPointRecordPolicyResult RecordingPolicy(int rolloverFileSizeInMB = 50) => new()
         {
             ShouldRecord = true,
             TargetAppList = "notepad.exe",
-            RolloverFileSizeInMB = 50,
+            RolloverFileSizeInMB = rolloverFileSizeInMB,
             RolloverTimeInHours = 1
         };
 
@@ -57,7 +57,7 @@ namespace SessionRecording.Tests
         /// <summary>
         /// A Hybrid store that records, as NotifySRAgent creates it from an internal SR server's context.
         /// </summary>
-        private ObrotroStore StartHybridRecording(RecordingServerHost server, staTickets tickets, string standIn = null)
+        private ObrotroStore StartHybridRecording(RecordingServerHost server, staTickets tickets, string standIn = null, int rolloverFileSizeInMB = 50)
         {
             Environment.SetEnvironmentVariable("SRGRAPHICSENGINE_STANDIN", standIn);
             m_agent.CepConnects(Client);
@@ -65,7 +65,7 @@ namespace SessionRecording.Tests
             {
                 userDisplayName = "alice",
                 customerID = "customer",
-                srContext = AgentHarness.UnsignedContext(server.BaseUrl, tickets, RecordingPolicy())
+                srContext = AgentHarness.UnsignedContext(server.BaseUrl, tickets, RecordingPolicy(rolloverFileSizeInMB))
             })));
             return SRAgentService.StoreHolder.StoresDic.Values.Single();
         }
@@ -190,6 +190,19 @@ namespace SessionRecording.Tests
 
             Assert.True(AgentHarness.WaitUntil(() => Frames() > paused + 2, 40000));
             Assert.True(store.DataQueue.Sum(d => (long)d.Length) < 10485760);
+        }
+
+        [Fact]
+        public async Task FilePastRolloverSize_EndsAndANewFileStarts()
+        {
+            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
+            StartHybridRecording(server, Tickets(server), "framebytes=600000", rolloverFileSizeInMB: 1);
+
+            Assert.True(await server.WaitForAsync(s => s.Pieces.Count(p => p.TypeName == "FILEHEAD") >= 2, TimeSpan.FromSeconds(30)));
+            var names = server.Pieces.Select(p => p.TypeName).Where(n => n != "SRGRAPHICSDATA").ToList();
+            Assert.Equal(new[] { "FILEHEAD", "ENDMETADATA", "FILEHEAD" }, names.Take(3));
+            var heads = server.Pieces.Where(p => p.TypeName == "FILEHEAD").Select(p => new Guid(p.Data.AsSpan(10, 16))).ToList();
+            Assert.NotEqual(heads[0], heads[1]);
         }
     }
 }
