@@ -143,7 +143,8 @@ namespace SessionRecording.Tests
                     }
                 }));
 
-            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "http" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)));
+            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "http" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)),
+                "Server saw: " + string.Join("; ", server.Events.Select(e => $"{e.Kind} {e.Status} {e.Detail}")) + $"; engines: {EnginePids().Length}");
             Assert.Equal("ObrotroAuth ds", server.Batches[0].Credential);
         }
 
