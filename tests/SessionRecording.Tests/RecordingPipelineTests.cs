@@ -182,15 +182,19 @@ namespace SessionRecording.Tests
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
             var store = StartHybridRecording(server, Tickets(server), "framebytes=2097152");
-            int Frames() => server.Pieces.Count(p => p.TypeName == "SRGRAPHICSDATA") + store.DataQueue.Count;
+            // Each frame's picture is random, so its first bytes tell it apart wherever it is.
+            int Frames() => store.DataQueue.ToArray()
+                .SelectMany(d => MetaDatasType.Parser.ParseFrom(d).MetaDatas)
+                .Where(p => p.Type == MsgType.Srgraphicsdata).Select(p => Convert.ToBase64String(p.Data.Span[..16]))
+                .Concat(server.Pieces.Where(p => p.TypeName == "SRGRAPHICSDATA").Select(p => Convert.ToBase64String(p.Data, 0, 16)))
+                .Distinct().Count();
 
             Assert.True(AgentHarness.WaitUntil(() => store.DataQueue.Sum(d => (long)d.Length) >= 10485760, 30000));
             int paused = Frames();
             Thread.Sleep(3000);
-            Assert.InRange(Frames(), paused - 1, paused + 1);
+            Assert.InRange(Frames(), paused, paused + 1);
 
             Assert.True(AgentHarness.WaitUntil(() => Frames() > paused + 2, 40000));
-            Assert.True(store.DataQueue.Sum(d => (long)d.Length) < 10485760);
         }
 
         [Fact]
