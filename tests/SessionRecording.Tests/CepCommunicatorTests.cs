@@ -178,12 +178,7 @@ namespace SessionRecording.Tests
             // The communicator passes its 30-minute lifetime; here the holder gets no lifetime and
             // a 1 s check interval (a check loop already running keeps its own interval, 10 s).
             SRAgentService.StoreHolder.StartMonitoringDisconnectedStore(store, 0, 1);
-            var watch = Stopwatch.StartNew();
-            while (PipeAgent.Store(HybridId) != null && watch.Elapsed.TotalSeconds < 15)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.Null(PipeAgent.Store(HybridId));
+            Assert.True(PipeAgent.WaitUntil(() => PipeAgent.Store(HybridId) == null, 15000));
             Assert.False(SRAgentService.StoreHolder.IsStoreBeingMonitored(HybridId));
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SessionRecording;
@@ -29,12 +30,8 @@ namespace SessionRecording.Tests
         /// </summary>
         public JObject WaitFor(string clientId, Func<JObject, bool> match)
         {
-            var watch = Stopwatch.StartNew();
-            JObject found;
-            while ((found = SentTo(clientId).FirstOrDefault(match)) == null && watch.ElapsedMilliseconds < 5000)
-            {
-                Thread.Sleep(20);
-            }
+            JObject found = null;
+            PipeAgent.WaitUntil(() => (found = SentTo(clientId).FirstOrDefault(match)) != null, 5000);
             return found;
         }
     }
@@ -83,6 +80,38 @@ namespace SessionRecording.Tests
             var id = Guid.NewGuid();
             CepSends(clientId, JsonConvert.SerializeObject(new { id, action = action?.ToString(), payload }));
             return CepPipe.WaitFor(clientId, m => (Guid)m["id"] == id);
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int timeoutMs)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The SR context of an on-premises SR server: unsigned, with the tickets and the policy.
+        /// </summary>
+        public static string UnsignedContext(string srServerUrl, staTickets tickets, EndPointRecordPolicyResult policy)
+        {
+            var inner = new C2S_GetSRContextRealReply
+            {
+                Version = 1,
+                CustomerId = "customer",
+                SessionRecordingInfo = new SrInfo { Enabled = true, StaTicket = tickets, EndpointRecordingPolicy = policy }
+            };
+            var outer = new C2S_GetSRContextualReply
+            {
+                Version = 1,
+                SRServerURL = srServerUrl,
+                InnerContext = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(inner)))
+            };
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(outer)));
         }
 
         public void Dispose()

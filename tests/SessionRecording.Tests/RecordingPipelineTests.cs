@@ -65,7 +65,7 @@ namespace SessionRecording.Tests
             {
                 userDisplayName = "alice",
                 customerID = "customer",
-                srContext = AgentHarness.UnsignedContext(server.BaseUrl, tickets, RecordingPolicy(rolloverFileSizeInMB))
+                srContext = PipeAgent.UnsignedContext(server.BaseUrl, tickets, RecordingPolicy(rolloverFileSizeInMB))
             })));
             return SRAgentService.StoreHolder.StoresDic.Values.Single();
         }
@@ -154,7 +154,7 @@ namespace SessionRecording.Tests
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
             StartHybridRecording(server, Tickets(server), "autoexit=3");
 
-            Assert.True(AgentHarness.WaitUntil(() => SRAgentService.StoreHolder.StoresDic.IsEmpty, 20000));
+            Assert.True(PipeAgent.WaitUntil(() => SRAgentService.StoreHolder.StoresDic.IsEmpty, 20000));
             var status = StatusReports().Single().ToObject<S2C_NotifyRecordingStatusMessagePayload>();
             Assert.Equal(CepMessageActionType.NotifyRecordingStatus, status.Action);
             Assert.True(status.Payload.IsAutoExit);
@@ -167,12 +167,12 @@ namespace SessionRecording.Tests
             StartHybridRecording(server, Tickets(server), "capturefail");
             int Failures() => StatusReports().Count(m => (bool?)m["payload"]["IsCaptureFailure"] == true);
 
-            Assert.True(AgentHarness.WaitUntil(() => Failures() == 2, 10000));
+            Assert.True(PipeAgent.WaitUntil(() => Failures() == 2, 10000));
             var secondAt = DateTime.UtcNow;
             // The second failure waits 4 s before the third launch.
-            Assert.True(AgentHarness.WaitUntil(() => Failures() == 3, 10000));
+            Assert.True(PipeAgent.WaitUntil(() => Failures() == 3, 10000));
             Assert.True(DateTime.UtcNow - secondAt > TimeSpan.FromSeconds(3));
-            Assert.True(AgentHarness.WaitUntil(() => Failures() == 5, 30000));
+            Assert.True(PipeAgent.WaitUntil(() => Failures() == 5, 30000));
             Thread.Sleep(10000);
             Assert.Equal(5, Failures());
         }
@@ -189,12 +189,12 @@ namespace SessionRecording.Tests
                 .Concat(server.Pieces.Where(p => p.TypeName == "SRGRAPHICSDATA").Select(p => Convert.ToBase64String(p.Data, 0, 16)))
                 .Distinct().Count();
 
-            Assert.True(AgentHarness.WaitUntil(() => store.DataQueue.Sum(d => (long)d.Length) >= 10485760, 30000));
+            Assert.True(PipeAgent.WaitUntil(() => store.DataQueue.Sum(d => (long)d.Length) >= 10485760, 30000));
             int paused = Frames();
             Thread.Sleep(3000);
             Assert.InRange(Frames(), paused, paused + 1);
 
-            Assert.True(AgentHarness.WaitUntil(() => Frames() > paused + 2, 40000));
+            Assert.True(PipeAgent.WaitUntil(() => Frames() > paused + 2, 40000));
         }
 
         [Fact]
