@@ -275,7 +275,7 @@ namespace SessionRecording
                 Log.TraceInformation(Log.TC(), tracePrefix + " Enter SendGetStoreInformation_SR2CWA");
                 AOTSupport.TraceInformation(tracePrefix + " Enter SendGetStoreInformation_SR2CWA");
 
-                S2C_ServerMessage<S2C_GetStoreInformationRequestPayload> GetStoreMessage = new S2C_ServerMessage<S2C_GetStoreInformationRequestPayload>(S2C_Messages.S2C_GetStoreInformation);
+                S2C_ServerMessage<S2C_GetStoreInformationRequestPayload> GetStoreMessage = new S2C_ServerMessage<S2C_GetStoreInformationRequestPayload>(S2C_Messages.GetStoreInformationRequest);
                 // A new id is used for each request so the client's reply can be matched to it.
                 GetStoreMessage.correlationId = Guid.NewGuid().ToString(); // c2s reply message should contain the same correlationId to identify specific message
                 S2C_GetStoreInformationRequestPayload payload = new S2C_GetStoreInformationRequestPayload();

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Protobuf;
@@ -190,18 +193,78 @@ namespace SessionRecording
 
             try
             {
-                var startInfo = new ProcessStartInfo(SRGraphicsEnginePath) { UseShellExecute = false };
-                startInfo.ArgumentList.Add(JsonConvert.SerializeObject(conf));
-                using var process = Process.Start(startInfo);
-                RegisterSession(SessionID, process.Id, fileGuid);
+                int pid;
+                if (OperatingSystem.IsWindows())
+                {
+                    pid = StartSRGraphicsEngineInUserSession(JsonConvert.SerializeObject(conf));
+                }
+                else
+                {
+                    var startInfo = new ProcessStartInfo(SRGraphicsEnginePath) { UseShellExecute = false };
+                    startInfo.ArgumentList.Add(JsonConvert.SerializeObject(conf));
+                    using var process = Process.Start(startInfo);
+                    pid = process.Id;
+                }
+                RegisterSession(SessionID, pid, fileGuid);
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext),
-                    $"SRGraphicsEngine started (PID={process.Id}, SessionID={SessionID}, GUID={fileGuid})");
+                    $"SRGraphicsEngine started (PID={pid}, SessionID={SessionID}, GUID={fileGuid})");
             }
             catch (Exception ex)
             {
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceError(Log.CreateTC(m_logContext), $"Failed to start SRGraphicsEngine {SRGraphicsEnginePath}: {ex.Message}");
                 AOTSupport.WriteEventLog($"Failed to start SRGraphicsEngine (StoreId={StoreId}, SessionID={SessionID}): {ex.Message}", EventLogEntryType.Error, "SRGraphicsStart");
             }
+        }
+
+        /// <summary>
+        /// Starts the engine on the interactive desktop of the store's session as that session's
+        /// user, so that it records the user's screen and not session 0, and returns its PID.
+        /// </summary>
+        private int StartSRGraphicsEngineInUserSession(string confJson)
+        {
+            if (!TerminalServicesProxy.WTSQueryUserToken((uint)SessionID, out IntPtr userToken))
+            {
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
+            try
+            {
+                var startupInfo = new TerminalServicesProxy.STARTUPINFO { lpDesktop = @"winsta0\default" };
+                startupInfo.cb = Marshal.SizeOf(startupInfo);
+                var commandLine = new StringBuilder(QuoteArgument(SRGraphicsEnginePath) + " " + QuoteArgument(confJson));
+                if (!TerminalServicesProxy.CreateProcessAsUser(userToken, SRGraphicsEnginePath, commandLine, IntPtr.Zero, IntPtr.Zero, false,
+                        TerminalServicesProxy.CREATE_NO_WINDOW, IntPtr.Zero, AppContext.BaseDirectory, ref startupInfo, out var processInfo))
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
+                TerminalServicesProxy.CloseHandle(processInfo.hThread);
+                TerminalServicesProxy.CloseHandle(processInfo.hProcess);
+                return processInfo.dwProcessId;
+            }
+            finally
+            {
+                TerminalServicesProxy.CloseHandle(userToken);
+            }
+        }
+
+        /// <summary>
+        /// Quotes one argument of a Windows command line: backslashes are doubled before a quote
+        /// and at the end, and each quote is escaped.
+        /// </summary>
+        private static string QuoteArgument(string argument)
+        {
+            var quoted = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in argument)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes).Append(c);
+                backslashes = 0;
+            }
+            return quoted.Append('\\', backslashes * 2).Append('"').ToString();
         }
 
         /// <summary>
@@ -303,9 +366,10 @@ namespace SessionRecording
         }
 
         /// <summary>
-        /// Creates DataSender when there is none: HTTP for on-premises stores, the message socket
-        /// for the others, with tickets from QuerySTA. Cep and Hybrid stores whose tickets are
-        /// spent ask the extension for new ones. A stopped store creates none unless forced.
+        /// Creates DataSender when there is none: HTTP for on-premises stores whose policy's
+        /// TransferProtocol is not "sta", the message socket for the others, with tickets from
+        /// QuerySTA. Cep and Hybrid stores whose tickets are spent ask the extension for new ones.
+        /// A stopped store creates none unless forced.
         /// </summary>
         private void CreateDataTransferIfNeed(bool force, int retryCount)
         {
@@ -314,7 +378,7 @@ namespace SessionRecording
                 return;
             }
 
-            if (StoreType == C2S_StoreType.OnPremise)
+            if (StoreType == C2S_StoreType.OnPremise && !string.Equals(EndPointPolicy.retPolicy?.TransferProtocol, "sta", StringComparison.OrdinalIgnoreCase))
             {
                 DataSender = new DataTransfer(GetSRServerUri(), "ObrotroAuth " + CWA_DSAuth_2ndToken, NetworkType, CWA_NSC_AAAC, m_logContext);
                 m_dataSenderEverCreated = true;
@@ -357,7 +421,7 @@ namespace SessionRecording
             }
             m_EndMetaDataAlreadySent = true;
 
-            var session = _sessions.Values.FirstOrDefault();
+            var session = _sessions.Values.FirstOrDefault() ?? m_lastRemovedSession;
             long elapsedMs = session == null ? 0 : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - session.StartTime;
             CreateDataTransferIfNeed(true, 1);
             var result = DataSender?.SendData(BuildEndMetadataPiece(TimeSpan.FromMilliseconds(elapsedMs).Ticks));

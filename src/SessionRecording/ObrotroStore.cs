@@ -177,6 +177,8 @@ namespace SessionRecording
         private ConcurrentDictionary<Guid, RecordingSession> _sessions = new();
         private ConcurrentDictionary<int, Guid> _pidIndex = new();
         private ConcurrentDictionary<int, Guid> _sessionIndex = new();
+        // The session removed last: a file whose engine ended by itself still gets its end time.
+        private RecordingSession m_lastRemovedSession;
 
         // Cloud endpoint list
         private List<SrCloudEndpoint> m_SrCloudEndpoints = new List<SrCloudEndpoint>();
@@ -882,6 +884,7 @@ namespace SessionRecording
         {
             if (_sessions.TryRemove(guid, out var session))
             {
+                m_lastRemovedSession = session;
                 _pidIndex.TryRemove(session.ProcessId, out _);
                 _sessionIndex.TryRemove(session.SessionId, out _);
 

@@ -104,7 +104,8 @@ namespace SessionRecording.Tests
 
             agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, "https://cloud.example", Cloud(server, "expired-token")));
             Assert.Equal(401, Assert.Single(server.Events, e => e.Kind == "policy").Status);
-            var ask = agent.CwaPipe.WaitFor(Client, m => m["messageId"].ToObject<S2C_Messages>() == S2C_Messages.S2C_GetStoreInformation);
+            // GetStoreInformationRequest goes out as id 1, the id the client's protocol defines.
+            var ask = agent.CwaPipe.WaitFor(Client, m => (int)m["messageId"] == 1);
             Assert.Equal("https://cloud.example", (string)ask?["storeUrl"]);
 
             agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, "https://cloud.example", Cloud(server, Token), (string)ask["correlationId"]));

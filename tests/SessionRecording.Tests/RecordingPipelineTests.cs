@@ -117,15 +117,19 @@ namespace SessionRecording.Tests
             Assert.True(await server.WaitForAsync(s => s.Pieces.Any(p => p.TypeName == "ENDMETADATA"), TimeSpan.FromSeconds(10)));
         }
 
-        [Fact]
-        public async Task OnPremiseCwaStore_WhosePolicyRecords_SendsItsDataOverHttp()
+        /// <summary>
+        /// An on-premises store as CWA sends it, whose policy comes from the server on port 80.
+        /// </summary>
+        private async Task<RecordingServerHost> StartOnPremiseCwaRecording(string transferProtocol)
         {
-            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions
+            var policy = RecordingPolicy();
+            policy.TransferProtocol = transferProtocol;
+            var server = await RecordingServerHost.StartAsync(new RecordingServerOptions
             {
                 DsToken = "ds",
                 NscAaac = "cookie",
                 Port = 80,
-                PolicyJson = JsonConvert.SerializeObject(RecordingPolicy())
+                PolicyJson = JsonConvert.SerializeObject(policy)
             });
             m_agent.CwaConnects("cwa-1");
             m_agent.CwaSends("cwa-1", JsonConvert.SerializeObject(new
@@ -142,22 +146,47 @@ namespace SessionRecording.Tests
                         srserverEndpoint = "http://localhost/SREndpointDataApiServiceDsAuth/api/mqdata"
                     }
                 }));
+            return server;
+        }
 
+        [Fact]
+        public async Task OnPremiseCwaStore_WhosePolicyRecords_SendsItsDataOverHttp()
+        {
+            await using var server = await StartOnPremiseCwaRecording(null);
             Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "http" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)),
                 "Server saw: " + string.Join("; ", server.Events.Select(e => $"{e.Kind} {e.Status} {e.Detail}")) + $"; engines: {EnginePids().Length}");
             Assert.Equal("ObrotroAuth ds", server.Batches[0].Credential);
         }
 
         [Fact]
+        public async Task OnPremiseCwaStore_WhosePolicySaysSta_SendsItsDataOverTheMessageSocket()
+        {
+            await using var server = await StartOnPremiseCwaRecording("STA");
+            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "ws" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)),
+                "Server saw: " + string.Join("; ", server.Events.Select(e => $"{e.Kind} {e.Status} {e.Detail}")));
+            Assert.DoesNotContain(server.Batches, b => b.Transport == "http");
+            // The server takes only tickets it issued, and before the socket it issued them only
+            // to the ticket query.
+            var connect = server.Events.First(e => e.Kind == "ws-connect");
+            Assert.Equal(101, connect.Status);
+            Assert.Contains(server.Events.TakeWhile(e => e != connect), e => e.Kind == "sta" && e.Status == 200);
+        }
+
+        [Fact]
         public async Task EngineAutoExit_ReportsToExtension_AndRemovesStore()
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
+            var started = DateTime.UtcNow;
             StartHybridRecording(server, Tickets(server), "autoexit=3");
 
             Assert.True(PipeAgent.WaitUntil(() => SRAgentService.StoreHolder.StoresDic.IsEmpty, 20000));
             var status = StatusReports().Single().ToObject<S2C_NotifyRecordingStatusMessagePayload>();
             Assert.Equal(CepMessageActionType.NotifyRecordingStatus, status.Action);
             Assert.True(status.Payload.IsAutoExit);
+            // The end metadata packet: its type, then the end time in ticks since the file started.
+            Assert.True(await server.WaitForAsync(s => s.Pieces.Any(p => p.TypeName == "ENDMETADATA"), TimeSpan.FromSeconds(10)));
+            long endTicks = BitConverter.ToInt64(server.Pieces.Single(p => p.TypeName == "ENDMETADATA").Data, 1);
+            Assert.InRange(TimeSpan.FromTicks(endTicks), TimeSpan.FromMilliseconds(500), DateTime.UtcNow - started);
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace SessionRecording.Tests
         private void AssertStoreInformationRequested()
         {
             var request = Assert.Single(m_agent.CwaPipe.SentTo("cwa-1"));
-            Assert.Equal((int)S2C_Messages.S2C_GetStoreInformation, (int)request["messageId"]);
+            Assert.Equal(1, (int)request["messageId"]); // GetStoreInformationRequest
             Assert.Equal(StoreUrl, (string)request["storeUrl"]);
         }
 

@@ -41,7 +41,6 @@ namespace SessionRecording.Messages
         UpdateSRAgentMessage,
         FetchSRContextualMessage,
         SRAgentUpdated,
-        S2C_GetStoreInformation,
         S2C_ReadyForExit
     }
 

@@ -50,7 +50,7 @@ namespace SessionRecording.Utils
 
         /// <summary>
         /// True when the file carries a valid embedded Authenticode signature whose signer's
-        /// subject contains the given name.
+        /// common name is the given name, case ignored.
         /// </summary>
         public static bool VerifyEmbeddedSignature(string filePath, string subject)
         {
@@ -60,9 +60,9 @@ namespace SessionRecording.Utils
                 pcwszFilePath = filePath
             };
             IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
+            Marshal.StructureToPtr(fileInfo, pFile, false);
             try
             {
-                Marshal.StructureToPtr(fileInfo, pFile, false);
                 var data = new WINTRUST_DATA
                 {
                     cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
@@ -79,11 +79,12 @@ namespace SessionRecording.Utils
             }
             finally
             {
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pFile);
                 Marshal.FreeHGlobal(pFile);
             }
 
             using var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
-            return signer.Subject.Contains(subject, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(signer.GetNameInfo(X509NameType.SimpleName, false), subject, StringComparison.OrdinalIgnoreCase);
         }
     }
 }
