@@ -67,24 +67,31 @@ namespace SessionRecording
             return tc;
         }
 
-        public static void LOG_TRACE(string message, TC traceContext = null) => TraceInformation(traceContext ?? new TC(), message);
+        public static void LOG_TRACE(string message, TC traceContext = null, [CallerLineNumber] int line = 0, [CallerMemberName] string method = "", [CallerFilePath] string file = "")
+            => TraceInformation(traceContext ?? new TC(line, method, file), message);
 
-        public static void LOG_TRACE(string message, ConcurrentDictionary<string, string> logContext) => TraceInformation(CreateTC(logContext), message);
+        public static void LOG_TRACE(string message, ConcurrentDictionary<string, string> logContext, [CallerLineNumber] int line = 0, [CallerMemberName] string method = "", [CallerFilePath] string file = "")
+            => TraceInformation(CreateTC(logContext, line, method, file), message);
 
-        public static void LOG_WARNING(string message, TC traceContext = null) => TraceWarning(traceContext ?? new TC(), message);
+        public static void LOG_WARNING(string message, TC traceContext = null, [CallerLineNumber] int line = 0, [CallerMemberName] string method = "", [CallerFilePath] string file = "")
+            => TraceWarning(traceContext ?? new TC(line, method, file), message);
 
-        public static void LOG_WARNING(string message, ConcurrentDictionary<string, string> logContext) => TraceWarning(CreateTC(logContext), message);
+        public static void LOG_WARNING(string message, ConcurrentDictionary<string, string> logContext, [CallerLineNumber] int line = 0, [CallerMemberName] string method = "", [CallerFilePath] string file = "")
+            => TraceWarning(CreateTC(logContext, line, method, file), message);
 
-        public static void LOG_ERROR(string message, TC traceContext = null) => TraceError(traceContext ?? new TC(), message);
+        public static void LOG_ERROR(string message, TC traceContext = null, [CallerLineNumber] int line = 0, [CallerMemberName] string method = "", [CallerFilePath] string file = "")
+            => TraceError(traceContext ?? new TC(line, method, file), message);
 
-        public static void LOG_ERROR(string message, ConcurrentDictionary<string, string> logContext) => TraceError(CreateTC(logContext), message);
+        public static void LOG_ERROR(string message, ConcurrentDictionary<string, string> logContext, [CallerLineNumber] int line = 0, [CallerMemberName] string method = "", [CallerFilePath] string file = "")
+            => TraceError(CreateTC(logContext, line, method, file), message);
 
         /// <summary>
-        /// Writes the message to the agent's AOT trace as well.
+        /// Writes the message to the agent's AOT trace only.
         /// </summary>
         public static void Write(string message) => AOTSupport.TraceInformation(message);
 
-        public static void TInfo(ConcurrentDictionary<string, string> logContext, string message) => TraceInformation(CreateTC(logContext), message);
+        public static void TInfo(ConcurrentDictionary<string, string> logContext, string message, [CallerLineNumber] int line = 0, [CallerMemberName] string method = "", [CallerFilePath] string file = "")
+            => TraceInformation(CreateTC(logContext, line, method, file), message);
     }
 
     static class LogContextExtensions

@@ -19,12 +19,11 @@ namespace Gateway
 		private readonly Dictionary<string, string> m_hostMap;
 
 		/// <param name="port">Loopback port to listen on; 0 takes a free one.</param>
-		/// <param name="certificate">TLS certificate with its private key; null makes a self-signed one.</param>
 		/// <param name="hostMap">Host name to the address (or name) the gateway connects to instead.</param>
-		public GatewayServer(int port = 0, X509Certificate2 certificate = null, IDictionary<string, string> hostMap = null)
+		public GatewayServer(int port = 0, IDictionary<string, string> hostMap = null)
 		{
 			m_listener = new TcpListener(IPAddress.Loopback, port);
-			Certificate = certificate ?? CreateSelfSignedCertificate();
+			Certificate = CreateSelfSignedCertificate();
 			m_hostMap = new Dictionary<string, string>(hostMap ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
 		}
 

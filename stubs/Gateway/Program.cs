@@ -1,8 +1,7 @@
 // Command line of the gateway stand-in (see GatewayServer):
-//   Gateway [--port N] [--pfx FILE [--pfx-password PASSWORD]] [--map HOST=ADDRESS]... [--cert-out FILE]
+//   Gateway [--port N] [--map HOST=ADDRESS]... [--cert-out FILE]
 // It prints the listening port as the first line on stdout and runs until it is stopped
 // (Ctrl+C or SIGTERM). --cert-out writes the certificate (PEM, no key) for clients to trust.
-using System.Security.Cryptography.X509Certificates;
 
 namespace Gateway
 {
@@ -11,8 +10,6 @@ namespace Gateway
 		public static int Main(string[] args)
 		{
 			int port = 0;
-			string pfx = null;
-			string pfxPassword = null;
 			string certOut = null;
 			Dictionary<string, string> hostMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			for (int i = 0; i < args.Length; i++)
@@ -23,12 +20,6 @@ namespace Gateway
 					case "--port" when value != null:
 						port = int.Parse(value);
 						break;
-					case "--pfx" when value != null:
-						pfx = value;
-						break;
-					case "--pfx-password" when value != null:
-						pfxPassword = value;
-						break;
 					case "--cert-out" when value != null:
 						certOut = value;
 						break;
@@ -36,14 +27,13 @@ namespace Gateway
 						hostMap[value.Substring(0, value.IndexOf('='))] = value.Substring(value.IndexOf('=') + 1);
 						break;
 					default:
-						Console.Error.WriteLine("usage: Gateway [--port N] [--pfx FILE [--pfx-password PASSWORD]] [--map HOST=ADDRESS]... [--cert-out FILE]");
+						Console.Error.WriteLine("usage: Gateway [--port N] [--map HOST=ADDRESS]... [--cert-out FILE]");
 						return 2;
 				}
 				i++;
 			}
 
-			X509Certificate2 certificate = pfx == null ? null : X509CertificateLoader.LoadPkcs12FromFile(pfx, pfxPassword);
-			using GatewayServer server = new GatewayServer(port, certificate, hostMap);
+			using GatewayServer server = new GatewayServer(port, hostMap);
 			if (certOut != null)
 			{
 				File.WriteAllText(certOut, server.Certificate.ExportCertificatePem() + "\n");

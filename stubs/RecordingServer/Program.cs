@@ -10,7 +10,6 @@ const string Usage = """
       --nsc-aaac VALUE      require cookie NSC_AAAC=VALUE on HTTP calls
       --customer-id ID      require Obrotro-CustomerId and X-XD-CustomerId = ID on HTTP calls
       --lifetime SECONDS    ticket lifetime (default 300)
-      --gateway-address URL STAGatewayAddress put into tickets
       --non-json-data       answer HTTP data posts with a non-JSON body
       --drop-ws-data        never answer WebSocket data messages
     Prints BaseUrl=, WsBaseUrl= and (with --tls) ServerCertThumbprint= lines, then one line per event.
@@ -32,7 +31,6 @@ try
             case "--nsc-aaac": options.NscAaac = Value(); break;
             case "--customer-id": options.CustomerId = Value(); break;
             case "--lifetime": options.TicketLifetimeSeconds = int.Parse(Value()); break;
-            case "--gateway-address": options.GatewayAddress = Value(); break;
             case "--non-json-data": options.NonJsonDataReply = true; break;
             case "--drop-ws-data": options.DropWsData = true; break;
             case "-h" or "--help": Console.WriteLine(Usage); return 0;

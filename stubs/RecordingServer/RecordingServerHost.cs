@@ -52,8 +52,6 @@ public sealed class RecordingServerOptions
     public string? PolicyJson { get; set; }
     /// <summary>Lifetime of the tickets issued from now on, in seconds.</summary>
     public int TicketLifetimeSeconds { get; set; } = 300;
-    /// <summary>Put into tickets as STAGatewayAddress when set (e.g. the gateway stand-in's URL).</summary>
-    public string? GatewayAddress { get; set; }
     /// <summary>Answer the HTTP data POST with 200 and a non-JSON (HTML) body.</summary>
     public bool NonJsonDataReply { get; set; }
     /// <summary>Take WebSocket data messages but never answer them.</summary>
@@ -71,7 +69,6 @@ public sealed class StaTicketSet
     public string srserverSTATicketsTimeStamp { get; set; } = "";
     public int staTicketstLifetime { get; set; }
     public string? SRServerAddress { get; set; }
-    public string? STAGatewayAddress { get; set; }
     public string? ServerCertThumbprint { get; set; }
 
     public string ToJson() => JsonSerializer.Serialize(this, RecordingServerHost.Json);
@@ -180,7 +177,6 @@ public sealed class RecordingServerHost : IAsyncDisposable
             srserverSTATicketsTimeStamp = now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture),
             staTicketstLifetime = lifetime,
             SRServerAddress = BaseUrl,
-            STAGatewayAddress = Options.GatewayAddress,
             ServerCertThumbprint = CertificateThumbprint,
         };
     }

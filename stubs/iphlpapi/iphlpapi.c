@@ -5,7 +5,7 @@
  * (or /proc/net/tcp6), each row's owning PID from the links in /proc/<pid>/fd that
  * read "socket:[inode]". Rows whose owner can't be seen (no socket inode, as in
  * TIME_WAIT, or another user's process) get PID 0, as Windows gives TIME_WAIT rows.
- * Built by iphlpapi.targets with `cc -shared -fPIC -O2` into libiphlpapi.dll.so.
+ * Built by iphlpapi.targets with `cc -shared -fPIC -O2` into iphlpapi.dll.so.
  */
 #include <arpa/inet.h>
 #include <dirent.h>

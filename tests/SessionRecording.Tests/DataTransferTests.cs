@@ -15,7 +15,7 @@ namespace SessionRecording.Tests
         public const string TrustDir = "/tmp/sr-agent-test-trust";
         private readonly string m_pemFile = Path.Combine(TrustDir, $"gateway-{Environment.ProcessId}.pem");
 
-        public GatewayServer Server { get; } = new(0, null, new Dictionary<string, string> { ["srserver.internal"] = "127.0.0.1" });
+        public GatewayServer Server { get; } = new(0, new Dictionary<string, string> { ["srserver.internal"] = "127.0.0.1" });
 
         public GatewayFixture()
         {
