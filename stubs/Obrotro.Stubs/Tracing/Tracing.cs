@@ -158,7 +158,6 @@ namespace Obrotro.Diagnostics.Tracing
             return context;
         }
 
-        public static void TraceInformation(string format, params object[] args) => s_module.TraceInformation(format, args);
         public static void TraceInformation(TC context, string message) => s_module.TraceInformation(context, message);
         public static void TraceInformation(TC context, string format, params object[] args) => s_module.TraceInformation(context, format, args);
         public static TC TraceWarning(string message)
@@ -168,7 +167,6 @@ namespace Obrotro.Diagnostics.Tracing
             return context;
         }
 
-        public static void TraceWarning(string format, params object[] args) => s_module.TraceWarning(format, args);
         public static void TraceWarning(TC context, string message) => s_module.TraceWarning(context, message);
         public static void TraceWarning(TC context, string format, params object[] args) => s_module.TraceWarning(context, format, args);
         public static TC TraceError(string message)
@@ -178,7 +176,6 @@ namespace Obrotro.Diagnostics.Tracing
             return context;
         }
 
-        public static void TraceError(string format, params object[] args) => s_module.TraceError(format, args);
         public static void TraceError(TC context, string message) => s_module.TraceError(context, message);
         public static void TraceError(TC context, string format, params object[] args) => s_module.TraceError(context, format, args);
     }
