@@ -194,14 +194,15 @@ namespace SessionRecording
             try
             {
                 int pid;
+                string confJson = JsonConvert.SerializeObject(conf);
                 if (OperatingSystem.IsWindows())
                 {
-                    pid = StartSRGraphicsEngineInUserSession(JsonConvert.SerializeObject(conf));
+                    pid = StartSRGraphicsEngineInUserSession(confJson);
                 }
                 else
                 {
                     var startInfo = new ProcessStartInfo(SRGraphicsEnginePath) { UseShellExecute = false };
-                    startInfo.ArgumentList.Add(JsonConvert.SerializeObject(conf));
+                    startInfo.ArgumentList.Add(confJson);
                     using var process = Process.Start(startInfo);
                     pid = process.Id;
                 }

@@ -46,6 +46,9 @@ namespace SessionRecording.Tests
 
         private List<JObject> StatusReports() => m_agent.CepPipe.SentTo(Client).Where(m => m["payload"]?["RecordingStatus"] != null).ToList();
 
+        private static string Saw(RecordingServerHost server) =>
+            "Server saw: " + string.Join("; ", server.Events.Select(e => $"{e.Kind} {e.Status} {e.Detail}")) + $"; engines: {EnginePids().Length}";
+
         private static int[] EnginePids() => SRAgentService.StoreHolder.srGEnginePidtoStoreDic.Keys.ToArray();
 
         private static bool Exited(int pid)
@@ -153,8 +156,7 @@ namespace SessionRecording.Tests
         public async Task OnPremiseCwaStore_WhosePolicyRecords_SendsItsDataOverHttp()
         {
             await using var server = await StartOnPremiseCwaRecording(null);
-            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "http" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)),
-                "Server saw: " + string.Join("; ", server.Events.Select(e => $"{e.Kind} {e.Status} {e.Detail}")) + $"; engines: {EnginePids().Length}");
+            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "http" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)), Saw(server));
             Assert.Equal("ObrotroAuth ds", server.Batches[0].Credential);
         }
 
@@ -162,8 +164,7 @@ namespace SessionRecording.Tests
         public async Task OnPremiseCwaStore_WhosePolicySaysSta_SendsItsDataOverTheMessageSocket()
         {
             await using var server = await StartOnPremiseCwaRecording("STA");
-            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "ws" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)),
-                "Server saw: " + string.Join("; ", server.Events.Select(e => $"{e.Kind} {e.Status} {e.Detail}")));
+            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "ws" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)), Saw(server));
             Assert.DoesNotContain(server.Batches, b => b.Transport == "http");
             // The server takes only tickets it issued, and before the socket it issued them only
             // to the ticket query.
