@@ -469,10 +469,9 @@ namespace SessionRecording
                     {
                         Log.LOG_TRACE(tracePrefix + " SRContext parsing failed for existing store (this is acceptable): " + contextEx.Message, CurrentStore.LogContext);
                         Log.Write(tracePrefix + " SRContext parsing failed for existing store, will use existing store info");
-                        // recordPolicyResult stays null on this path. SetHybridStoreBasicInfo
-                        // reads its members, so when the TCP connection is gone the update throws
-                        // and is reported as an error.
+                        // The store's own tickets and policy are used on this path.
                         sta = CurrentStore?.StaTickets;
+                        recordPolicyResult = CurrentStore?.EndPointPolicy?.retPolicy;
                     }
                 }
                 else
@@ -893,6 +892,8 @@ namespace SessionRecording
             }
             CurrentStore.AddOrUpdateLogContext(Log.TC_MessageId, msgId.ToString());
             string customerID = CurrentStore.CustomerId;
+            // Another event thread may switch CurrentStore while the reply is awaited.
+            ObrotroStore store = CurrentStore;
             try
             {
                 Log.LOG_TRACE(tracePrefix + " Enter SendRequestForGettingSRContext_SR2CEP", Log.CreateTC(CurrentStore.LogContext));
@@ -937,7 +938,8 @@ namespace SessionRecording
                 lock (SRAgentService.StoreHolder._storeLock)
                 {
                     // This rewrites every Cep field, including StoreType, and resets the client id
-                    // to this call's client.
+                    // to this call's client, on the store the request was sent for.
+                    CurrentStore = store;
                     SetCepStoreBasicInfo(storeId, customerID, _email, sta, clientId);
                 }
             }
@@ -969,6 +971,8 @@ namespace SessionRecording
             }
 
             CurrentStore.AddOrUpdateLogContext(Log.TC_MessageId, msgId.ToString());
+            // Another event thread may switch CurrentStore while the reply is awaited.
+            ObrotroStore store = CurrentStore;
 
             try
             {
@@ -1017,7 +1021,7 @@ namespace SessionRecording
                 {
                     if (sta.HasValue)
                     {
-                        CurrentStore.StaTickets = sta.Value;
+                        store.StaTickets = sta.Value;
 
                         Log.LOG_TRACE(tracePrefix + " Hybrid store STA tickets refreshed via named pipe.",
                                       new ConcurrentDictionary<string, string> { [Log.TC_MessageId] = msgId.ToString() });

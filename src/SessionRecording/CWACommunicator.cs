@@ -83,7 +83,8 @@ namespace SessionRecording
         {
             string message = args.Message;
 
-            Log.TraceInformation(Log.TC(), $"{tracePrefix} {message} from {args.ClientId}");
+            // The text is not traced: store information carries the gateway cookie and the token.
+            Log.TraceInformation(Log.TC(), $"{tracePrefix} message of {message?.Length} characters from {args.ClientId}");
             C2S_MessageBase header;
 
             try
@@ -141,11 +142,13 @@ namespace SessionRecording
                     return;
                 }
 
-                // Runs before the lock is taken and sets CurrentStore to the registered store for
-                // this session, url and user, or to null when there is none.
-                bool exist = GetValidStore(peek.StoreUrl, peek.payload.Username, out string storeId);
                 lock (SRAgentService.StoreHolder._storeLock)
                 {
+                    // Runs under the lock, so no other communicator adds or removes the store
+                    // before it is updated; sets CurrentStore to the registered store for this
+                    // session, url and user, or to null when there is none.
+                    bool exist = GetValidStore(peek.StoreUrl, peek.payload.Username, out string storeId);
+
                     // When no store is registered, a new one is created with the id from
                     // GetStoreId; otherwise the existing entry is updated in place.
                     if (!exist)

@@ -132,8 +132,8 @@ namespace SessionRecording
 			dataTransferResult.ResultCode = -3;
 			ByteArrayContent byteArrayContent = new ByteArrayContent(datas);
 			string serverUri = ServerUrl.Scheme + "://" + ServerUrl.Host;
-			// Only the path and query are used here; scheme and host come from the BaseAddress set
-			// in the HTTP constructor.
+			// Only the path and query are used here; scheme, host and port come from the
+			// BaseAddress set in the HTTP constructor.
 			HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, ServerUrl.PathAndQuery);
 			httpRequestMessage.Headers.Add("Authorization", AuthHeaderValue);
 			// The extra header is added only when the store was reached through the gateway.
@@ -221,8 +221,8 @@ namespace SessionRecording
 
 		/// <summary>
 		/// Sends one message and waits for the single reply that DatagramClient_DatagramReceived
-		/// copies into m_ws2Buf. The returned array is m_ws2Buf itself, so its contents change on
-		/// the next exchange.
+		/// copies into m_ws2Buf. The returned array is a copy taken under the lock, so the next
+		/// exchange does not change it.
 		/// </summary>
 		private byte[] WS2SendData(byte[] data)
 		{
@@ -236,6 +236,9 @@ namespace SessionRecording
 				// Clearing first lets an unanswered request show up as an all-NUL buffer instead
 				// of the previous reply.
 				Array.Clear(this.m_ws2Buf, 0, m_ws2Buf.Length);
+				// A reply that came after an earlier wait timed out has set the event; it must not
+				// pass as the answer to this request.
+				this.m_ws2RcvEvt.Reset();
 
 				// Bounded wait so a stalled send gate can't freeze callers.
 				if (!this.m_ws2SndEvt.WaitOne(Ws2SendGateWaitMs))
@@ -261,9 +264,8 @@ namespace SessionRecording
 					TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "WS2SendData timed out waiting for response after {0}ms", new object[] { Ws2ReceiveWaitMs });
 				}
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "WS2SendData  buffer:{0}", new object[] { Encoding.UTF8.GetString(m_ws2Buf) });
+				return (byte[])m_ws2Buf.Clone();
 			}
-
-			return m_ws2Buf;
 		}
 
 		/// <summary>
@@ -559,8 +561,8 @@ namespace SessionRecording
 				m_senderWS2.DatagramReceived += DatagramClient_DatagramReceived;
 				WsQuerySTA2(srStaTimeStamp);
 
-				// Setup the periodic STA query timer.
-				SetupStaQueryTimer(staTicketstLifetime, srStaTimeStamp);
+				// Setup the periodic STA query timer with the lifetime the query above returned.
+				SetupStaQueryTimer(StaTicketstLifetime);
 
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "ConnectAndSetupWebSocket: Success");
 				return 0;
@@ -579,7 +581,7 @@ namespace SessionRecording
 		/// <summary>
 		/// Setup STA query timer with specified intervals.
 		/// </summary>
-		private void SetupStaQueryTimer(int staTicketstLifetime, string srStaTimeStamp)
+		private void SetupStaQueryTimer(int staTicketstLifetime)
 		{
 			if (m_QerySTAtimer != null)
 			{
@@ -595,15 +597,14 @@ namespace SessionRecording
 			//staTicketstLifetime is in seconds.  half_staTicketstLifetime is in units of 1000ms, convert seconds to 1000ms.
 			m_QerySTAtimer = new System.Timers.Timer(half_staTicketstLifetime * 1000);
 			m_QerySTAtimer.AutoReset = true;
-			// Runs on a thread-pool thread and uses the timestamp captured at setup, not later
-			// values of SrStaTimeStamp.
+			// Runs on a thread-pool thread and sends the timestamp of the latest tickets.
 			m_QerySTAtimer.Elapsed += (sender, e) =>
 			{
 				//Query the STA again once data has been sent since the last query.
 				if (m_IsSndDataBeforeTimerTrigger == true)
 				{
 					TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"Websocket2 QuerySTA (mode: {m_dtStorebilityMode})");
-					WsQuerySTA2(srStaTimeStamp);
+					WsQuerySTA2(SrStaTimeStamp);
 				}
 			};
 			m_QerySTAtimer.Start();
@@ -801,7 +802,7 @@ namespace SessionRecording
 			m_dtStorebilityMode = NetworkType;
 
 			CookieContainer cookies = new CookieContainer();
-			string serverUri = ServerUrl.Scheme + "://" + ServerUrl.Host;
+			string serverUri = ServerUrl.GetLeftPart(UriPartial.Authority);
 			cookies.Add(new Uri(serverUri), new Cookie("NSC_AAAC", CWA_NSC_AAAC));
 			HttpClientHandler handler = new HttpClientHandler { CookieContainer = cookies };
 

@@ -329,10 +329,20 @@ namespace SessionRecording {
                                 new Socket(ipAddress.AddressFamily,
                                            SocketType.Stream,
                                            ProtocolType.Tcp);
-                            // Binding to any address and port 0 lets the OS pick the local
-                            // endpoint. That endpoint is read right after connecting.
-                            socket.Bind(new IPEndPoint(IPAddress.Any, 0));
-                            await socket.ConnectAsync(context.DnsEndPoint, cancellationToken);
+                            try
+                            {
+                                // Binding to any address of the socket's family and port 0 lets
+                                // the OS pick the local endpoint. That endpoint is read right
+                                // after connecting.
+                                socket.Bind(new IPEndPoint(ipAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
+                                await socket.ConnectAsync(context.DnsEndPoint, cancellationToken);
+                            }
+                            catch
+                            {
+                                // A failed bind or connect closes the socket it created.
+                                socket.Dispose();
+                                throw;
+                            }
                             // The local address and family are kept from the most recent
                             // connection. Families not listed here are stored as "Unknown", and
                             // that includes IPv6.
@@ -365,9 +375,9 @@ namespace SessionRecording {
                             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"Start to query policy: {uri}");
                         }
                         TraceInformation($"Start to query policy: {uri}");
-                        // The base address holds only scheme and host, so the request carries path
-                        // and query. The port in the query URI is not part of the base.
-                        var baseUri = uri.Scheme + "://" + uri.Host;
+                        // The base address holds scheme, host and port, so the request carries path
+                        // and query.
+                        var baseUri = uri.GetLeftPart(UriPartial.Authority);
                         handler.BaseAddress = new Uri(baseUri);
                         HttpRequestMessage httpMessage = new HttpRequestMessage(HttpMethod.Get, uri.PathAndQuery);
                         httpMessage.Headers.Add("Authorization", authHeaderValue);

@@ -32,9 +32,9 @@ namespace SessionRecording
             {
                 CookieContainer cookies = new System.Net.CookieContainer();
                 // Adding a Normal Cookie
-                string uriStr = querySTAUri.Scheme + "://" + querySTAUri.Host;
-                // The cookie is registered for scheme and host only, so it goes with any path on
-                // that host.
+                string uriStr = querySTAUri.GetLeftPart(UriPartial.Authority);
+                // The cookie is registered for scheme, host and port only, so it goes with any path
+                // on that host.
                 cookies.Add(new Uri(uriStr), new System.Net.Cookie("NSC_AAAC", CWA_NSC_AAAC));
                 HttpClientHandler httpClientHandler = new HttpClientHandler();
                 httpClientHandler.CookieContainer = cookies;

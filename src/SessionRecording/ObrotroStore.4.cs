@@ -191,7 +191,13 @@ namespace SessionRecording
 
                                 // SendDataPok does nothing when the retry result is null or its
                                 // code is below -2, so the queue is trimmed only when the server
-                                // reported a count.
+                                // reported a count. The retry started at the same item as the
+                                // first attempt, so only what it transferred beyond the count
+                                // already dequeued is removed.
+                                if (retrydataTransferResult is not null && dataTransferResult.ResultCode >= -2)
+                                {
+                                    retrydataTransferResult.TransferredMsgNum = Math.Max(0, retrydataTransferResult.TransferredMsgNum - dataTransferResult.TransferredMsgNum);
+                                }
                                 SendDataPok(sndCount, retrydataTransferResult, true);
 
                                 // Burst-dequeue may have drained the queue. Count this attempt so the
@@ -261,8 +267,8 @@ namespace SessionRecording
                     }
                     else // For HPD site
                     {
-                        // The token is read before any refresh below. A sender rebuilt after
-                        // ReFreshDSAuth still gets this value from before the refresh.
+                        // Read again after ReFreshDSAuth below, so a rebuilt sender gets the new
+                        // token.
                         string DSAuth = "ObrotroAuth " + CWA_DSAuth_2ndToken;
 
                         if (-5 == dataTransferResult.ResultCode || -6 == dataTransferResult.ResultCode)
@@ -303,6 +309,7 @@ namespace SessionRecording
 
                             ReFreshDSAuth();
                             Thread.Sleep(sleepTimeSpan);
+                            DSAuth = "ObrotroAuth " + CWA_DSAuth_2ndToken;
                             DataSender?.Dispose();
                             DataSender = null;
                             // The new sender is built directly with the HPD constructor instead of

@@ -11,7 +11,7 @@ const string Usage = """
       --customer-id ID      require Obrotro-CustomerId and X-XD-CustomerId = ID on HTTP calls
       --lifetime SECONDS    ticket lifetime (default 300)
       --non-json-data       answer HTTP data posts with a non-JSON body
-      --drop-ws-data        never answer WebSocket data messages
+      --ws-data-delay MS    answer WebSocket data messages only after MS milliseconds
     Prints BaseUrl=, WsBaseUrl= and (with --tls) ServerCertThumbprint= lines, then one line per event.
     """;
 
@@ -32,7 +32,7 @@ try
             case "--customer-id": options.CustomerId = Value(); break;
             case "--lifetime": options.TicketLifetimeSeconds = int.Parse(Value()); break;
             case "--non-json-data": options.NonJsonDataReply = true; break;
-            case "--drop-ws-data": options.DropWsData = true; break;
+            case "--ws-data-delay": options.WsDataReplyDelayMs = int.Parse(Value()); break;
             case "-h" or "--help": Console.WriteLine(Usage); return 0;
             default: throw new ArgumentException($"unknown option {args[i]}");
         }

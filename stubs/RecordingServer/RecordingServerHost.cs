@@ -54,8 +54,8 @@ public sealed class RecordingServerOptions
     public int TicketLifetimeSeconds { get; set; } = 300;
     /// <summary>Answer the HTTP data POST with 200 and a non-JSON (HTML) body.</summary>
     public bool NonJsonDataReply { get; set; }
-    /// <summary>Take WebSocket data messages but never answer them.</summary>
-    public bool DropWsData { get; set; }
+    /// <summary>Answer WebSocket data messages only after this many milliseconds.</summary>
+    public int WsDataReplyDelayMs { get; set; }
     /// <summary>Receives one line per event; null for silence.</summary>
     public Action<string>? Log { get; set; }
 }
@@ -385,9 +385,8 @@ public sealed class RecordingServerHost : IAsyncDisposable
                         count = 0;
                     }
                     reply = ResultJson(code, count);
-                    if (Options.DropWsData)
-                        reply = null;
-                    Record("ws-data", reply == null ? -100 : code, $"pieces={msg.WsMSGDataBufs?.MetaDatas.Count ?? 0} WsMsgLen={msg.WsMsgLen}" + (code != 0 ? " ticket expired" : ""));
+                    Record("ws-data", code, $"pieces={msg.WsMSGDataBufs?.MetaDatas.Count ?? 0} WsMsgLen={msg.WsMsgLen}" + (code != 0 ? " ticket expired" : ""));
+                    await Task.Delay(Options.WsDataReplyDelayMs, cts.Token);
                 }
                 else
                 {

@@ -11,7 +11,7 @@ namespace SessionRecording.Tests
 {
     /// <summary>
     /// The browser extension's messages as CEPCommunicator handles them. Contexts are unsigned and
-    /// name an SR server on localhost, which only a Hybrid store accepts.
+    /// name an SR server on a loopback address, which only a Hybrid store accepts.
     /// </summary>
     [Collection("Agent")]
     public class CepCommunicatorTests
@@ -26,7 +26,7 @@ namespace SessionRecording.Tests
             srserverSTATickets = srTicket,
             srserverSTATicketsTimeStamp = DateTime.UtcNow.ToString("yyyyMMddHHmmss"),
             staTicketstLifetime = 300,
-            SRServerAddress = "http://localhost:8080"
+            SRServerAddress = "http://localhost:8080/sr"
         };
 
         private static string SrContext(string email, string srTicket, string certificate = null) => Base64(new C2S_GetSRContextualReply
@@ -34,7 +34,7 @@ namespace SessionRecording.Tests
             Version = 1,
             Certificate = certificate,
             SignedHash = certificate,
-            SRServerURL = "http://localhost:8080",
+            SRServerURL = "http://127.0.0.2:8080",
             InnerContext = Base64(new C2S_GetSRContextRealReply
             {
                 Version = 1,
@@ -84,7 +84,12 @@ namespace SessionRecording.Tests
             var created = agent.CepAsks(Client, CepMessageActionType.NotifySRAgent, new { userDisplayName = "Bob", customerID = "Cust", srContext = SrContext("bob", "sr-1") });
             Assert.Equal((true, CepRecordingErrorCode.None, null), Result(created));
             var store = PipeAgent.Store(HybridId);
-            Assert.Equal((C2S_StoreType.Hybrid, "sr-1", "http://localhost:8080"), (store.StoreType, store.StaTickets.srserverSTATickets, store.SRServerAddress));
+            Assert.Equal((C2S_StoreType.Hybrid, "sr-1", "ws://localhost:8080/sr/SREndpointDataApiServiceDsAuth/api/mqdata3"), (store.StoreType, store.StaTickets.srserverSTATickets, store.SRWSServerAddress));
+
+            // A context without tickets and policy leaves the store as it was.
+            var kept = agent.CepAsks(Client, CepMessageActionType.NotifySRAgent, new { userDisplayName = "Bob", customerID = "Cust", srContext = PipeAgent.UnsignedContext("http://127.0.0.2:8080", default, null) });
+            Assert.Equal((true, CepRecordingErrorCode.None, null), Result(kept));
+            Assert.Equal("sr-1", store.StaTickets.srserverSTATickets);
 
             var removed = agent.CepAsks(Client, CepMessageActionType.NotifySRAgent, new { userDisplayName = "Bob", customerID = "Cust", srContext = "" });
             Assert.True(Result(removed).Success);
@@ -189,15 +194,20 @@ namespace SessionRecording.Tests
             agent.CepConnects(Client);
             var store = AddStore(HybridId, C2S_StoreType.Hybrid, Client);
             agent.Cep.CurrentStore = store;
+            var session = Guid.NewGuid();
+            var other = AddStore($"{PipeAgent.Session}/{session}/eve@x", C2S_StoreType.Cep, Client);
 
             var fetch = Task.Run(() => agent.Cep.SendRequestForGettingSRContext_SR2CEP(Client));
             var request = agent.CepPipe.WaitFor(Client, m => m["action"]?.ToObject<CepMessageActionType>() == CepMessageActionType.FetchSRContext);
             var asked = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)request["payload"]["srContext"])));
             Assert.Equal(("GetSRContextualInfo", "bob", "cust"), ((string)asked["command"], (string)asked["payload"]["email"], (string)asked["payload"]["customerID"]));
+            // A message for another store is handled while the reply is awaited.
+            Assert.NotNull(agent.CepAsks(Client, CepMessageActionType.ManageRecording, new { sessionID = session, email = "eve@x" }));
+            Assert.Same(other, agent.Cep.CurrentStore);
 
             agent.CepSends(Client, JsonConvert.SerializeObject(new { id = request["id"], payload = new { sessionID = Guid.NewGuid(), email = "bob", srContext = SrContext("bob", "sr-new") } }));
             Assert.True(await Task.WhenAny(fetch, Task.Delay(5000)) == fetch);
-            Assert.Equal("sr-new", store.StaTickets.srserverSTATickets);
+            Assert.Equal(("sr-new", "sr-old"), (store.StaTickets.srserverSTATickets, other.StaTickets.srserverSTATickets));
         }
 
         [Fact]

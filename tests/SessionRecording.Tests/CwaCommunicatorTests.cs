@@ -10,8 +10,7 @@ namespace SessionRecording.Tests
 {
     /// <summary>
     /// The desktop client's messages as CWACommunicator handles them, with the recording server
-    /// stand-in answering the policy queries. The on-premises queries go to the default port of
-    /// the policy address's host, so the stand-in serves localhost:80.
+    /// stand-in answering the policy queries on a port of its own.
     /// </summary>
     [Collection("Agent")]
     public class CwaCommunicatorTests
@@ -20,12 +19,12 @@ namespace SessionRecording.Tests
         private const string Client = "cwa-client";
 
         private static Task<RecordingServerHost> StartServer(string customerId = null) =>
-            RecordingServerHost.StartAsync(new RecordingServerOptions { Port = 80, DsToken = Token, CustomerId = customerId, PolicyJson = "{\"ShouldRecord\":false}" });
+            RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = Token, CustomerId = customerId, PolicyJson = "{\"ShouldRecord\":false}" });
 
         private static string Message(C2S_Messages id, string storeUrl, object payload, string correlationId = "") =>
             JsonConvert.SerializeObject(new { messageId = id, correlationId, storeUrl, payload });
 
-        private static object OnPrem(string gatewayUrl = null, string user = "Alice") => new
+        private static object OnPrem(RecordingServerHost server, string gatewayUrl = null, string user = "Alice") => new
         {
             username = user,
             storeType = C2S_StoreType.OnPremise,
@@ -33,8 +32,8 @@ namespace SessionRecording.Tests
             gatewayUrl,
             ngsCookie = "aaac-cookie",
             networkType = C2S_StoreReachabilityMode.Internal,
-            srpolicyEndpoint = "http://localhost/SessionRecordingPolicy/policy",
-            srserverEndpoint = "http://localhost/SREndpointDataApiServiceDsAuth/api/mqdata"
+            srpolicyEndpoint = server.BaseUrl + "/SessionRecordingPolicy/policy",
+            srserverEndpoint = server.BaseUrl + "/SREndpointDataApiServiceDsAuth/api/mqdata"
         };
 
         private static object Cloud(RecordingServerHost server, string token) => new
@@ -57,23 +56,36 @@ namespace SessionRecording.Tests
             agent.CwaConnects(Client);
             const string url = "https://Store.Example/Citrix/Store";
 
-            agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, url, OnPrem("https://gw.example:8443")));
+            // The cookie and the token reach no trace.
+            var traces = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(traces);
+            try
+            {
+                agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, url, OnPrem(server, "https://gw.example:8443")));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.DoesNotContain("aaac-cookie", traces.ToString());
+            Assert.DoesNotContain(Token, traces.ToString());
             var store = PipeAgent.Store(StoreId(url, "Alice"));
             Assert.NotNull(store);
             Assert.Equal(("gw.example", 8443, C2S_StoreReachabilityMode.Internal), (store.NgsHost, store.NgsPort, store.NetworkType));
-            Assert.Equal("ws://localhost/SREndpointDataApiServiceDsAuth/api/mqdata3", store.SRWSServerAddress);
-            Assert.Equal("http://localhost/SessionRecordingPolicy/policy", store.SRPolicyAddress);
+            Assert.Equal(server.WsBaseUrl + "/SREndpointDataApiServiceDsAuth/api/mqdata3", store.SRWSServerAddress);
+            Assert.Equal(server.BaseUrl + "/SessionRecordingPolicy/policy", store.SRPolicyAddress);
             var query = Assert.Single(server.Events, e => e.Kind == "policy");
             Assert.Equal((200, "ObrotroAuth " + Token, "aaac-cookie"), (query.Status, query.Authorization, query.NscAaac));
 
             // The same store again, now without a gateway: the registered store is updated.
-            agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, url, OnPrem()));
+            agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, url, OnPrem(server)));
             Assert.Same(store, PipeAgent.Store(StoreId(url, "Alice")));
             Assert.Equal(("", 443), (store.NgsHost, store.NgsPort));
 
             // No store URL, or a store type other than on-premises and cloud: nothing changes.
-            agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, "", OnPrem("https://gw.example")));
-            var cep = JObject.FromObject(OnPrem("https://gw.example"));
+            agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, "", OnPrem(server, "https://gw.example")));
+            var cep = JObject.FromObject(OnPrem(server, "https://gw.example"));
             cep["storeType"] = (int)C2S_StoreType.Cep;
             agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, url, cep));
             Assert.Equal((C2S_StoreType.OnPremise, ""), (store.StoreType, store.NgsHost));
@@ -118,7 +130,7 @@ namespace SessionRecording.Tests
             await using var server = await StartServer();
             using var agent = new PipeAgent();
             agent.CwaConnects(Client);
-            void Register(string url) => agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, url, OnPrem()));
+            void Register(string url) => agent.CwaSends(Client, Message(C2S_Messages.C2S_StoreInformation, url, OnPrem(server)));
             JObject Exit(C2S_ExitType type, string correlationId)
             {
                 agent.CwaSends(Client, Message(C2S_Messages.C2S_StartExit, "", new { type }, correlationId));

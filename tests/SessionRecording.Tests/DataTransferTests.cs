@@ -59,7 +59,7 @@ namespace SessionRecording.Tests
                 t.srserverSTATickets, t.srserverSTATicketsTimeStamp, thumbprint, t.staTicketstLifetime, C2S_StoreType.Cloud, mode);
 
         [Fact]
-        public async Task WebSocketDirect_QuerySTARefreshesTickets_DataGetsResult_NoReplyGivesMinus3()
+        public async Task WebSocketDirect_QuerySTARefreshesTickets_DataGetsResult_LateReplyGivesMinus3()
         {
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds" });
             var tickets = server.IssueTickets();
@@ -74,8 +74,23 @@ namespace SessionRecording.Tests
             Assert.Equal((0, 1), (result.ResultCode, result.TransferredMsgNum));
             Assert.Equal("SRGRAPHICSDATA", Assert.Single(server.Pieces).TypeName);
 
-            server.Options.DropWsData = true;
+            // The timer queries at half the lifetime that the first query returned, with its stamp.
+            var stale = server.IssueTickets();
+            stale.srserverSTATicketsTimeStamp = "20200101000000";
+            server.Options.TicketLifetimeSeconds = 4;
+            var refreshing = WebSocket(server.WsBaseUrl + DataPath + "3", stale, C2S_StoreReachabilityMode.Internal);
+            Assert.Equal(0, refreshing.SendData(GraphicsPiece()).ResultCode);
+            var (sent, stamp) = (DateTime.UtcNow, refreshing.SrStaTimeStamp);
+            Assert.True(await server.WaitForAsync(s => s.Events.Any(e => e.Kind == "ws-querysta" && e.At > sent && e.Detail.EndsWith("=" + stamp)), TimeSpan.FromSeconds(5)));
+            refreshing.Dispose();
+
+            // A reply after the 30 s wait is not taken as the answer to the next message.
+            server.Options.WsDataReplyDelayMs = 31000;
             Assert.Equal(-3, dt.SendData(GraphicsPiece()).ResultCode);
+            server.Options.WsDataReplyDelayMs = 0;
+            Thread.Sleep(2000);
+            var next = dt.SendData(GraphicsPiece());
+            Assert.Equal((0, 1), (next.ResultCode, next.TransferredMsgNum));
             dt.Dispose();
         }
 
@@ -119,12 +134,8 @@ namespace SessionRecording.Tests
         [Fact]
         public async Task Http_Success_401GivesMinus5_NonJsonBodyGivesMinus6()
         {
-            // The agent posts to scheme://host, so the server listens on port 80.
-            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions
-            {
-                DsToken = "ds", NscAaac = "cookie", Address = "127.0.80.1", Port = 80
-            });
-            var serverUri = new Uri("http://127.0.80.1" + DataPath);
+            await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions { DsToken = "ds", NscAaac = "cookie" });
+            var serverUri = new Uri(server.BaseUrl + DataPath);
 
             var result = new DataTransfer(serverUri, "ObrotroAuth ds", C2S_StoreReachabilityMode.Internal, "cookie").SendData(GraphicsPiece());
             var refused = new DataTransfer(serverUri, "ObrotroAuth old", C2S_StoreReachabilityMode.Internal, "cookie").SendData(GraphicsPiece());

@@ -121,7 +121,26 @@ namespace SessionRecording.Tests
         }
 
         /// <summary>
-        /// An on-premises store as CWA sends it, whose policy comes from the server on port 80.
+        /// The store information of an on-premises store as CWA sends it, naming the server.
+        /// </summary>
+        private static string StoreInformation(RecordingServerHost server, string token, string correlationId = "") => JsonConvert.SerializeObject(new
+        {
+            messageId = 1001,
+            correlationId,
+            storeUrl = "https://store.example.com/Citrix/Store",
+            payload = new
+            {
+                username = "alice",
+                storeType = 0,
+                srsecondaryDSAuthToken = token,
+                ngsCookie = "cookie",
+                srpolicyEndpoint = server.BaseUrl + "/SREndpointPolicy/policy",
+                srserverEndpoint = server.BaseUrl + "/SREndpointDataApiServiceDsAuth/api/mqdata"
+            }
+        });
+
+        /// <summary>
+        /// An on-premises store as CWA sends it, whose policy comes from the server.
         /// </summary>
         private async Task<RecordingServerHost> StartOnPremiseCwaRecording(string transferProtocol)
         {
@@ -131,24 +150,10 @@ namespace SessionRecording.Tests
             {
                 DsToken = "ds",
                 NscAaac = "cookie",
-                Port = 80,
                 PolicyJson = JsonConvert.SerializeObject(policy)
             });
             m_agent.CwaConnects("cwa-1");
-            m_agent.CwaSends("cwa-1", JsonConvert.SerializeObject(new
-                {
-                    messageId = 1001,
-                    storeUrl = "https://store.example.com/Citrix/Store",
-                    payload = new
-                    {
-                        username = "alice",
-                        storeType = 0,
-                        srsecondaryDSAuthToken = "ds",
-                        ngsCookie = "cookie",
-                        srpolicyEndpoint = "http://localhost/SREndpointPolicy/policy",
-                        srserverEndpoint = "http://localhost/SREndpointDataApiServiceDsAuth/api/mqdata"
-                    }
-                }));
+            m_agent.CwaSends("cwa-1", StoreInformation(server, "ds"));
             return server;
         }
 
@@ -158,6 +163,15 @@ namespace SessionRecording.Tests
             await using var server = await StartOnPremiseCwaRecording(null);
             Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Transport == "http" && b.Pieces.Any(p => p.TypeName == "SRGRAPHICSDATA")), TimeSpan.FromSeconds(40)), Saw(server));
             Assert.Equal("ObrotroAuth ds", server.Batches[0].Credential);
+
+            // A refused token is asked for again, and the sender rebuilt then carries the answer.
+            server.Options.DsToken = "ds-2";
+            JObject ask = null;
+            Assert.True(PipeAgent.WaitUntil(() => (ask = m_agent.CwaPipe.SentTo("cwa-1").FirstOrDefault(m => (int)m["messageId"] == 1)) != null, 20000), Saw(server));
+            m_agent.CwaSends("cwa-1", StoreInformation(server, "ds-2", (string)ask["correlationId"]));
+            var answered = DateTime.UtcNow;
+            Assert.True(await server.WaitForAsync(s => s.Batches.Any(b => b.Credential == "ObrotroAuth ds-2"), TimeSpan.FromSeconds(30)), Saw(server));
+            Assert.DoesNotContain(server.Events, e => e.Kind == "data" && e.At > answered && e.Authorization == "ObrotroAuth ds");
         }
 
         [Fact]

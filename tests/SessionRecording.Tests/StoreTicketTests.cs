@@ -41,14 +41,13 @@ namespace SessionRecording.Tests
         [Fact]
         public async Task OnPremStore_QuerySTAReturnsServerTickets_401AsksForTheTokenAgain()
         {
-            // The agent queries scheme://host, so the server listens on port 80.
             await using var server = await RecordingServerHost.StartAsync(new RecordingServerOptions
             {
-                DsToken = "ds", NscAaac = "cookie", Address = "127.0.80.2", Port = 80, TicketLifetimeSeconds = 120
+                DsToken = "ds", NscAaac = "cookie", TicketLifetimeSeconds = 120
             });
             var store = CwaStore(C2S_StoreType.OnPremise, C2S_StoreReachabilityMode.Internal);
             store.CWA_NSC_AAAC = "cookie";
-            store.SRServerAddress = UriHelper.NormaliseHttpUrl("http://127.0.80.2/SREndpointDataApiServiceDsAuth/api/mqdata");
+            store.SRServerAddress = UriHelper.NormaliseHttpUrl(server.BaseUrl + "/SREndpointDataApiServiceDsAuth/api/mqdata");
 
             Assert.True(store.QuerySTA(out string ngsSta, out string srSta, out string stamp, out int lifetime));
             Assert.True(server.IsTicketValid(srSta));

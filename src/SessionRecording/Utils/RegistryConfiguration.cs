@@ -276,7 +276,7 @@ namespace SessionRecording.Utils
                             }
                             else
                             {
-                                returnValue = 9883;
+                                returnValue = 9833;
                             }
                         }
                     }
@@ -292,7 +292,7 @@ namespace SessionRecording.Utils
                     int tempValue = value;
                     if (tempValue <= 0 || tempValue >= 65536)
                     {
-                        tempValue = 9883;
+                        tempValue = 9833;
                     }
                     RegistryHelper.SetHklmValue(HklmEpAgent, SRGraphicsPortKey, tempValue);
                 }

@@ -76,13 +76,13 @@ namespace SessionRecording.Utils
         string lpSubKey,
         uint ulOptions,
         int samDesired,
-        out int phkResult);
+        out IntPtr phkResult);
 
         [DllImport("Advapi32.dll", SetLastError = true)]
-        private static extern uint RegCloseKey(int hKey);
+        private static extern uint RegCloseKey(IntPtr hKey);
 
         [DllImport("advapi32.dll", EntryPoint = "RegQueryValueEx", SetLastError = true)]
-        public static extern int RegQueryValueEx(int hKey, string lpValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
+        public static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
 
         /// <summary>
         /// ucchMax counts characters, not bytes. The function returns 0 on failure.
@@ -100,8 +100,8 @@ namespace SessionRecording.Utils
         {
             // Reads through the 64-bit view regardless of whether this process is 32-bit or
             // 64-bit, and returns the data as a string. It returns null when the key cannot be
-            // opened.
-            int hKey = 0;
+            // opened or the value cannot be read.
+            IntPtr hKey = IntPtr.Zero;
             uint lpType = 0;
             // The size is in bytes. The call updates it in place to the size actually written.
             uint lpcbData = 1024;
@@ -121,7 +121,14 @@ namespace SessionRecording.Utils
                 }
                 StringBuilder strBuilder = new StringBuilder(1024);
 
-                RegQueryValueEx(hKey, valueName, 0, ref lpType, strBuilder, ref lpcbData);
+                int queryResult = RegQueryValueEx(hKey, valueName, 0, ref lpType, strBuilder, ref lpcbData);
+                if (queryResult != 0)
+                {
+                    TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
+                TraceContextEx.Create(),
+                string.Format("RegQueryValueEx error : {0}", queryResult));
+                    return null;
+                }
                 value = strBuilder.ToString();
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
                     TraceContextEx.Create(),
@@ -129,9 +136,9 @@ namespace SessionRecording.Utils
             }
             finally
             {
-                // hKey stays 0 when the open fails, so only a successfully opened handle is
+                // hKey stays zero when the open fails, so only a successfully opened handle is
                 // closed.
-                if (hKey != 0)
+                if (hKey != IntPtr.Zero)
                 {
                     RegCloseKey(hKey);
                 }
@@ -160,10 +167,10 @@ namespace SessionRecording.Utils
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
 TraceContextEx.Create(),
 string.Format("SetHklmKeySecurity..."));
-                RegistryKey baseKey = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X64);
-                RegistryKey baseKeyWOW = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X86);
+                using RegistryKey baseKey = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X64);
+                using RegistryKey baseKeyWOW = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X86);
                 string fullKeyName = GetFullKeyName(HklmBaseKey, string.Empty);
-                RegistryKey key = baseKey.OpenSubKey(fullKeyName, true);
+                using RegistryKey key = baseKey.OpenSubKey(fullKeyName, true);
                 if (key != null)
                 {
 
@@ -173,7 +180,7 @@ string.Format("SetHklmKeySecurity..."));
                     SetRegistryKeySecurity(key);
                 }
 
-                RegistryKey keyWOW = baseKeyWOW.OpenSubKey(fullKeyName, true);
+                using RegistryKey keyWOW = baseKeyWOW.OpenSubKey(fullKeyName, true);
                 if (keyWOW != null)
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
@@ -313,8 +320,8 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
             }
         }
         /// <summary>
-        /// Not cached. The key is opened again on every call. The fallback path is built from
-        /// HklmBaseKeyWOW, not from BaseKey.
+        /// Not cached. The key is opened again on every call and closed after it. The fallback
+        /// path is built from HklmBaseKeyWOW, not from BaseKey.
         /// </summary>
         public static void SetHklmValue(string BaseKey, string keyName, string valueName, object newValue)
         {
@@ -342,6 +349,7 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
             {
                 regKey?.DeleteValue(valueName, false);
             }
+            regKey?.Dispose();
         }
 
         // Adds an ACL entry on the specified registry key. 
@@ -409,7 +417,7 @@ TraceContextEx.Create(),
         /// </summary>
         public static object GetHklmValueFromFullName(string fullKeyName, string valueName)
         {
-            RegistryKey regKey = Registry.LocalMachine?.OpenSubKey(fullKeyName);
+            using RegistryKey regKey = Registry.LocalMachine?.OpenSubKey(fullKeyName);
             return regKey?.GetValue(valueName);
         }
 

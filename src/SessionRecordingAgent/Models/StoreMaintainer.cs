@@ -48,12 +48,12 @@ namespace SessionRecordingAgent.Models
         }
 
         /// <summary>
-        /// Returns null when the id is absent. The lookup and the read are two steps, so a removal
-        /// between them can make the indexer throw KeyNotFoundException.
+        /// Returns null when the id is absent. The lookup and the read are one step, so a removal
+        /// at the same time cannot make it throw.
         /// </summary>
         public ObrotroStore TryGetStore(string storeId) {
-            if(StoresDic.ContainsKey(storeId)) {
-                return StoresDic[storeId];
+            if(StoresDic.TryGetValue(storeId, out ObrotroStore store)) {
+                return store;
             } else {
                 return null;
             }
@@ -253,11 +253,17 @@ namespace SessionRecordingAgent.Models
                             await Task.Delay(_checkIntervalSeconds * 1000, _monitoringCts.Token);
 
                             // The loop ends once the list is empty, and the next
-                            // StartMonitoringDisconnectedStore starts a fresh one.
-                            if (_monitoredStores.IsEmpty)
+                            // StartMonitoringDisconnectedStore starts a fresh one. The check and
+                            // the end are made under the lock, so a store added meanwhile either
+                            // is seen here or finds no loop and starts one.
+                            lock (_storeLock)
                             {
-                                TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation("No stores to monitor, stopping monitoring loop");
-                                break;
+                                if (_monitoredStores.IsEmpty)
+                                {
+                                    TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation("No stores to monitor, stopping monitoring loop");
+                                    _monitoringTask = null;
+                                    break;
+                                }
                             }
 
                             CheckMonitoredStores();

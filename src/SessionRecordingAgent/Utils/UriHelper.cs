@@ -115,14 +115,15 @@ namespace SessionRecordingAgent.Utils
                 // Determine WebSocket scheme
                 string wsScheme = uri.Scheme == Uri.UriSchemeHttp ? "ws" : "wss";
 
-                // Build URL with scheme + host + optional port (skip default ports)
+                // Build URL with scheme + host + optional port (skip default ports) + path, which
+                // the endpoint follows after a slash
                 var builder = new UriBuilder(uri.GetLeftPart(UriPartial.Path))
                 {
                     Scheme = wsScheme,
                     Port = uri.IsDefaultPort ? -1 : uri.Port
                 };
 
-                return builder.ToString() + "SREndpointDataApiServiceDsAuth/api/mqdata3";
+                return builder.ToString().TrimEnd('/') + "/SREndpointDataApiServiceDsAuth/api/mqdata3";
             }
             catch (Exception ex)
             {
@@ -174,7 +175,10 @@ namespace SessionRecordingAgent.Utils
         // Helper method to check if an IP is private/internal
         private static bool IsPrivateIP(IPAddress ip)
         {
-            // Only IPv4 ranges are checked, so every IPv6 address counts as not private.
+            // Loopback (127.0.0.0/8, ::1) is local in both families; otherwise only IPv4 ranges are
+            // checked, so every other IPv6 address counts as not private.
+            if (IPAddress.IsLoopback(ip))
+                return true;
             if (ip.AddressFamily != AddressFamily.InterNetwork)
                 return false;
 

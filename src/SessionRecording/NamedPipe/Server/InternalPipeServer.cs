@@ -87,8 +87,8 @@ namespace SessionRecording.NamedPipe.Server
         /// <param name="maxNumberOfServerInstances">The maximum number of server instances.</param>
         public InternalPipeServer(string pipeName, int maxNumberOfServerInstances)
         {
-            // Exceptions are only traced, so a failed construction leaves _pipeServer and Id null
-            // and later calls will throw.
+            // Exceptions are traced and rethrown, so the caller sees why the pipe could not be
+            // created.
             try
             {
                 // A buffer size of 0 lets the system choose the pipe buffer sizes.
@@ -112,20 +112,25 @@ namespace SessionRecording.NamedPipe.Server
                 new SecurityIdentifier(
                     WellKnownSidType.NetworkSid, null),
                     PipeAccessRights.FullControl, AccessControlType.Deny);
-                // Local authenticated users get read/write and may create new instances; each
-                // instance still checks the connecting client's signature.
+                // Local authenticated users get read/write but may not create new instances, so no
+                // other process can pose as the server; each instance still checks the connecting
+                // client's signature.
                 PipeAccessRule accessRuleAuthenUser = new PipeAccessRule(
                     new SecurityIdentifier(
                     WellKnownSidType.AuthenticatedUserSid, null),
                     PipeAccessRights.ReadWrite |
-                    PipeAccessRights.CreateNewInstance |
                     PipeAccessRights.ReadExtendedAttributes |
                     PipeAccessRights.WriteExtendedAttributes |
                     PipeAccessRights.ReadAttributes |
                     PipeAccessRights.WriteAttributes |
                     PipeAccessRights.ReadPermissions,
                     AccessControlType.Allow);
+                // The service's own account keeps full control, to create the next instances.
+                PipeAccessRule accessRuleService = new PipeAccessRule(
+                    WindowsIdentity.GetCurrent().User,
+                    PipeAccessRights.FullControl, AccessControlType.Allow);
                 ps.AddAccessRule(accessRuleAuthenUser);
+                ps.AddAccessRule(accessRuleService);
                 ps.AddAccessRule(accessRuleAuthenController);
                 // Uses the platform maximum instance count; the maxNumberOfServerInstances
                 // argument is not applied here.
@@ -147,6 +152,7 @@ namespace SessionRecording.NamedPipe.Server
             catch (Exception)
             {
                 SRUtils.TraceEntry("Get exception when construct InternalPipeServer class");
+                throw;
             }
         }
 
@@ -304,11 +310,11 @@ namespace SessionRecording.NamedPipe.Server
                     }
 
                     byte[] messagePrefixLength = new byte[4];
-                    // Returns 0 on end of stream or when stopping, and both cases are treated as a
-                    // disconnect.
+                    // Returns less than asked on end of stream or when stopping, and both cases are
+                    // treated as a disconnect.
                     int totalBytesRead = await this.ReadExactAsync(messagePrefixLength, 0, messagePrefixLength.Length);
 
-                    if (totalBytesRead == 0)
+                    if (totalBytesRead < messagePrefixLength.Length)
                     {
                         this.HandleRemoteDisconnect();
                         break;
@@ -327,7 +333,7 @@ namespace SessionRecording.NamedPipe.Server
                     byte[] messageInBytes = new byte[messageBytesLength];
 
                     totalBytesRead = await this.ReadExactAsync(messageInBytes, 0, messageInBytes.Length);
-                    if (totalBytesRead == 0)
+                    if (totalBytesRead < messageInBytes.Length)
                     {
                         this.HandleRemoteDisconnect();
                         break;
@@ -340,6 +346,14 @@ namespace SessionRecording.NamedPipe.Server
             catch (Exception e)
             {
                 SRUtils.TraceEntry($"exception caught in ReadMessageAsync : {e.ToString()}");
+                // A failed read or handler ends the connection, as a disconnect does.
+                this.HandleRemoteDisconnect();
+            }
+            finally
+            {
+                // Still set when Stop came before the loop ran, so the connection callback does
+                // not wait forever.
+                readyEvent?.Set();
             }
         }
 

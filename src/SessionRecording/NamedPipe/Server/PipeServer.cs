@@ -101,21 +101,26 @@ namespace SessionRecording.NamedPipe.Server
         public void Stop()
         {
             // Each server is stopped separately so one failure does not leave the rest running.
-            foreach (var server in this._servers.Values)
+            // Repeated until none is left, since a client connecting meanwhile starts a new one.
+            while (this._servers.Count > 0)
             {
-                try
+                foreach (var server in this._servers.Values)
                 {
-                    this.UnregisterFromServerEvents(server);
-                    server.Stop();
-                }
-                catch (Exception)
-                {
-                    SRUtils.TraceError("Failed to stop server");
+                    try
+                    {
+                        this.UnregisterFromServerEvents(server);
+                        server.Stop();
+                    }
+                    catch (Exception)
+                    {
+                        SRUtils.TraceError("Failed to stop server");
+                    }
+
+                    // Servers stopped here raise no disconnect, since their handlers were detached
+                    // first.
+                    this._servers.Remove(server.ServerId);
                 }
             }
-
-            // Servers stopped here raise no disconnect, since their handlers were detached first.
-            this._servers.Clear();
         }
 
         /// <summary>
