@@ -561,8 +561,8 @@ namespace SessionRecording
 				m_senderWS2.DatagramReceived += DatagramClient_DatagramReceived;
 				WsQuerySTA2(srStaTimeStamp);
 
-				// Setup the periodic STA query timer with the lifetime the query above returned.
-				SetupStaQueryTimer(StaTicketstLifetime);
+				// Setup the periodic STA query timer.
+				SetupStaQueryTimer(staTicketstLifetime, srStaTimeStamp);
 
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "ConnectAndSetupWebSocket: Success");
 				return 0;
@@ -581,7 +581,7 @@ namespace SessionRecording
 		/// <summary>
 		/// Setup STA query timer with specified intervals.
 		/// </summary>
-		private void SetupStaQueryTimer(int staTicketstLifetime)
+		private void SetupStaQueryTimer(int staTicketstLifetime, string srStaTimeStamp)
 		{
 			if (m_QerySTAtimer != null)
 			{
@@ -597,14 +597,15 @@ namespace SessionRecording
 			//staTicketstLifetime is in seconds.  half_staTicketstLifetime is in units of 1000ms, convert seconds to 1000ms.
 			m_QerySTAtimer = new System.Timers.Timer(half_staTicketstLifetime * 1000);
 			m_QerySTAtimer.AutoReset = true;
-			// Runs on a thread-pool thread and sends the timestamp of the latest tickets.
+			// Runs on a thread-pool thread and uses the timestamp captured at setup, not later
+			// values of SrStaTimeStamp.
 			m_QerySTAtimer.Elapsed += (sender, e) =>
 			{
 				//Query the STA again once data has been sent since the last query.
 				if (m_IsSndDataBeforeTimerTrigger == true)
 				{
 					TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"Websocket2 QuerySTA (mode: {m_dtStorebilityMode})");
-					WsQuerySTA2(SrStaTimeStamp);
+					WsQuerySTA2(srStaTimeStamp);
 				}
 			};
 			m_QerySTAtimer.Start();

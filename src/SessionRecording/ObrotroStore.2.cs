@@ -329,20 +329,10 @@ namespace SessionRecording {
                                 new Socket(ipAddress.AddressFamily,
                                            SocketType.Stream,
                                            ProtocolType.Tcp);
-                            try
-                            {
-                                // Binding to any address of the socket's family and port 0 lets
-                                // the OS pick the local endpoint. That endpoint is read right
-                                // after connecting.
-                                socket.Bind(new IPEndPoint(ipAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
-                                await socket.ConnectAsync(context.DnsEndPoint, cancellationToken);
-                            }
-                            catch
-                            {
-                                // A failed bind or connect closes the socket it created.
-                                socket.Dispose();
-                                throw;
-                            }
+                            // Binding to any address of the socket's family and port 0 lets the OS
+                            // pick the local endpoint. That endpoint is read right after connecting.
+                            socket.Bind(new IPEndPoint(ipAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
+                            await socket.ConnectAsync(context.DnsEndPoint, cancellationToken);
                             // The local address and family are kept from the most recent
                             // connection. Families not listed here are stored as "Unknown", and
                             // that includes IPv6.

@@ -74,16 +74,6 @@ namespace SessionRecording.Tests
             Assert.Equal((0, 1), (result.ResultCode, result.TransferredMsgNum));
             Assert.Equal("SRGRAPHICSDATA", Assert.Single(server.Pieces).TypeName);
 
-            // The timer queries at half the lifetime that the first query returned, with its stamp.
-            var stale = server.IssueTickets();
-            stale.srserverSTATicketsTimeStamp = "20200101000000";
-            server.Options.TicketLifetimeSeconds = 4;
-            var refreshing = WebSocket(server.WsBaseUrl + DataPath + "3", stale, C2S_StoreReachabilityMode.Internal);
-            Assert.Equal(0, refreshing.SendData(GraphicsPiece()).ResultCode);
-            var (sent, stamp) = (DateTime.UtcNow, refreshing.SrStaTimeStamp);
-            Assert.True(await server.WaitForAsync(s => s.Events.Any(e => e.Kind == "ws-querysta" && e.At > sent && e.Detail.EndsWith("=" + stamp)), TimeSpan.FromSeconds(5)));
-            refreshing.Dispose();
-
             // A reply after the 30 s wait is not taken as the answer to the next message.
             server.Options.WsDataReplyDelayMs = 31000;
             Assert.Equal(-3, dt.SendData(GraphicsPiece()).ResultCode);

@@ -167,10 +167,10 @@ namespace SessionRecording.Utils
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
 TraceContextEx.Create(),
 string.Format("SetHklmKeySecurity..."));
-                using RegistryKey baseKey = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X64);
-                using RegistryKey baseKeyWOW = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X86);
+                RegistryKey baseKey = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X64);
+                RegistryKey baseKeyWOW = RegistryExtensions.OpenBaseKey(RegistryHive.LocalMachine, RegistryExtensions.RegistryHiveType.X86);
                 string fullKeyName = GetFullKeyName(HklmBaseKey, string.Empty);
-                using RegistryKey key = baseKey.OpenSubKey(fullKeyName, true);
+                RegistryKey key = baseKey.OpenSubKey(fullKeyName, true);
                 if (key != null)
                 {
 
@@ -180,7 +180,7 @@ string.Format("SetHklmKeySecurity..."));
                     SetRegistryKeySecurity(key);
                 }
 
-                using RegistryKey keyWOW = baseKeyWOW.OpenSubKey(fullKeyName, true);
+                RegistryKey keyWOW = baseKeyWOW.OpenSubKey(fullKeyName, true);
                 if (keyWOW != null)
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
