@@ -287,7 +287,8 @@ namespace SessionRecording.NamedPipe.Server
             using (ManualResetEvent readyEvent = new ManualResetEvent(false))
             {
                 Task.Run(() => this.ReadMessageAsync(readyEvent));
-                // Blocks the connection callback until the reader loop has started running.
+                // Blocks the connection callback until the reader loop has started running, or
+                // has ended without running.
                 readyEvent.WaitOne();
             }
         }
