@@ -267,7 +267,7 @@ namespace SessionRecording
                     }
                     else // For HPD site
                     {
-                        // Read again after ReFreshDSAuth below, so a rebuilt sender gets the new
+                        // Read again after RefreshDSAuth below, so a rebuilt sender gets the new
                         // token.
                         string DSAuth = "ObrotroAuth " + CWA_DSAuth_2ndToken;
 
@@ -307,7 +307,7 @@ namespace SessionRecording
                                 }
                             }
 
-                            ReFreshDSAuth();
+                            RefreshDSAuth();
                             Thread.Sleep(sleepTimeSpan);
                             DSAuth = "ObrotroAuth " + CWA_DSAuth_2ndToken;
                             DataSender?.Dispose();

@@ -407,7 +407,7 @@ namespace SessionRecording {
                             this.DS2ndTokenAvailable = false;
                             // After a 401 the token is renewed, but the query is not retried here.
                             // The call still returns false.
-                            this.ReFreshDSAuth();
+                            this.RefreshDSAuth();
                         }
                         else
                         {
@@ -521,7 +521,7 @@ namespace SessionRecording {
                             TraceInformation("The secondary token is not available, try to renew it.");
                             this.EndPointPolicy.returnCode = ReturnCode.Failed;
                             this.DS2ndTokenAvailable = false;
-                            this.ReFreshDSAuth();
+                            this.RefreshDSAuth();
                         }
                         else
                         {

@@ -75,7 +75,7 @@ namespace SessionRecording
                         AOTSupport.TraceInformation("QuerySTA:The secondary token is not available, try to renew it.");
                         // On 401 the token is renewed but found stays false. The caller has to
                         // query again to get tickets.
-                        ReFreshDSAuth();
+                        RefreshDSAuth();
                     }
                     else
                     {
@@ -164,7 +164,7 @@ namespace SessionRecording
                         // unavailable before renewal starts.
                         EndPointPolicy.returnCode = ReturnCode.Failed;
                         DS2ndTokenAvailable = false;
-                        ReFreshDSAuth();
+                        RefreshDSAuth();
                     }
                     else
                     {

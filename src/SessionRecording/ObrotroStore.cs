@@ -668,7 +668,7 @@ namespace SessionRecording
         /// Cep and Hybrid stores do not refresh through this path. For other store types it waits 5
         /// seconds on the calling thread and then asks the CWA side for store information again.
         /// </summary>
-        private void ReFreshDSAuth()
+        private void RefreshDSAuth()
         {
             if (StoreType == C2S_StoreType.Cep || StoreType == C2S_StoreType.Hybrid)
             {
