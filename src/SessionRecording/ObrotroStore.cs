@@ -210,7 +210,7 @@ namespace SessionRecording
             if (m_QueDataSize >= 10485760L)
             {
                 StorePauseGatherData();
-                m_WaitForDatatimer.Start();
+                m_waitForDataTimer.Start();
             }
         }
         private string m_tlsThumbprint = "";
@@ -219,7 +219,7 @@ namespace SessionRecording
         private bool m_EndMetaDataAlreadySent = false;
 
         private ConcurrentDictionary<string, string> m_logContext = new ConcurrentDictionary<string, string>();
-        private System.Timers.Timer m_WaitForDatatimer;
+        private System.Timers.Timer m_waitForDataTimer;
 
         private int m_maxRetryCountInFlushData = 12;
         private staTickets? m_staTickets;
@@ -633,16 +633,16 @@ namespace SessionRecording
             EndPointPolicy = new RequestRecordPolicyResult();
             _cancelSource = new CancellationTokenSource();
             _ = _cancelSource.Token;
-            m_WaitForDatatimer = new System.Timers.Timer(TimeSpan.FromSeconds(10).TotalMilliseconds);
-            m_WaitForDatatimer.AutoReset = true;
-            m_WaitForDatatimer.Elapsed += new ElapsedEventHandler((sender, e) =>
+            m_waitForDataTimer = new System.Timers.Timer(TimeSpan.FromSeconds(10).TotalMilliseconds);
+            m_waitForDataTimer.AutoReset = true;
+            m_waitForDataTimer.Elapsed += new ElapsedEventHandler((sender, e) =>
             {
                 // This runs every 10 seconds (AutoReset) until the buffer falls under 5 MiB. Then
                 // the timer stops itself and resumes capture. While the buffer stays large,
                 // capture stays paused and the timer keeps firing.
                 if (m_QueDataSize < 5242880L)
                 {
-                    m_WaitForDatatimer.Stop();
+                    m_waitForDataTimer.Stop();
                     StoreResumeGatherData();
                 }
                 ;
