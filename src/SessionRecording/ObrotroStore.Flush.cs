@@ -242,7 +242,7 @@ namespace SessionRecording
                                 // TransferredMsgNum 3 removes 5 more. Max keeps the count from
                                 // going negative.
                                 var removeDataCount = Math.Max(0, sndCount - sentDataCount);
-                                m_QueDataSize -= RmDatas(removeDataCount);
+                                m_QueueDataSize -= RmDatas(removeDataCount);
 
                                 Thread.Sleep(sleepTime);
                             }
@@ -261,7 +261,7 @@ namespace SessionRecording
                             // A result code of 0 is taken to mean the whole peeked batch was
                             // delivered, so TransferredMsgNum is ignored.
                             var removeDataCount = sndCount;
-                            m_QueDataSize -= RmDatas(removeDataCount);
+                            m_QueueDataSize -= RmDatas(removeDataCount);
                             Thread.Sleep(10000);
                         }
                     }
@@ -300,10 +300,10 @@ namespace SessionRecording
 
                                     StoreStopGatherData();
 
-                                    // All queued data is dropped, so m_QueDataSize has to be
+                                    // All queued data is dropped, so m_QueueDataSize has to be
                                     // zeroed with it to stay consistent with the queue.
                                     DataQueue.Clear();
-                                    m_QueDataSize = 0;
+                                    m_QueueDataSize = 0;
                                 }
                             }
 
@@ -364,7 +364,7 @@ namespace SessionRecording
                             }
 
                             // Anyway, the data should be cleared from local memory.
-                            m_QueDataSize -= RmDatas(transmessageNum);
+                            m_QueueDataSize -= RmDatas(transmessageNum);
 
                             // Waiting for the next trying
                             Thread.Sleep(sleeptime);
@@ -406,7 +406,7 @@ namespace SessionRecording
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
                           Log.CreateTC(m_logContext),
                           "DataSender {0}is pok: sndCount/Total:{1}/{2} result.ResultCode :{3} result.TransferredMsgNum:{4}", retry ? "after retry " : "", sndCount, DataQueue.Count, res.ResultCode, transmessageNum);
-            m_QueDataSize -= RmDatas(transmessageNum);
+            m_QueueDataSize -= RmDatas(transmessageNum);
         }
 
         /// <summary>

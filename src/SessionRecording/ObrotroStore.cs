@@ -197,17 +197,17 @@ namespace SessionRecording
         /// </summary>
         public void AddDataToStoreQue(byte[] data)
         {
-            // m_QueDataSize is a running byte total that is not updated atomically. Whatever
+            // m_QueueDataSize is a running byte total that is not updated atomically. Whatever
             // dequeues from DataQueue must subtract the same lengths, or the pause and resume
             // thresholds drift.
-            m_QueDataSize += data.Length;
+            m_QueueDataSize += data.Length;
             DataQueue.Enqueue(data);
 
             // Once more than 10 MiB (10485760 bytes) is buffered, capture is paused and the
             // 10-second timer starts polling. The timer resumes capture only when the buffer drops
             // below 5 MiB (5242880). The gap between the two thresholds stops capture from rapidly
             // pausing and resuming around one limit.
-            if (m_QueDataSize >= 10485760L)
+            if (m_QueueDataSize >= 10485760L)
             {
                 StorePauseGatherData();
                 m_waitForDataTimer.Start();
@@ -231,7 +231,7 @@ namespace SessionRecording
         // Counter for in-place DataSender recreation attempts.
         private int m_recreateRetryCount = 0;
 
-        private long m_QueDataSize = 0;
+        private long m_QueueDataSize = 0;
         private const int HybridStaRefreshRetryBackoffMs = 30000;
         private const int HybridStaRefreshFallbackWaitMs = 30000;
         private const int MaxConsecutiveCepRetries = 2;
@@ -640,7 +640,7 @@ namespace SessionRecording
                 // This runs every 10 seconds (AutoReset) until the buffer falls under 5 MiB. Then
                 // the timer stops itself and resumes capture. While the buffer stays large,
                 // capture stays paused and the timer keeps firing.
-                if (m_QueDataSize < 5242880L)
+                if (m_QueueDataSize < 5242880L)
                 {
                     m_waitForDataTimer.Stop();
                     StoreResumeGatherData();
@@ -705,7 +705,7 @@ namespace SessionRecording
             finally
             {
                 StoreStopGatherData();
-                // Clearing the queue discards any unsent buffered chunks, and m_QueDataSize is not
+                // Clearing the queue discards any unsent buffered chunks, and m_QueueDataSize is not
                 // reset here.
                 if (DataQueue != null)
                     DataQueue.Clear();
