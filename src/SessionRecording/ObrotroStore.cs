@@ -195,7 +195,7 @@ namespace SessionRecording
         /// Enqueues first and then tests the threshold. The chunk that crosses 10 MiB is therefore
         /// still accepted, and the pause takes effect only for later data.
         /// </summary>
-        public void AddDataToStoreQue(byte[] data)
+        public void AddDataToStoreQueue(byte[] data)
         {
             // m_QueueDataSize is a running byte total that is not updated atomically. Whatever
             // dequeues from DataQueue must subtract the same lengths, or the pause and resume

@@ -55,7 +55,7 @@ namespace SessionRecording
             byte exitReason = ExitStopped;
             try
             {
-                m_store.AddDataToStoreQue(ObrotroStore.BuildFileHeadPiece(m_session.InternalId));
+                m_store.AddDataToStoreQueue(ObrotroStore.BuildFileHeadPiece(m_session.InternalId));
                 var stream = m_TcpClient.GetStream();
                 var header = new byte[5];
                 while (await ReadExactAsync(stream, header))
@@ -73,7 +73,7 @@ namespace SessionRecording
                     if (header[0] == FrameData)
                     {
                         m_store.ResetCaptureFailureBackoff();
-                        m_store.AddDataToStoreQue(payload);
+                        m_store.AddDataToStoreQueue(payload);
                         m_session.FileOffset += payload.Length;
                         RolloverIfNeeded();
                     }
@@ -165,10 +165,10 @@ namespace SessionRecording
             }
 
             Guid nextGuid = Guid.NewGuid();
-            m_store.AddDataToStoreQue(ObrotroStore.BuildEndMetadataPiece(TimeSpan.FromMilliseconds(elapsedMs).Ticks));
+            m_store.AddDataToStoreQueue(ObrotroStore.BuildEndMetadataPiece(TimeSpan.FromMilliseconds(elapsedMs).Ticks));
             if (m_store.TryUpdateSessionForRollover(m_session.InternalId, nextGuid))
             {
-                m_store.AddDataToStoreQue(ObrotroStore.BuildFileHeadPiece(nextGuid));
+                m_store.AddDataToStoreQueue(ObrotroStore.BuildFileHeadPiece(nextGuid));
             }
         }
 
