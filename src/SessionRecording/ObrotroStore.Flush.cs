@@ -171,7 +171,7 @@ namespace SessionRecording
                         if (dataTransferResult.ResultCode != 0)
                         {
                             // Retry only once.
-                            int sleepTime = SetSleepTimeBasedonResultCode(0, dataTransferResult.ResultCode);
+                            int sleepTime = GetSleepTimeForResultCode(0, dataTransferResult.ResultCode);
 
                             // Items the server reported as transferred on the failed first attempt
                             // are dequeued now. This keeps them from being sent again by the retry
@@ -214,7 +214,7 @@ namespace SessionRecording
 
                                 // The sleep uses the first code: -2 waits 20 s, -1 waits 30 s, and
                                 // any other code waits sleepTimeSpan.
-                                sleepTime = SetSleepTimeBasedonResultCode(sleepTimeSpan, dataTransferResult.ResultCode);
+                                sleepTime = GetSleepTimeForResultCode(sleepTimeSpan, dataTransferResult.ResultCode);
                                 Thread.Sleep(sleepTime);
                             }
                             else
@@ -412,7 +412,7 @@ namespace SessionRecording
         /// <summary>
         /// Only -1 and -2 change the wait; every other code returns sleepTimeSpan unchanged.
         /// </summary>
-        private static int SetSleepTimeBasedonResultCode(int sleepTimeSpan, int resultCode)
+        private static int GetSleepTimeForResultCode(int sleepTimeSpan, int resultCode)
         {
             var sleepTime = sleepTimeSpan;
             if (resultCode == -2)
