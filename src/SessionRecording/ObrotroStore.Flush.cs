@@ -478,11 +478,11 @@ namespace SessionRecording
                                          Log.CreateTC(m_logContext),
                                          "FlushEndMetaData begins");
             // send out all datas, because there just little data leave in the queue
-            int maxRetryCount = -1;
+            int sndCount = -1;
             try
             {
                 byte[] datas;
-                dequeueSuccesful = PeekDatas(out datas, ref maxRetryCount);
+                dequeueSuccesful = PeekDatas(out datas, ref sndCount);
 
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
                                          Log.CreateTC(m_logContext), "dequeueSuccesful " + dequeueSuccesful.ToString());
@@ -544,7 +544,7 @@ namespace SessionRecording
                         TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
                          Log.CreateTC(m_logContext),
                          "sndCount/Total:{0}/{1} result.ResultCode :{2} result.TransferredMsgNum:{3}",
-                         maxRetryCount, DataQueue.Count, dataTransferResult.ResultCode, dataTransferResult.TransferredMsgNum);
+                         sndCount, DataQueue.Count, dataTransferResult.ResultCode, dataTransferResult.TransferredMsgNum);
 
                         // Everything is fine, lets send the meta data
                         SendEndMetaData();
