@@ -473,7 +473,7 @@ namespace SessionRecording
         /// </summary>
         private void FlushEndMetaData()
         {
-            bool dequeueSuccesful = false;
+            bool dequeueSuccessful = false;
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
                                          Log.CreateTC(m_logContext),
                                          "FlushEndMetaData begins");
@@ -482,10 +482,10 @@ namespace SessionRecording
             try
             {
                 byte[] datas;
-                dequeueSuccesful = PeekDatas(out datas, ref sndCount);
+                dequeueSuccessful = PeekDatas(out datas, ref sndCount);
 
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
-                                         Log.CreateTC(m_logContext), "dequeueSuccesful " + dequeueSuccesful.ToString());
+                                         Log.CreateTC(m_logContext), "dequeueSuccesful " + dequeueSuccessful.ToString());
                 // Stop() does not call FlushAllLogs, so DataSender may still be null here.
                 // Force-create a DataSender when there is pending data to flush. The data
                 // path below remains best-effort: if send fails, we still emit EndMetaData.
