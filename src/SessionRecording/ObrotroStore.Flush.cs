@@ -260,8 +260,7 @@ namespace SessionRecording
 
                             // A result code of 0 is taken to mean the whole peeked batch was
                             // delivered, so TransferredMsgNum is ignored.
-                            var removeDataCount = sndCount;
-                            m_QueueDataSize -= RmDatas(removeDataCount);
+                            m_QueueDataSize -= RmDatas(sndCount);
                             Thread.Sleep(10000);
                         }
                     }

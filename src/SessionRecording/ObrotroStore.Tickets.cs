@@ -204,10 +204,9 @@ namespace SessionRecording
             // The communicator's CurrentStore is pointed at this store only for the length of the
             // request. The finally block puts the previous store back even if the send throws.
             var lastStore = SRAgentService.CEP_Communicator.CurrentStore;
-            ObrotroStore refreshStore = this;
             try
             {
-                SRAgentService.CEP_Communicator.CurrentStore = refreshStore;
+                SRAgentService.CEP_Communicator.CurrentStore = this;
                 SRAgentService.CEP_Communicator.SendRequestForGettingSRContext_SR2CEP(namedPipeClientID);
             }
             finally
