@@ -460,7 +460,7 @@ namespace SessionRecording
             AOTSupport.TraceWarning($"DataSender reset after {currentRetryCount} failures (ResultCode={resultCode}, StoreId={StoreId}, SessionID={SessionID})");
             // Reset detected mode so the new DataTransfer probes H1 TLS(443)
             // instead of wss:443 once, and falls through to RETRY_GET_SR_SERVICE_MODE
-            // if both H1 and wss fail. Matches the StoreType reset at sub-branch 1.2.2.
+            // if both H1 and wss fail.
             m_detectedWebSocketNetworkMode = DataSender?.TransferMethod == (int)TransferMethod.WebSocket ?
                                                 C2S_StoreReachabilityMode.Unknown : m_detectedWebSocketNetworkMode;
             DataSender?.Dispose();
