@@ -358,7 +358,7 @@ namespace SessionRecording {
                         },
                         CookieContainer = cookies,
                     };
-                    using (var handler = new HttpClient(socketsHttpHandler))
+                    using (var httpClient = new HttpClient(socketsHttpHandler))
                     {
                         {
                             TC cb = this.m_logContext.CreateTC();
@@ -368,7 +368,7 @@ namespace SessionRecording {
                         // The base address holds scheme, host and port, so the request carries path
                         // and query.
                         var baseUri = uri.GetLeftPart(UriPartial.Authority);
-                        handler.BaseAddress = new Uri(baseUri);
+                        httpClient.BaseAddress = new Uri(baseUri);
                         HttpRequestMessage httpMessage = new HttpRequestMessage(HttpMethod.Get, uri.PathAndQuery);
                         httpMessage.Headers.Add("Authorization", authHeaderValue);
                         if (this.NetworkType == C2S_StoreReachabilityMode.External)
@@ -378,7 +378,7 @@ namespace SessionRecording {
                         // The cookie is added to the container that the handler was given, so it
                         // is sent with this request.
                         cookies.Add(new Uri(baseUri), new Cookie("NSC_AAAC", this.CWA_NSC_AAAC));
-                        HttpResponseMessage message = handler.SendAsync(httpMessage).GetAwaiter().GetResult();
+                        HttpResponseMessage message = httpClient.SendAsync(httpMessage).GetAwaiter().GetResult();
                         if (message.IsSuccessStatusCode)
                         {
                             var bodyStr = message.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -454,7 +454,7 @@ namespace SessionRecording {
                 {
                     // The cloud path uses a default client with no cookies and no local-endpoint
                     // capture, so the local IP fields are left unchanged.
-                    using (var handler = new HttpClient())
+                    using (var httpClient = new HttpClient())
                     {
                         {
                             TC cb = this.m_logContext.CreateTC();
@@ -477,7 +477,7 @@ namespace SessionRecording {
                             TC cb = this.m_logContext.CreateTC();
                             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"CustomerId: " + this.CustomerId);
                         }
-                        HttpResponseMessage message = handler.SendAsync(httpMessage).GetAwaiter().GetResult();
+                        HttpResponseMessage message = httpClient.SendAsync(httpMessage).GetAwaiter().GetResult();
                         {
                             TC cb = this.m_logContext.CreateTC();
                             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"StatusCode: {message.StatusCode}");
