@@ -107,16 +107,16 @@ namespace SessionRecording {
 
                     {
                         // Wait a bit for the GetRecordDataConfig data comes to DataTransfer after executing the command
-                        int waitSeconds = 60; // wait up to 30s
+                        int attemptsLeft = 60; // wait up to 30s
                         // A running graphics connection is not enough for success. The data sender
                         // must also exist. It is polled every 500 ms for up to 60 tries, which is
                         // 30 s in total. The loop is skipped when no connection came up.
                         bool createDataTransfer = DataSender != null;
-                        while (hasSRGraphicsTcpConnection == true && createDataTransfer == false && waitSeconds > 0)
+                        while (hasSRGraphicsTcpConnection == true && createDataTransfer == false && attemptsLeft > 0)
                         {
                             Thread.Sleep(500);
                             createDataTransfer = DataSender != null;
-                            waitSeconds--;
+                            attemptsLeft--;
                         }
 
                         // Success needs both the graphics connection and the data sender. If
@@ -127,7 +127,7 @@ namespace SessionRecording {
                         TC cb = this.m_logContext.CreateTC();
                         // The attempt count is 60 minus the tries left. For example, a sender that
                         // appears on the fourth poll logs 4.
-                        TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"SRGraphics is {(hasSRGraphicsTcpConnection ? "Running" : " not created")}, DataSender is {(createDataTransfer ? "available" : "null")} after executing Start command after {60 - waitSeconds} attempts.");
+                        TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"SRGraphics is {(hasSRGraphicsTcpConnection ? "Running" : " not created")}, DataSender is {(createDataTransfer ? "available" : "null")} after executing Start command after {60 - attemptsLeft} attempts.");
                     }
                     if (!success)
                     {
