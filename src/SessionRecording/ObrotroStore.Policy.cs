@@ -111,23 +111,23 @@ namespace SessionRecording {
                         // A running graphics connection is not enough for success. The data sender
                         // must also exist. It is polled every 500 ms for up to 60 tries, which is
                         // 30 s in total. The loop is skipped when no connection came up.
-                        bool createDataTransfer = DataSender != null;
-                        while (hasSRGraphicsTcpConnection == true && createDataTransfer == false && attemptsLeft > 0)
+                        bool hasDataSender = DataSender != null;
+                        while (hasSRGraphicsTcpConnection == true && hasDataSender == false && attemptsLeft > 0)
                         {
                             Thread.Sleep(500);
-                            createDataTransfer = DataSender != null;
+                            hasDataSender = DataSender != null;
                             attemptsLeft--;
                         }
 
                         // Success needs both the graphics connection and the data sender. If
                         // either is missing, the state is disposed below, so a failed Start leaves
                         // nothing half-open.
-                        success = hasSRGraphicsTcpConnection && createDataTransfer;
+                        success = hasSRGraphicsTcpConnection && hasDataSender;
 
                         TC cb = this.m_logContext.CreateTC();
                         // The attempt count is 60 minus the tries left. For example, a sender that
                         // appears on the fourth poll logs 4.
-                        TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"SRGraphics is {(hasSRGraphicsTcpConnection ? "Running" : " not created")}, DataSender is {(createDataTransfer ? "available" : "null")} after executing Start command after {60 - attemptsLeft} attempts.");
+                        TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"SRGraphics is {(hasSRGraphicsTcpConnection ? "Running" : " not created")}, DataSender is {(hasDataSender ? "available" : "null")} after executing Start command after {60 - attemptsLeft} attempts.");
                     }
                     if (!success)
                     {
