@@ -171,7 +171,7 @@ namespace SessionRecording
                         if (dataTransferResult.ResultCode != 0)
                         {
                             // Retry only once.
-                            int sleepTime = SetSleepTimeBasedonResultCode(0, dataTransferResult.ResultCode);
+                            int sleepTime = GetSleepTimeForResultCode(0, dataTransferResult.ResultCode);
 
                             // Items the server reported as transferred on the failed first attempt
                             // are dequeued now. This keeps them from being sent again by the retry
@@ -214,7 +214,7 @@ namespace SessionRecording
 
                                 // The sleep uses the first code: -2 waits 20 s, -1 waits 30 s, and
                                 // any other code waits sleepTimeSpan.
-                                sleepTime = SetSleepTimeBasedonResultCode(sleepTimeSpan, dataTransferResult.ResultCode);
+                                sleepTime = GetSleepTimeForResultCode(sleepTimeSpan, dataTransferResult.ResultCode);
                                 Thread.Sleep(sleepTime);
                             }
                             else
@@ -242,7 +242,7 @@ namespace SessionRecording
                                 // TransferredMsgNum 3 removes 5 more. Max keeps the count from
                                 // going negative.
                                 var removeDataCount = Math.Max(0, sndCount - sentDataCount);
-                                m_QueDataSize -= RmDatas(removeDataCount);
+                                m_QueueDataSize -= RmDatas(removeDataCount);
 
                                 Thread.Sleep(sleepTime);
                             }
@@ -260,14 +260,13 @@ namespace SessionRecording
 
                             // A result code of 0 is taken to mean the whole peeked batch was
                             // delivered, so TransferredMsgNum is ignored.
-                            var removeDataCount = sndCount;
-                            m_QueDataSize -= RmDatas(removeDataCount);
+                            m_QueueDataSize -= RmDatas(sndCount);
                             Thread.Sleep(10000);
                         }
                     }
                     else // For HPD site
                     {
-                        // Read again after ReFreshDSAuth below, so a rebuilt sender gets the new
+                        // Read again after RefreshDSAuth below, so a rebuilt sender gets the new
                         // token.
                         string DSAuth = "ObrotroAuth " + CWA_DSAuth_2ndToken;
 
@@ -300,14 +299,14 @@ namespace SessionRecording
 
                                     StoreStopGatherData();
 
-                                    // All queued data is dropped, so m_QueDataSize has to be
+                                    // All queued data is dropped, so m_QueueDataSize has to be
                                     // zeroed with it to stay consistent with the queue.
                                     DataQueue.Clear();
-                                    m_QueDataSize = 0;
+                                    m_QueueDataSize = 0;
                                 }
                             }
 
-                            ReFreshDSAuth();
+                            RefreshDSAuth();
                             Thread.Sleep(sleepTimeSpan);
                             DSAuth = "ObrotroAuth " + CWA_DSAuth_2ndToken;
                             DataSender?.Dispose();
@@ -364,7 +363,7 @@ namespace SessionRecording
                             }
 
                             // Anyway, the data should be cleared from local memory.
-                            m_QueDataSize -= RmDatas(transmessageNum);
+                            m_QueueDataSize -= RmDatas(transmessageNum);
 
                             // Waiting for the next trying
                             Thread.Sleep(sleeptime);
@@ -406,13 +405,13 @@ namespace SessionRecording
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
                           Log.CreateTC(m_logContext),
                           "DataSender {0}is pok: sndCount/Total:{1}/{2} result.ResultCode :{3} result.TransferredMsgNum:{4}", retry ? "after retry " : "", sndCount, DataQueue.Count, res.ResultCode, transmessageNum);
-            m_QueDataSize -= RmDatas(transmessageNum);
+            m_QueueDataSize -= RmDatas(transmessageNum);
         }
 
         /// <summary>
         /// Only -1 and -2 change the wait; every other code returns sleepTimeSpan unchanged.
         /// </summary>
-        private static int SetSleepTimeBasedonResultCode(int sleepTimeSpan, int resultCode)
+        private static int GetSleepTimeForResultCode(int sleepTimeSpan, int resultCode)
         {
             var sleepTime = sleepTimeSpan;
             if (resultCode == -2)
@@ -461,7 +460,7 @@ namespace SessionRecording
             AOTSupport.TraceWarning($"DataSender reset after {currentRetryCount} failures (ResultCode={resultCode}, StoreId={StoreId}, SessionID={SessionID})");
             // Reset detected mode so the new DataTransfer probes H1 TLS(443)
             // instead of wss:443 once, and falls through to RETRY_GET_SR_SERVICE_MODE
-            // if both H1 and wss fail. Matches the StoreType reset at sub-branch 1.2.2.
+            // if both H1 and wss fail.
             m_detectedWebSocketNetworkMode = DataSender?.TransferMethod == (int)TransferMethod.WebSocket ?
                                                 C2S_StoreReachabilityMode.Unknown : m_detectedWebSocketNetworkMode;
             DataSender?.Dispose();
@@ -473,19 +472,19 @@ namespace SessionRecording
         /// </summary>
         private void FlushEndMetaData()
         {
-            bool dequeueSuccesful = false;
+            bool dequeueSuccessful = false;
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
                                          Log.CreateTC(m_logContext),
                                          "FlushEndMetaData begins");
             // send out all datas, because there just little data leave in the queue
-            int maxRetryCount = -1;
+            int sndCount = -1;
             try
             {
                 byte[] datas;
-                dequeueSuccesful = PeekDatas(out datas, ref maxRetryCount);
+                dequeueSuccessful = PeekDatas(out datas, ref sndCount);
 
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
-                                         Log.CreateTC(m_logContext), "dequeueSuccesful " + dequeueSuccesful.ToString());
+                                         Log.CreateTC(m_logContext), "dequeueSuccesful " + dequeueSuccessful.ToString());
                 // Stop() does not call FlushAllLogs, so DataSender may still be null here.
                 // Force-create a DataSender when there is pending data to flush. The data
                 // path below remains best-effort: if send fails, we still emit EndMetaData.
@@ -544,7 +543,7 @@ namespace SessionRecording
                         TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
                          Log.CreateTC(m_logContext),
                          "sndCount/Total:{0}/{1} result.ResultCode :{2} result.TransferredMsgNum:{3}",
-                         maxRetryCount, DataQueue.Count, dataTransferResult.ResultCode, dataTransferResult.TransferredMsgNum);
+                         sndCount, DataQueue.Count, dataTransferResult.ResultCode, dataTransferResult.TransferredMsgNum);
 
                         // Everything is fine, lets send the meta data
                         SendEndMetaData();

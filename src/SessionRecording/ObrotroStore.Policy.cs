@@ -107,27 +107,27 @@ namespace SessionRecording {
 
                     {
                         // Wait a bit for the GetRecordDataConfig data comes to DataTransfer after executing the command
-                        int waitSeconds = 60; // wait up to 30s
+                        int attemptsLeft = 60; // wait up to 30s
                         // A running graphics connection is not enough for success. The data sender
                         // must also exist. It is polled every 500 ms for up to 60 tries, which is
                         // 30 s in total. The loop is skipped when no connection came up.
-                        bool createDataTransfer = DataSender != null;
-                        while (hasSRGraphicsTcpConnection == true && createDataTransfer == false && waitSeconds > 0)
+                        bool hasDataSender = DataSender != null;
+                        while (hasSRGraphicsTcpConnection == true && hasDataSender == false && attemptsLeft > 0)
                         {
                             Thread.Sleep(500);
-                            createDataTransfer = DataSender != null;
-                            waitSeconds--;
+                            hasDataSender = DataSender != null;
+                            attemptsLeft--;
                         }
 
                         // Success needs both the graphics connection and the data sender. If
                         // either is missing, the state is disposed below, so a failed Start leaves
                         // nothing half-open.
-                        success = hasSRGraphicsTcpConnection && createDataTransfer;
+                        success = hasSRGraphicsTcpConnection && hasDataSender;
 
                         TC cb = this.m_logContext.CreateTC();
                         // The attempt count is 60 minus the tries left. For example, a sender that
                         // appears on the fourth poll logs 4.
-                        TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"SRGraphics is {(hasSRGraphicsTcpConnection ? "Running" : " not created")}, DataSender is {(createDataTransfer ? "available" : "null")} after executing Start command after {60 - waitSeconds} attempts.");
+                        TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"SRGraphics is {(hasSRGraphicsTcpConnection ? "Running" : " not created")}, DataSender is {(hasDataSender ? "available" : "null")} after executing Start command after {60 - attemptsLeft} attempts.");
                     }
                     if (!success)
                     {
@@ -358,7 +358,7 @@ namespace SessionRecording {
                         },
                         CookieContainer = cookies,
                     };
-                    using (var handler = new HttpClient(socketsHttpHandler))
+                    using (var httpClient = new HttpClient(socketsHttpHandler))
                     {
                         {
                             TC cb = this.m_logContext.CreateTC();
@@ -368,7 +368,7 @@ namespace SessionRecording {
                         // The base address holds scheme, host and port, so the request carries path
                         // and query.
                         var baseUri = uri.GetLeftPart(UriPartial.Authority);
-                        handler.BaseAddress = new Uri(baseUri);
+                        httpClient.BaseAddress = new Uri(baseUri);
                         HttpRequestMessage httpMessage = new HttpRequestMessage(HttpMethod.Get, uri.PathAndQuery);
                         httpMessage.Headers.Add("Authorization", authHeaderValue);
                         if (this.NetworkType == C2S_StoreReachabilityMode.External)
@@ -378,7 +378,7 @@ namespace SessionRecording {
                         // The cookie is added to the container that the handler was given, so it
                         // is sent with this request.
                         cookies.Add(new Uri(baseUri), new Cookie("NSC_AAAC", this.CWA_NSC_AAAC));
-                        HttpResponseMessage message = handler.SendAsync(httpMessage).GetAwaiter().GetResult();
+                        HttpResponseMessage message = httpClient.SendAsync(httpMessage).GetAwaiter().GetResult();
                         if (message.IsSuccessStatusCode)
                         {
                             var bodyStr = message.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -407,7 +407,7 @@ namespace SessionRecording {
                             this.DS2ndTokenAvailable = false;
                             // After a 401 the token is renewed, but the query is not retried here.
                             // The call still returns false.
-                            this.ReFreshDSAuth();
+                            this.RefreshDSAuth();
                         }
                         else
                         {
@@ -454,7 +454,7 @@ namespace SessionRecording {
                 {
                     // The cloud path uses a default client with no cookies and no local-endpoint
                     // capture, so the local IP fields are left unchanged.
-                    using (var handler = new HttpClient())
+                    using (var httpClient = new HttpClient())
                     {
                         {
                             TC cb = this.m_logContext.CreateTC();
@@ -477,7 +477,7 @@ namespace SessionRecording {
                             TC cb = this.m_logContext.CreateTC();
                             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"CustomerId: " + this.CustomerId);
                         }
-                        HttpResponseMessage message = handler.SendAsync(httpMessage).GetAwaiter().GetResult();
+                        HttpResponseMessage message = httpClient.SendAsync(httpMessage).GetAwaiter().GetResult();
                         {
                             TC cb = this.m_logContext.CreateTC();
                             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(cb, $"StatusCode: {message.StatusCode}");
@@ -521,7 +521,7 @@ namespace SessionRecording {
                             TraceInformation("The secondary token is not available, try to renew it.");
                             this.EndPointPolicy.returnCode = ReturnCode.Failed;
                             this.DS2ndTokenAvailable = false;
-                            this.ReFreshDSAuth();
+                            this.RefreshDSAuth();
                         }
                         else
                         {

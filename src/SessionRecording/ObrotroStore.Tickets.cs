@@ -75,7 +75,7 @@ namespace SessionRecording
                         AOTSupport.TraceInformation("QuerySTA:The secondary token is not available, try to renew it.");
                         // On 401 the token is renewed but found stays false. The caller has to
                         // query again to get tickets.
-                        ReFreshDSAuth();
+                        RefreshDSAuth();
                     }
                     else
                     {
@@ -164,7 +164,7 @@ namespace SessionRecording
                         // unavailable before renewal starts.
                         EndPointPolicy.returnCode = ReturnCode.Failed;
                         DS2ndTokenAvailable = false;
-                        ReFreshDSAuth();
+                        RefreshDSAuth();
                     }
                     else
                     {
@@ -204,10 +204,9 @@ namespace SessionRecording
             // The communicator's CurrentStore is pointed at this store only for the length of the
             // request. The finally block puts the previous store back even if the send throws.
             var lastStore = SRAgentService.CEP_Communicator.CurrentStore;
-            ObrotroStore refreshStore = this;
             try
             {
-                SRAgentService.CEP_Communicator.CurrentStore = refreshStore;
+                SRAgentService.CEP_Communicator.CurrentStore = this;
                 SRAgentService.CEP_Communicator.SendRequestForGettingSRContext_SR2CEP(namedPipeClientID);
             }
             finally

@@ -195,22 +195,22 @@ namespace SessionRecording
         /// Enqueues first and then tests the threshold. The chunk that crosses 10 MiB is therefore
         /// still accepted, and the pause takes effect only for later data.
         /// </summary>
-        public void AddDataToStoreQue(byte[] data)
+        public void AddDataToStoreQueue(byte[] data)
         {
-            // m_QueDataSize is a running byte total that is not updated atomically. Whatever
+            // m_QueueDataSize is a running byte total that is not updated atomically. Whatever
             // dequeues from DataQueue must subtract the same lengths, or the pause and resume
             // thresholds drift.
-            m_QueDataSize += data.Length;
+            m_QueueDataSize += data.Length;
             DataQueue.Enqueue(data);
 
             // Once more than 10 MiB (10485760 bytes) is buffered, capture is paused and the
             // 10-second timer starts polling. The timer resumes capture only when the buffer drops
             // below 5 MiB (5242880). The gap between the two thresholds stops capture from rapidly
             // pausing and resuming around one limit.
-            if (m_QueDataSize >= 10485760L)
+            if (m_QueueDataSize >= 10485760L)
             {
                 StorePauseGatherData();
-                m_WaitForDatatimer.Start();
+                m_waitForDataTimer.Start();
             }
         }
         private string m_tlsThumbprint = "";
@@ -219,7 +219,7 @@ namespace SessionRecording
         private bool m_EndMetaDataAlreadySent = false;
 
         private ConcurrentDictionary<string, string> m_logContext = new ConcurrentDictionary<string, string>();
-        private System.Timers.Timer m_WaitForDatatimer;
+        private System.Timers.Timer m_waitForDataTimer;
 
         private int m_maxRetryCountInFlushData = 12;
         private staTickets? m_staTickets;
@@ -231,7 +231,7 @@ namespace SessionRecording
         // Counter for in-place DataSender recreation attempts.
         private int m_recreateRetryCount = 0;
 
-        private long m_QueDataSize = 0;
+        private long m_QueueDataSize = 0;
         private const int HybridStaRefreshRetryBackoffMs = 30000;
         private const int HybridStaRefreshFallbackWaitMs = 30000;
         private const int MaxConsecutiveCepRetries = 2;
@@ -633,16 +633,16 @@ namespace SessionRecording
             EndPointPolicy = new RequestRecordPolicyResult();
             _cancelSource = new CancellationTokenSource();
             _ = _cancelSource.Token;
-            m_WaitForDatatimer = new System.Timers.Timer(TimeSpan.FromSeconds(10).TotalMilliseconds);
-            m_WaitForDatatimer.AutoReset = true;
-            m_WaitForDatatimer.Elapsed += new ElapsedEventHandler((sender, e) =>
+            m_waitForDataTimer = new System.Timers.Timer(TimeSpan.FromSeconds(10).TotalMilliseconds);
+            m_waitForDataTimer.AutoReset = true;
+            m_waitForDataTimer.Elapsed += new ElapsedEventHandler((sender, e) =>
             {
                 // This runs every 10 seconds (AutoReset) until the buffer falls under 5 MiB. Then
                 // the timer stops itself and resumes capture. While the buffer stays large,
                 // capture stays paused and the timer keeps firing.
-                if (m_QueDataSize < 5242880L)
+                if (m_QueueDataSize < 5242880L)
                 {
-                    m_WaitForDatatimer.Stop();
+                    m_waitForDataTimer.Stop();
                     StoreResumeGatherData();
                 }
                 ;
@@ -668,7 +668,7 @@ namespace SessionRecording
         /// Cep and Hybrid stores do not refresh through this path. For other store types it waits 5
         /// seconds on the calling thread and then asks the CWA side for store information again.
         /// </summary>
-        private void ReFreshDSAuth()
+        private void RefreshDSAuth()
         {
             if (StoreType == C2S_StoreType.Cep || StoreType == C2S_StoreType.Hybrid)
             {
@@ -705,7 +705,7 @@ namespace SessionRecording
             finally
             {
                 StoreStopGatherData();
-                // Clearing the queue discards any unsent buffered chunks, and m_QueDataSize is not
+                // Clearing the queue discards any unsent buffered chunks, and m_QueueDataSize is not
                 // reset here.
                 if (DataQueue != null)
                     DataQueue.Clear();
