@@ -70,7 +70,7 @@ namespace SessionRecording
         /// Handlers are attached before Start so that no connect or message event fires without
         /// them. The request tracker is created only after Start, so a reply that arrives before
         /// that assignment would hit a null tracker; the exception is caught in
-        /// HandlerResponseFromCEP and only logged.
+        /// HandleResponseFromCEP and only logged.
         /// </summary>
         public void BindServer(PipeServer pipeServer)
         {
@@ -199,7 +199,7 @@ namespace SessionRecording
                 else if (msgId != Guid.Empty)
                 {
                     // Receive a response to the previously sent message
-                    HandlerResponseFromCEP(msgId, message, args.ClientId);
+                    HandleResponseFromCEP(msgId, message, args.ClientId);
                 }
                 else
                 {
@@ -235,7 +235,7 @@ namespace SessionRecording
         /// Completes the waiting request with the raw reply text. A reply that arrives after the
         /// request was removed (for example after a timeout) or with an unknown Id is only logged.
         /// </summary>
-        public void HandlerResponseFromCEP(Guid id, string message, string clientId)
+        public void HandleResponseFromCEP(Guid id, string message, string clientId)
         {
             string messageId = id.ToString();
             var _logcontext = new ConcurrentDictionary<string, string>();
