@@ -702,14 +702,14 @@ namespace SessionRecording
                 // A null deserialize result here throws ArgumentException, not
                 // JsonSerializationException, so it is reported as InvalidCepMessage through the
                 // argument path.
-                var outerNonPaging = JsonConvert.DeserializeObject<Cep2S_ClientMessage<C2S_ManageRecordingPayload>>(message);
-                if (outerNonPaging == null)
+                var outerMessage = JsonConvert.DeserializeObject<Cep2S_ClientMessage<C2S_ManageRecordingPayload>>(message);
+                if (outerMessage == null)
                 {
                     throw new ArgumentException("Invalid message: null deserialized result.");
                 }
-                var command = outerNonPaging?.Payload?.Command;
-                var email = outerNonPaging?.Payload?.Email;
-                var sessionId = outerNonPaging?.Payload?.SessionID;
+                var command = outerMessage?.Payload?.Command;
+                var email = outerMessage?.Payload?.Email;
+                var sessionId = outerMessage?.Payload?.SessionID;
 
                 if (!IsMessageValid(email, sessionId, C2S_Action.CEP2SR_ManageRecording.ToString(), messageId.ToString()))
                 {
@@ -794,13 +794,13 @@ namespace SessionRecording
                 Log.LOG_TRACE(tracePrefix + " Enter HandleEventFromCEP_CEP2SR", new ConcurrentDictionary<string, string> { [Log.TC_ClientId] = clientId });
                 Log.Write(tracePrefix + " Enter HandleEventFromCEP_CEP2SR");
 
-                var outerNonPaging = JsonConvert.DeserializeObject<Cep2S_ClientMessage<C2S_SendEventToSRAgentPayload>>(message);
-                if (outerNonPaging == null)
+                var outerMessage = JsonConvert.DeserializeObject<Cep2S_ClientMessage<C2S_SendEventToSRAgentPayload>>(message);
+                if (outerMessage == null)
                 {
                     throw new ArgumentException("Invalid message: null deserialized result.");
                 }
-                var email = outerNonPaging?.Payload?.Email;
-                var sessionId = outerNonPaging?.Payload?.SessionID;
+                var email = outerMessage?.Payload?.Email;
+                var sessionId = outerMessage?.Payload?.SessionID;
                 // not supported.
                 _ = email;
                 _ = sessionId;
