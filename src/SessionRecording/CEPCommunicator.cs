@@ -1204,9 +1204,9 @@ namespace SessionRecording
             bool isValid = IsMessageValid(email, sessionId, messageName, messageId);
             if (isValid)
             {
-                var StoreDirectory = $"{SessionID}/{sessionId}/{email}";
+                var expectedStoreId = $"{SessionID}/{sessionId}/{email}";
                 // Compared without case, so ids built with ToLowerInvariant still match.
-                return string.Compare(storeId, StoreDirectory, StringComparison.InvariantCultureIgnoreCase) == 0;
+                return string.Compare(storeId, expectedStoreId, StringComparison.InvariantCultureIgnoreCase) == 0;
             }
             return false;
         }
