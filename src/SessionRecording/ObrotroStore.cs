@@ -889,7 +889,7 @@ namespace SessionRecording
                 _sessionIndex.TryRemove(session.SessionId, out _);
 
                 // Also remove from SR agent's per-session map
-                SRAgentService.StoreHolder.TryRmOnesrGEnginePidMap(session.ProcessId);
+                SRAgentService.StoreHolder.TryRemoveFromSrGEnginePidMap(session.ProcessId);
 
                 TraceModuleEx<SREndPointTraceModuleInstaller>
                     .TraceInformation(Log.CreateTC(m_logContext, 821, "RemoveSession", SourceFilePath),

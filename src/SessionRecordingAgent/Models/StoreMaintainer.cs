@@ -172,7 +172,7 @@ namespace SessionRecordingAgent.Models
             srGEnginePidtoStoreDic.TryAdd(srGEnginePid, store);
         }
 
-        public void TryRmOnesrGEnginePidMap(int srGEnginePid)
+        public void TryRemoveFromSrGEnginePidMap(int srGEnginePid)
         {
             ObrotroStore obrotroStore;
             srGEnginePidtoStoreDic.TryRemove(srGEnginePid, out obrotroStore);
