@@ -174,8 +174,7 @@ namespace SessionRecordingAgent.Models
 
         public void TryRemoveFromSrGEnginePidMap(int srGEnginePid)
         {
-            ObrotroStore obrotroStore;
-            srGEnginePidtoStoreDic.TryRemove(srGEnginePid, out obrotroStore);
+            srGEnginePidtoStoreDic.TryRemove(srGEnginePid, out _);
         }
 
         public Boolean TryExecuteCepRecordingCommand(ObrotroStore store, CepRecordingCommandType command, List<string> defaultApps, int defaultRolloverSizeMB, int defaultRolloverTimeHour, out CepRecordingErrorCode errorCode, out string? errorMessage)
