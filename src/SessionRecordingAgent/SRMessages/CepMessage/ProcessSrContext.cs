@@ -358,25 +358,25 @@ namespace SessionRecordingAgent.SRMessages.CepMessage
                 return false;
             }
 
-            using (var chatin = new X509Chain())
+            using (var chain = new X509Chain())
             {
                 // Revocation is checked online for every certificate in the chain. If the
                 // revocation data cannot be fetched within the 5-second timeout, Build reports
                 // failure and the certificate is rejected.
-                chatin.ChainPolicy.RevocationMode = X509RevocationMode.Online;
-                chatin.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;
-                chatin.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(5);
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
+                chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;
+                chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(5);
 
                 // Build also requires the root to be trusted by the machine store. VerifyTrustedCA
                 // then narrows that to the listed roots.
-                if (!chatin.Build(certificate))
+                if (!chain.Build(certificate))
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC { ["message-Id"] = messageId }, $"{tracePrefix} Certificate chain validation failed.");
                     return false;
                 }
 
                 // Verify if the chain is anchored by a trusted CA (the last element in the chain)
-                if (!VerifyTrustedCA(chatin, messageId))
+                if (!VerifyTrustedCA(chain, messageId))
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC { ["message-Id"] = messageId }, $"{tracePrefix} Certificate chain does not contain a trusted CA.");
                     return false;
