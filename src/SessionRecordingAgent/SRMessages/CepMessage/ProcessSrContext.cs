@@ -72,7 +72,7 @@ namespace SessionRecordingAgent.SRMessages.CepMessage
             try
             {
                 var srContext = srContextString.DeserializeFromBase64String<C2S_GetSRContextualReply>(tracePrefix);
-                string decryptedData = srContext.InnerContext.ConvertFromBase64ToString(tracePrefix);
+                string decodedData = srContext.InnerContext.ConvertFromBase64ToString(tracePrefix);
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC { ["message-Id"] = messageId }, $"{tracePrefix} string.IsNullOrEmpty(srContext.SignedHash) = {string.IsNullOrEmpty(srContext.SignedHash)},string.IsNullOrEmpty(srContext.Certificate) = {string.IsNullOrEmpty(srContext.Certificate)}, string.IsNullOrEmpty(srContext.SRCloudURL) = {string.IsNullOrEmpty(srContext.SRCloudURL)}, string.IsNullOrEmpty(srContext.SRServerURL) = {string.IsNullOrEmpty(srContext.SRServerURL)}, isHybridStore = {isHybridStore}.");
 
                 // On-prem hybrid store detection: cloud is absent entirely
@@ -80,16 +80,16 @@ namespace SessionRecordingAgent.SRMessages.CepMessage
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC { ["message-Id"] = messageId }, $"{tracePrefix} OnPrem Hybrid store detected (SRServerURL: {srContext.SRServerURL}), skipping signature verification.");
                     // Nothing is verified on this path; the inner JSON is used as received.
-                    return decryptedData.DeserializeFromJsonString<C2S_GetSRContextRealReply>(tracePrefix);
+                    return decodedData.DeserializeFromJsonString<C2S_GetSRContextRealReply>(tracePrefix);
                 }
 
                 // The signature covers the decoded inner text, in its UTF-8 bytes, not the Base64
                 // form.
-                if (VerifySignature(decryptedData, srContext.SignedHash, srContext.Certificate, srContext.SRCloudURL, messageId))
+                if (VerifySignature(decodedData, srContext.SignedHash, srContext.Certificate, srContext.SRCloudURL, messageId))
                 {
                     TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC { ["message-Id"] = messageId }, $"{tracePrefix} SR Context signature verification succeeded.");
-                    TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC { ["message-Id"] = messageId }, $"{tracePrefix} Decoded SR Context: {decryptedData}");
-                    return decryptedData.DeserializeFromJsonString<C2S_GetSRContextRealReply>(tracePrefix);
+                    TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(new TC { ["message-Id"] = messageId }, $"{tracePrefix} Decoded SR Context: {decodedData}");
+                    return decodedData.DeserializeFromJsonString<C2S_GetSRContextRealReply>(tracePrefix);
                 }
                 else
                 {
