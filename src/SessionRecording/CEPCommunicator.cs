@@ -70,7 +70,7 @@ namespace SessionRecording
         /// Handlers are attached before Start so that no connect or message event fires without
         /// them. The request tracker is created only after Start, so a reply that arrives before
         /// that assignment would hit a null tracker; the exception is caught in
-        /// HandlerResponseFromCEP and only logged.
+        /// HandleResponseFromCEP and only logged.
         /// </summary>
         public void BindServer(PipeServer pipeServer)
         {
@@ -199,7 +199,7 @@ namespace SessionRecording
                 else if (msgId != Guid.Empty)
                 {
                     // Receive a response to the previously sent message
-                    HandlerResponseFromCEP(msgId, message, args.ClientId);
+                    HandleResponseFromCEP(msgId, message, args.ClientId);
                 }
                 else
                 {
@@ -235,7 +235,7 @@ namespace SessionRecording
         /// Completes the waiting request with the raw reply text. A reply that arrives after the
         /// request was removed (for example after a timeout) or with an unknown Id is only logged.
         /// </summary>
-        public void HandlerResponseFromCEP(Guid id, string message, string clientId)
+        public void HandleResponseFromCEP(Guid id, string message, string clientId)
         {
             string messageId = id.ToString();
             var _logcontext = new ConcurrentDictionary<string, string>();
@@ -702,14 +702,14 @@ namespace SessionRecording
                 // A null deserialize result here throws ArgumentException, not
                 // JsonSerializationException, so it is reported as InvalidCepMessage through the
                 // argument path.
-                var outerNonPaging = JsonConvert.DeserializeObject<Cep2S_ClientMessage<C2S_ManageRecordingPayload>>(message);
-                if (outerNonPaging == null)
+                var outerMessage = JsonConvert.DeserializeObject<Cep2S_ClientMessage<C2S_ManageRecordingPayload>>(message);
+                if (outerMessage == null)
                 {
                     throw new ArgumentException("Invalid message: null deserialized result.");
                 }
-                var command = outerNonPaging?.Payload?.Command;
-                var email = outerNonPaging?.Payload?.Email;
-                var sessionId = outerNonPaging?.Payload?.SessionID;
+                var command = outerMessage?.Payload?.Command;
+                var email = outerMessage?.Payload?.Email;
+                var sessionId = outerMessage?.Payload?.SessionID;
 
                 if (!IsMessageValid(email, sessionId, C2S_Action.CEP2SR_ManageRecording.ToString(), messageId.ToString()))
                 {
@@ -794,13 +794,13 @@ namespace SessionRecording
                 Log.LOG_TRACE(tracePrefix + " Enter HandleEventFromCEP_CEP2SR", new ConcurrentDictionary<string, string> { [Log.TC_ClientId] = clientId });
                 Log.Write(tracePrefix + " Enter HandleEventFromCEP_CEP2SR");
 
-                var outerNonPaging = JsonConvert.DeserializeObject<Cep2S_ClientMessage<C2S_SendEventToSRAgentPayload>>(message);
-                if (outerNonPaging == null)
+                var outerMessage = JsonConvert.DeserializeObject<Cep2S_ClientMessage<C2S_SendEventToSRAgentPayload>>(message);
+                if (outerMessage == null)
                 {
                     throw new ArgumentException("Invalid message: null deserialized result.");
                 }
-                var email = outerNonPaging?.Payload?.Email;
-                var sessionId = outerNonPaging?.Payload?.SessionID;
+                var email = outerMessage?.Payload?.Email;
+                var sessionId = outerMessage?.Payload?.SessionID;
                 // not supported.
                 _ = email;
                 _ = sessionId;
@@ -1204,9 +1204,9 @@ namespace SessionRecording
             bool isValid = IsMessageValid(email, sessionId, messageName, messageId);
             if (isValid)
             {
-                var StoreDirectory = $"{SessionID}/{sessionId}/{email}";
+                var expectedStoreId = $"{SessionID}/{sessionId}/{email}";
                 // Compared without case, so ids built with ToLowerInvariant still match.
-                return string.Compare(storeId, StoreDirectory, StringComparison.InvariantCultureIgnoreCase) == 0;
+                return string.Compare(storeId, expectedStoreId, StringComparison.InvariantCultureIgnoreCase) == 0;
             }
             return false;
         }

@@ -172,10 +172,9 @@ namespace SessionRecordingAgent.Models
             srGEnginePidtoStoreDic.TryAdd(srGEnginePid, store);
         }
 
-        public void TryRmOnesrGEnginePidMap(int srGEnginePid)
+        public void TryRemoveFromSrGEnginePidMap(int srGEnginePid)
         {
-            ObrotroStore obrotroStore;
-            srGEnginePidtoStoreDic.TryRemove(srGEnginePid, out obrotroStore);
+            srGEnginePidtoStoreDic.TryRemove(srGEnginePid, out _);
         }
 
         public Boolean TryExecuteCepRecordingCommand(ObrotroStore store, CepRecordingCommandType command, List<string> defaultApps, int defaultRolloverSizeMB, int defaultRolloverTimeHour, out CepRecordingErrorCode errorCode, out string? errorMessage)
