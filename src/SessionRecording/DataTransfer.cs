@@ -34,7 +34,7 @@ namespace SessionRecording
 		/// </summary>
 		private ConcurrentDictionary<string, string> m_logContext;
 		private C2S_StoreType m_storeType;
-		private System.Timers.Timer m_QerySTAtimer;
+		private System.Timers.Timer m_querySTATimer;
 
 		public DatagramClient m_senderWS2;
 		public DatagramConnection m_ws2Connect;
@@ -364,9 +364,9 @@ namespace SessionRecording
 					// stop firing into the shared buffer.
 					m_senderWS2.Dispose();
 				}
-				if (m_QerySTAtimer != null)
+				if (m_querySTATimer != null)
 				{
-					m_QerySTAtimer.Stop();
+					m_querySTATimer.Stop();
 				}
 				dataTransferResult.ResultCode = -1;
 				if (InitWs2(WSServerUrl, NgsHost, NgsPort, SockType, NgsSta, SrSta, SrStaTimeStamp, StaTicketstLifetime) < 0)
@@ -383,9 +383,9 @@ namespace SessionRecording
 				{
 					m_senderWS2.Dispose();
 				}
-				if (m_QerySTAtimer != null)
+				if (m_querySTATimer != null)
 				{
-					m_QerySTAtimer.Stop();
+					m_querySTATimer.Stop();
 				}
 				dataTransferResult.ResultCode = -4;
 				if (m_storeType == C2S_StoreType.Cep || m_storeType == C2S_StoreType.Hybrid)
@@ -583,11 +583,11 @@ namespace SessionRecording
 		/// </summary>
 		private void SetupStaQueryTimer(int staTicketstLifetime, string srStaTimeStamp)
 		{
-			if (m_QerySTAtimer != null)
+			if (m_querySTATimer != null)
 			{
-				m_QerySTAtimer.Stop();
-				m_QerySTAtimer.Dispose();
-				m_QerySTAtimer = null;
+				m_querySTATimer.Stop();
+				m_querySTATimer.Dispose();
+				m_querySTATimer = null;
 			}
 
 			// Refreshes at half the ticket lifetime, rounded up. For example, 301 s gives 151 s,
@@ -595,11 +595,11 @@ namespace SessionRecording
 			// constructor rejects, and the caller turns that exception into -1.
 			int half_staTicketstLifetime = (staTicketstLifetime + 1) / 2;
 			//staTicketstLifetime is in seconds.  half_staTicketstLifetime is in units of 1000ms, convert seconds to 1000ms.
-			m_QerySTAtimer = new System.Timers.Timer(half_staTicketstLifetime * 1000);
-			m_QerySTAtimer.AutoReset = true;
+			m_querySTATimer = new System.Timers.Timer(half_staTicketstLifetime * 1000);
+			m_querySTATimer.AutoReset = true;
 			// Runs on a thread-pool thread and uses the timestamp captured at setup, not later
 			// values of SrStaTimeStamp.
-			m_QerySTAtimer.Elapsed += (sender, e) =>
+			m_querySTATimer.Elapsed += (sender, e) =>
 			{
 				//Query the STA again once data has been sent since the last query.
 				if (m_IsSndDataBeforeTimerTrigger == true)
@@ -608,7 +608,7 @@ namespace SessionRecording
 					WsQuerySTA2(srStaTimeStamp);
 				}
 			};
-			m_QerySTAtimer.Start();
+			m_querySTATimer.Start();
 		}
 
 		/// <summary>
@@ -872,10 +872,10 @@ namespace SessionRecording
 			{
 				m_senderWS2.Dispose();
 			}
-			if (m_QerySTAtimer != null)
+			if (m_querySTATimer != null)
 			{
-				m_QerySTAtimer.Stop();
-				m_QerySTAtimer.Dispose();
+				m_querySTATimer.Stop();
+				m_querySTATimer.Dispose();
 			}
 			WSInitStatus = false;
 		}
