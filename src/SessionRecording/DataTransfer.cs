@@ -27,7 +27,7 @@ namespace SessionRecording
 	{
 
 		private HttpClient m_sender;
-		private C2S_StoreReachabilityMode m_dtStorebilityMode;
+		private C2S_StoreReachabilityMode m_storeReachabilityMode;
 
 		/// <summary>
 		/// Shared log context dictionary (thread-safe).
@@ -66,7 +66,7 @@ namespace SessionRecording
 		{
 			get
 			{
-				return m_dtStorebilityMode;
+				return m_storeReachabilityMode;
 			}
 		}
 
@@ -137,7 +137,7 @@ namespace SessionRecording
 			HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, ServerUrl.PathAndQuery);
 			httpRequestMessage.Headers.Add("Authorization", AuthHeaderValue);
 			// The extra header is added only when the store was reached through the gateway.
-			if (m_dtStorebilityMode == C2S_StoreReachabilityMode.External)
+			if (m_storeReachabilityMode == C2S_StoreReachabilityMode.External)
 			{
 				httpRequestMessage.Headers.Add("X-Obrotro-SR", "1");
 			}
@@ -208,7 +208,7 @@ namespace SessionRecording
 			pt.CtlCmdDatas.CtlType = CtlCmdType.QuerySta;
 			pt.CtlCmdDatas.QuerySta.Type = QuerySTAType.BothSrandNgs;
 			pt.CtlCmdDatas.QuerySta.SrserverSTATimeStamp = srStaTimeStamp;
-			if (m_dtStorebilityMode == C2S_StoreReachabilityMode.Internal)
+			if (m_storeReachabilityMode == C2S_StoreReachabilityMode.Internal)
 			{
 				pt.CtlCmdDatas.QuerySta.Type = QuerySTAType.OnlySr;
 			}
@@ -466,16 +466,16 @@ namespace SessionRecording
 		/// </summary>
 		public int InitWs2(Uri wsServerUrl, string ngsHost, int ngsPort, ProxyType sockType, string ngsSta, string srSta, string srStaTimeStamp, int staTicketstLifetime)
 		{
-			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2 srStaTimeStamp:{srStaTimeStamp} m_dtStorebilityMode:{m_dtStorebilityMode}");
+			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2 srStaTimeStamp:{srStaTimeStamp} m_dtStorebilityMode:{m_storeReachabilityMode}");
 
 			// If NetworkType is Unknown, try auto-detection
-			if (m_dtStorebilityMode == C2S_StoreReachabilityMode.Unknown)
+			if (m_storeReachabilityMode == C2S_StoreReachabilityMode.Unknown)
 			{
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: NetworkType is Unknown. Starting auto-detection...");
 
 				// STEP 1: Try Internal mode first (direct connection to SR Server)
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: Trying Internal mode (direct SR Server connection)...");
-				m_dtStorebilityMode = C2S_StoreReachabilityMode.Internal;
+				m_storeReachabilityMode = C2S_StoreReachabilityMode.Internal;
 
 				if (TryInitWs2Internal(wsServerUrl, srSta, srStaTimeStamp, staTicketstLifetime) == 0)
 				{
@@ -491,11 +491,11 @@ namespace SessionRecording
 						"InitWs2: Internal mode failed and no NGS host configured. Skipping External mode.");
 					// Resetting to Unknown makes the next InitWs2 call run detection again instead
 					// of locking in a mode that failed.
-					m_dtStorebilityMode = C2S_StoreReachabilityMode.Unknown;
+					m_storeReachabilityMode = C2S_StoreReachabilityMode.Unknown;
 					return -1;
 				}
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: Internal mode failed. Trying External mode (via NGS)...");
-				m_dtStorebilityMode = C2S_StoreReachabilityMode.External;
+				m_storeReachabilityMode = C2S_StoreReachabilityMode.External;
 
 				if (TryInitWs2External(wsServerUrl, ngsHost, ngsPort, ngsSta, srSta, srStaTimeStamp, staTicketstLifetime) == 0)
 				{
@@ -505,15 +505,15 @@ namespace SessionRecording
 
 				// STEP 3: Both failed - reset to Unknown for retry
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: Both Internal and External modes failed. NetworkType remains Unknown.");
-				m_dtStorebilityMode = C2S_StoreReachabilityMode.Unknown;
+				m_storeReachabilityMode = C2S_StoreReachabilityMode.Unknown;
 				return -1;
 			}
 			else
 			{
 				// NetworkType is already determined - use existing logic
-				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2: NetworkType already determined as {m_dtStorebilityMode}. Using existing logic.");
+				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2: NetworkType already determined as {m_storeReachabilityMode}. Using existing logic.");
 
-				if (m_dtStorebilityMode == C2S_StoreReachabilityMode.Internal)
+				if (m_storeReachabilityMode == C2S_StoreReachabilityMode.Internal)
 				{
 					return TryInitWs2Internal(wsServerUrl, srSta, srStaTimeStamp, staTicketstLifetime);
 				}
@@ -604,7 +604,7 @@ namespace SessionRecording
 				//Query the STA again once data has been sent since the last query.
 				if (m_IsSndDataBeforeTimerTrigger == true)
 				{
-					TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"Websocket2 QuerySTA (mode: {m_dtStorebilityMode})");
+					TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"Websocket2 QuerySTA (mode: {m_storeReachabilityMode})");
 					WsQuerySTA2(srStaTimeStamp);
 				}
 			};
@@ -800,7 +800,7 @@ namespace SessionRecording
 			TransferMethod = 0;
 			ServerUrl = serverUrl;
 			AuthHeaderValue = secondAuthInfo;
-			m_dtStorebilityMode = NetworkType;
+			m_storeReachabilityMode = NetworkType;
 
 			CookieContainer cookies = new CookieContainer();
 			string serverUri = ServerUrl.GetLeftPart(UriPartial.Authority);
@@ -827,7 +827,7 @@ namespace SessionRecording
 			// Used by both TLS callbacks, so it must be set before InitWs2 runs below.
 			m_tlsThumbprint = TlsThumbprint;
 			TransferMethod = 1;
-			m_dtStorebilityMode = storeReachableMode;
+			m_storeReachabilityMode = storeReachableMode;
 			m_storeType = storeType;
 
 			// Setup websocket parameter
@@ -841,16 +841,16 @@ namespace SessionRecording
 			StaTicketstLifetime = staTicketstLifetime;
 
 			//Transfers the packet data to the WebSocket server.
-			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: Initializing WebSocket with mode: {m_dtStorebilityMode}, IsInternal = {UriHelper.IsInternalAddress(wsServerUri)}");
+			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: Initializing WebSocket with mode: {m_storeReachabilityMode}, IsInternal = {UriHelper.IsInternalAddress(wsServerUri)}");
 			if (InitWs2(WSServerUrl, NgsHost, NgsPort, SockType, NgsSta, SrSta, SrStaTimeStamp, StaTicketstLifetime) == 0)
 			{
 				WSInitStatus = true;
-				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: WebSocket initialized successfully. Final detected mode: {m_dtStorebilityMode}");
+				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: WebSocket initialized successfully. Final detected mode: {m_storeReachabilityMode}");
 			}
 			else
 			{
 				WSInitStatus = false;
-				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: WebSocket initialization failed. Mode remains: {m_dtStorebilityMode}");
+				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: WebSocket initialization failed. Mode remains: {m_storeReachabilityMode}");
 			}
 		}
 
