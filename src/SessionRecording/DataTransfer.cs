@@ -157,14 +157,14 @@ namespace SessionRecording
 					});
 					try
 					{
-						DataTransferResult dataTransferResult2 = JsonConvert.DeserializeObject<DataTransferResult>(text);
-						if (dataTransferResult2 == null)
+						DataTransferResult serverResult = JsonConvert.DeserializeObject<DataTransferResult>(text);
+						if (serverResult == null)
 						{
-							dataTransferResult2 = new DataTransferResult();
-							dataTransferResult2.ResultCode = -1;
-							dataTransferResult2.TransferredMsgNum = 0;
+							serverResult = new DataTransferResult();
+							serverResult.ResultCode = -1;
+							serverResult.TransferredMsgNum = 0;
 						}
-						return dataTransferResult2;
+						return serverResult;
 					}
 					catch (Exception ex)
 					{
