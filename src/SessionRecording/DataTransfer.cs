@@ -131,7 +131,6 @@ namespace SessionRecording
 			DataTransferResult dataTransferResult = new DataTransferResult();
 			dataTransferResult.ResultCode = -3;
 			ByteArrayContent byteArrayContent = new ByteArrayContent(datas);
-			string serverUri = ServerUrl.Scheme + "://" + ServerUrl.Host;
 			// Only the path and query are used here; scheme, host and port come from the
 			// BaseAddress set in the HTTP constructor.
 			HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, ServerUrl.PathAndQuery);
