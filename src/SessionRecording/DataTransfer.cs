@@ -315,14 +315,14 @@ namespace SessionRecording
 				MsType = WsMsgType.DataType,
 				WsMSGDataBufs = MetaDatasType.Parser.ParseFrom(datas)
 			};
-			byte[] modifiedData = protoData.ToByteArray();
+			byte[] wrappedData = protoData.ToByteArray();
 			// This round trip only feeds the trace line below; the bytes that are sent are
-			// modifiedData.
-			WsMSGWrapper deserializedOutput = WsMSGWrapper.Parser.ParseFrom(modifiedData);
+			// wrappedData.
+			WsMSGWrapper deserializedOutput = WsMSGWrapper.Parser.ParseFrom(wrappedData);
 			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"SendDataByWS deserialize data WsMsgLen:{deserializedOutput.WsMsgLen} MsType:{deserializedOutput.MsType} WsMSGDataBufs size:{deserializedOutput.WsMSGDataBufs.MetaDatas.Count()}");
 			try
 			{
-				data = this.WS2SendData(modifiedData);
+				data = this.WS2SendData(wrappedData);
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "SendDataByWS================receivedRaw:{0}", new object[] { Encoding.UTF8.GetString(data) });
 			    
 				// 1. Try to decode in UTF-8
