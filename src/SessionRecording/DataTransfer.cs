@@ -325,13 +325,13 @@ namespace SessionRecording
 				data = this.WS2SendData(wrappedData);
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "SendDataByWS================receivedRaw:{0}", new object[] { Encoding.UTF8.GetString(data) });
 			    
-				// 1. Try to decode in UTF-8
+				// Try to decode in UTF-8
 				string receivedText = Encoding.UTF8.GetString(data);
-				// 2. Strip trailing NUL/whitespace bytes that come from a bounded-buffer response.
-				//    Without this, JsonConvert.DeserializeObject below will throw on trailing
-				//    non-whitespace characters.
+				// Strip trailing NUL/whitespace bytes that come from a bounded-buffer response.
+				// Without this, JsonConvert.DeserializeObject below will throw on trailing
+				// non-whitespace characters.
 				receivedText = receivedText.Trim('\0', ' ', '\r', '\n', '\t');
-				// 3. Log the received text and its length for debugging
+				// Log the received text and its length for debugging
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "SendDataByWS================receivedText(len={0}):{1}", new object[] { receivedText.Length, receivedText });
 
 				// If no real response arrived (e.g., the response wait timed out and the buffer
@@ -472,7 +472,7 @@ namespace SessionRecording
 			{
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: NetworkType is Unknown. Starting auto-detection...");
 
-				// STEP 1: Try Internal mode first (direct connection to SR Server)
+				// Try Internal mode first (direct connection to SR Server)
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: Trying Internal mode (direct SR Server connection)...");
 				m_storeReachabilityMode = C2S_StoreReachabilityMode.Internal;
 
@@ -482,7 +482,7 @@ namespace SessionRecording
 					return 0; // SUCCESS - Internal mode works
 				}
 
-				// STEP 2: If Internal fails, try External mode (via NGS)
+				// If Internal fails, try External mode (via NGS)
 				// Skip External mode if no NGS host is configured (cannot construct a valid SOCKS proxy URI)
 				if (string.IsNullOrWhiteSpace(ngsHost))
 				{
@@ -502,7 +502,7 @@ namespace SessionRecording
 					return 0; // SUCCESS - External mode works
 				}
 
-				// STEP 3: Both failed - reset to Unknown for retry
+				// Both failed - reset to Unknown for retry
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: Both Internal and External modes failed. NetworkType remains Unknown.");
 				m_storeReachabilityMode = C2S_StoreReachabilityMode.Unknown;
 				return -1;
