@@ -476,9 +476,7 @@ namespace SessionRecording.NamedPipe.Server
 
             // Wait until data actually sent, 1) do no return task without sending the message, 2) or wait until written to client
             this._pipeServer.Flush();
-            var result = new TaskResult() { IsSuccess = true };
-
-            return result;
+            return new TaskResult() { IsSuccess = true };
         }
 
 
