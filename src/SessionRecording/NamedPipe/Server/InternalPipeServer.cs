@@ -108,7 +108,7 @@ namespace SessionRecording.NamedPipe.Server
                 // create a new named pipe server stream
                 PipeSecurity ps = new PipeSecurity();
                 // Denies network logons any access, so only local clients can open the pipe.
-                PipeAccessRule accessRuleAuthenController = new PipeAccessRule(
+                PipeAccessRule accessRuleNetworkDeny = new PipeAccessRule(
                 new SecurityIdentifier(
                     WellKnownSidType.NetworkSid, null),
                     PipeAccessRights.FullControl, AccessControlType.Deny);
@@ -131,7 +131,7 @@ namespace SessionRecording.NamedPipe.Server
                     PipeAccessRights.FullControl, AccessControlType.Allow);
                 ps.AddAccessRule(accessRuleAuthenUser);
                 ps.AddAccessRule(accessRuleService);
-                ps.AddAccessRule(accessRuleAuthenController);
+                ps.AddAccessRule(accessRuleNetworkDeny);
                 // Uses the platform maximum instance count; the maxNumberOfServerInstances
                 // argument is not applied here.
                 this._pipeServer =
