@@ -198,8 +198,8 @@ namespace SessionRecording
             try
             {
                 // Get the directory where the executable is located
-                var exePath = AppContext.BaseDirectory;
-                var versionInfoFile = System.IO.Path.Combine(exePath, "version.info");
+                var exeDirectory = AppContext.BaseDirectory;
+                var versionInfoFile = System.IO.Path.Combine(exeDirectory, "version.info");
                 
                 if (System.IO.File.Exists(versionInfoFile))
                 {
