@@ -27,14 +27,14 @@ namespace SessionRecording
 	{
 
 		private HttpClient m_sender;
-		private C2S_StoreReachabilityMode m_dtStorebilityMode;
+		private C2S_StoreReachabilityMode m_storeReachabilityMode;
 
 		/// <summary>
 		/// Shared log context dictionary (thread-safe).
 		/// </summary>
 		private ConcurrentDictionary<string, string> m_logContext;
 		private C2S_StoreType m_storeType;
-		private System.Timers.Timer m_QerySTAtimer;
+		private System.Timers.Timer m_querySTATimer;
 
 		public DatagramClient m_senderWS2;
 		public DatagramConnection m_ws2Connect;
@@ -66,7 +66,7 @@ namespace SessionRecording
 		{
 			get
 			{
-				return m_dtStorebilityMode;
+				return m_storeReachabilityMode;
 			}
 		}
 
@@ -131,13 +131,12 @@ namespace SessionRecording
 			DataTransferResult dataTransferResult = new DataTransferResult();
 			dataTransferResult.ResultCode = -3;
 			ByteArrayContent byteArrayContent = new ByteArrayContent(datas);
-			string serverUri = ServerUrl.Scheme + "://" + ServerUrl.Host;
 			// Only the path and query are used here; scheme, host and port come from the
 			// BaseAddress set in the HTTP constructor.
 			HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, ServerUrl.PathAndQuery);
 			httpRequestMessage.Headers.Add("Authorization", AuthHeaderValue);
 			// The extra header is added only when the store was reached through the gateway.
-			if (m_dtStorebilityMode == C2S_StoreReachabilityMode.External)
+			if (m_storeReachabilityMode == C2S_StoreReachabilityMode.External)
 			{
 				httpRequestMessage.Headers.Add("X-Obrotro-SR", "1");
 			}
@@ -157,14 +156,14 @@ namespace SessionRecording
 					});
 					try
 					{
-						DataTransferResult dataTransferResult2 = JsonConvert.DeserializeObject<DataTransferResult>(text);
-						if (dataTransferResult2 == null)
+						DataTransferResult serverResult = JsonConvert.DeserializeObject<DataTransferResult>(text);
+						if (serverResult == null)
 						{
-							dataTransferResult2 = new DataTransferResult();
-							dataTransferResult2.ResultCode = -1;
-							dataTransferResult2.TransferredMsgNum = 0;
+							serverResult = new DataTransferResult();
+							serverResult.ResultCode = -1;
+							serverResult.TransferredMsgNum = 0;
 						}
-						return dataTransferResult2;
+						return serverResult;
 					}
 					catch (Exception ex)
 					{
@@ -208,7 +207,7 @@ namespace SessionRecording
 			pt.CtlCmdDatas.CtlType = CtlCmdType.QuerySta;
 			pt.CtlCmdDatas.QuerySta.Type = QuerySTAType.BothSrandNgs;
 			pt.CtlCmdDatas.QuerySta.SrserverSTATimeStamp = srStaTimeStamp;
-			if (m_dtStorebilityMode == C2S_StoreReachabilityMode.Internal)
+			if (m_storeReachabilityMode == C2S_StoreReachabilityMode.Internal)
 			{
 				pt.CtlCmdDatas.QuerySta.Type = QuerySTAType.OnlySr;
 			}
@@ -316,23 +315,23 @@ namespace SessionRecording
 				MsType = WsMsgType.DataType,
 				WsMSGDataBufs = MetaDatasType.Parser.ParseFrom(datas)
 			};
-			byte[] modifiedData = protoData.ToByteArray();
+			byte[] wrappedData = protoData.ToByteArray();
 			// This round trip only feeds the trace line below; the bytes that are sent are
-			// modifiedData.
-			WsMSGWrapper deserializedOutput = WsMSGWrapper.Parser.ParseFrom(modifiedData);
+			// wrappedData.
+			WsMSGWrapper deserializedOutput = WsMSGWrapper.Parser.ParseFrom(wrappedData);
 			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"SendDataByWS deserialize data WsMsgLen:{deserializedOutput.WsMsgLen} MsType:{deserializedOutput.MsType} WsMSGDataBufs size:{deserializedOutput.WsMSGDataBufs.MetaDatas.Count()}");
 			try
 			{
-				data = this.WS2SendData(modifiedData);
+				data = this.WS2SendData(wrappedData);
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "SendDataByWS================receivedRaw:{0}", new object[] { Encoding.UTF8.GetString(data) });
 			    
-				// 1. Try to decode in UTF-8
+				// Try to decode in UTF-8
 				string receivedText = Encoding.UTF8.GetString(data);
-				// 2. Strip trailing NUL/whitespace bytes that come from a bounded-buffer response.
-				//    Without this, JsonConvert.DeserializeObject below will throw on trailing
-				//    non-whitespace characters.
+				// Strip trailing NUL/whitespace bytes that come from a bounded-buffer response.
+				// Without this, JsonConvert.DeserializeObject below will throw on trailing
+				// non-whitespace characters.
 				receivedText = receivedText.Trim('\0', ' ', '\r', '\n', '\t');
-				// 3. Log the received text and its length for debugging
+				// Log the received text and its length for debugging
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "SendDataByWS================receivedText(len={0}):{1}", new object[] { receivedText.Length, receivedText });
 
 				// If no real response arrived (e.g., the response wait timed out and the buffer
@@ -364,9 +363,9 @@ namespace SessionRecording
 					// stop firing into the shared buffer.
 					m_senderWS2.Dispose();
 				}
-				if (m_QerySTAtimer != null)
+				if (m_querySTATimer != null)
 				{
-					m_QerySTAtimer.Stop();
+					m_querySTATimer.Stop();
 				}
 				dataTransferResult.ResultCode = -1;
 				if (InitWs2(WSServerUrl, NgsHost, NgsPort, SockType, NgsSta, SrSta, SrStaTimeStamp, StaTicketstLifetime) < 0)
@@ -383,9 +382,9 @@ namespace SessionRecording
 				{
 					m_senderWS2.Dispose();
 				}
-				if (m_QerySTAtimer != null)
+				if (m_querySTATimer != null)
 				{
-					m_QerySTAtimer.Stop();
+					m_querySTATimer.Stop();
 				}
 				dataTransferResult.ResultCode = -4;
 				if (m_storeType == C2S_StoreType.Cep || m_storeType == C2S_StoreType.Hybrid)
@@ -466,16 +465,16 @@ namespace SessionRecording
 		/// </summary>
 		public int InitWs2(Uri wsServerUrl, string ngsHost, int ngsPort, ProxyType sockType, string ngsSta, string srSta, string srStaTimeStamp, int staTicketstLifetime)
 		{
-			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2 srStaTimeStamp:{srStaTimeStamp} m_dtStorebilityMode:{m_dtStorebilityMode}");
+			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2 srStaTimeStamp:{srStaTimeStamp} m_dtStorebilityMode:{m_storeReachabilityMode}");
 
 			// If NetworkType is Unknown, try auto-detection
-			if (m_dtStorebilityMode == C2S_StoreReachabilityMode.Unknown)
+			if (m_storeReachabilityMode == C2S_StoreReachabilityMode.Unknown)
 			{
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: NetworkType is Unknown. Starting auto-detection...");
 
-				// STEP 1: Try Internal mode first (direct connection to SR Server)
+				// Try Internal mode first (direct connection to SR Server)
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: Trying Internal mode (direct SR Server connection)...");
-				m_dtStorebilityMode = C2S_StoreReachabilityMode.Internal;
+				m_storeReachabilityMode = C2S_StoreReachabilityMode.Internal;
 
 				if (TryInitWs2Internal(wsServerUrl, srSta, srStaTimeStamp, staTicketstLifetime) == 0)
 				{
@@ -483,7 +482,7 @@ namespace SessionRecording
 					return 0; // SUCCESS - Internal mode works
 				}
 
-				// STEP 2: If Internal fails, try External mode (via NGS)
+				// If Internal fails, try External mode (via NGS)
 				// Skip External mode if no NGS host is configured (cannot construct a valid SOCKS proxy URI)
 				if (string.IsNullOrWhiteSpace(ngsHost))
 				{
@@ -491,11 +490,11 @@ namespace SessionRecording
 						"InitWs2: Internal mode failed and no NGS host configured. Skipping External mode.");
 					// Resetting to Unknown makes the next InitWs2 call run detection again instead
 					// of locking in a mode that failed.
-					m_dtStorebilityMode = C2S_StoreReachabilityMode.Unknown;
+					m_storeReachabilityMode = C2S_StoreReachabilityMode.Unknown;
 					return -1;
 				}
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: Internal mode failed. Trying External mode (via NGS)...");
-				m_dtStorebilityMode = C2S_StoreReachabilityMode.External;
+				m_storeReachabilityMode = C2S_StoreReachabilityMode.External;
 
 				if (TryInitWs2External(wsServerUrl, ngsHost, ngsPort, ngsSta, srSta, srStaTimeStamp, staTicketstLifetime) == 0)
 				{
@@ -503,17 +502,17 @@ namespace SessionRecording
 					return 0; // SUCCESS - External mode works
 				}
 
-				// STEP 3: Both failed - reset to Unknown for retry
+				// Both failed - reset to Unknown for retry
 				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), "InitWs2: Both Internal and External modes failed. NetworkType remains Unknown.");
-				m_dtStorebilityMode = C2S_StoreReachabilityMode.Unknown;
+				m_storeReachabilityMode = C2S_StoreReachabilityMode.Unknown;
 				return -1;
 			}
 			else
 			{
 				// NetworkType is already determined - use existing logic
-				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2: NetworkType already determined as {m_dtStorebilityMode}. Using existing logic.");
+				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2: NetworkType already determined as {m_storeReachabilityMode}. Using existing logic.");
 
-				if (m_dtStorebilityMode == C2S_StoreReachabilityMode.Internal)
+				if (m_storeReachabilityMode == C2S_StoreReachabilityMode.Internal)
 				{
 					return TryInitWs2Internal(wsServerUrl, srSta, srStaTimeStamp, staTicketstLifetime);
 				}
@@ -583,11 +582,11 @@ namespace SessionRecording
 		/// </summary>
 		private void SetupStaQueryTimer(int staTicketstLifetime, string srStaTimeStamp)
 		{
-			if (m_QerySTAtimer != null)
+			if (m_querySTATimer != null)
 			{
-				m_QerySTAtimer.Stop();
-				m_QerySTAtimer.Dispose();
-				m_QerySTAtimer = null;
+				m_querySTATimer.Stop();
+				m_querySTATimer.Dispose();
+				m_querySTATimer = null;
 			}
 
 			// Refreshes at half the ticket lifetime, rounded up. For example, 301 s gives 151 s,
@@ -595,20 +594,20 @@ namespace SessionRecording
 			// constructor rejects, and the caller turns that exception into -1.
 			int half_staTicketstLifetime = (staTicketstLifetime + 1) / 2;
 			//staTicketstLifetime is in seconds.  half_staTicketstLifetime is in units of 1000ms, convert seconds to 1000ms.
-			m_QerySTAtimer = new System.Timers.Timer(half_staTicketstLifetime * 1000);
-			m_QerySTAtimer.AutoReset = true;
+			m_querySTATimer = new System.Timers.Timer(half_staTicketstLifetime * 1000);
+			m_querySTATimer.AutoReset = true;
 			// Runs on a thread-pool thread and uses the timestamp captured at setup, not later
 			// values of SrStaTimeStamp.
-			m_QerySTAtimer.Elapsed += (sender, e) =>
+			m_querySTATimer.Elapsed += (sender, e) =>
 			{
 				//Query the STA again once data has been sent since the last query.
 				if (m_IsSndDataBeforeTimerTrigger == true)
 				{
-					TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"Websocket2 QuerySTA (mode: {m_dtStorebilityMode})");
+					TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"Websocket2 QuerySTA (mode: {m_storeReachabilityMode})");
 					WsQuerySTA2(srStaTimeStamp);
 				}
 			};
-			m_QerySTAtimer.Start();
+			m_querySTATimer.Start();
 		}
 
 		/// <summary>
@@ -800,7 +799,7 @@ namespace SessionRecording
 			TransferMethod = 0;
 			ServerUrl = serverUrl;
 			AuthHeaderValue = secondAuthInfo;
-			m_dtStorebilityMode = NetworkType;
+			m_storeReachabilityMode = NetworkType;
 
 			CookieContainer cookies = new CookieContainer();
 			string serverUri = ServerUrl.GetLeftPart(UriPartial.Authority);
@@ -827,7 +826,7 @@ namespace SessionRecording
 			// Used by both TLS callbacks, so it must be set before InitWs2 runs below.
 			m_tlsThumbprint = TlsThumbprint;
 			TransferMethod = 1;
-			m_dtStorebilityMode = storeReachableMode;
+			m_storeReachabilityMode = storeReachableMode;
 			m_storeType = storeType;
 
 			// Setup websocket parameter
@@ -841,16 +840,16 @@ namespace SessionRecording
 			StaTicketstLifetime = staTicketstLifetime;
 
 			//Transfers the packet data to the WebSocket server.
-			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: Initializing WebSocket with mode: {m_dtStorebilityMode}, IsInternal = {UriHelper.IsInternalAddress(wsServerUri)}");
+			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: Initializing WebSocket with mode: {m_storeReachabilityMode}, IsInternal = {UriHelper.IsInternalAddress(wsServerUri)}");
 			if (InitWs2(WSServerUrl, NgsHost, NgsPort, SockType, NgsSta, SrSta, SrStaTimeStamp, StaTicketstLifetime) == 0)
 			{
 				WSInitStatus = true;
-				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: WebSocket initialized successfully. Final detected mode: {m_dtStorebilityMode}");
+				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: WebSocket initialized successfully. Final detected mode: {m_storeReachabilityMode}");
 			}
 			else
 			{
 				WSInitStatus = false;
-				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: WebSocket initialization failed. Mode remains: {m_dtStorebilityMode}");
+				TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"DataTransfer: WebSocket initialization failed. Mode remains: {m_storeReachabilityMode}");
 			}
 		}
 
@@ -872,10 +871,10 @@ namespace SessionRecording
 			{
 				m_senderWS2.Dispose();
 			}
-			if (m_QerySTAtimer != null)
+			if (m_querySTATimer != null)
 			{
-				m_QerySTAtimer.Stop();
-				m_QerySTAtimer.Dispose();
+				m_querySTATimer.Stop();
+				m_querySTATimer.Dispose();
 			}
 			WSInitStatus = false;
 		}
