@@ -151,8 +151,7 @@ namespace SessionRecording.Utils
         /// </summary>
         public static string GetHklmKeyName(string subKeyName)
         {
-            string fullKeyName = GetFullKeyName(HklmBaseKey, subKeyName);
-            return fullKeyName;
+            return GetFullKeyName(HklmBaseKey, subKeyName);
         }
 
         /// <summary>
