@@ -443,17 +443,17 @@ TraceContextEx.Create(),
         /// </summary>
         private static string GetFullKeyName(string baseKeyName, string subKeyName)
         {
-            string FullkeyName = "";
+            string fullKeyName = "";
             if (string.IsNullOrEmpty(subKeyName))
             {
-                FullkeyName = baseKeyName;
+                fullKeyName = baseKeyName;
             }
             else
             {
-                FullkeyName = $@"{baseKeyName}\{subKeyName}";
+                fullKeyName = $@"{baseKeyName}\{subKeyName}";
             }
 
-            return FullkeyName;
+            return fullKeyName;
         }
 
 
