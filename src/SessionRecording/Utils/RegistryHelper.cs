@@ -497,12 +497,12 @@ TraceContextEx.Create(),
 
             // LocalMachine scope with no extra entropy: any process on this machine can decrypt
             // the result, and it cannot be decrypted on another machine.
-            byte[] chipherText = ProtectedData.Protect(originalText, null, DataProtectionScope.LocalMachine);
+            byte[] cipherText = ProtectedData.Protect(originalText, null, DataProtectionScope.LocalMachine);
 
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
 TraceContextEx.Create(),
 "LEAVING Encrypt");
-            return chipherText;
+            return cipherText;
         }
         public static byte[] DecryptString(byte[] encryptedText)
         {
