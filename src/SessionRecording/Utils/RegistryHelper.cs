@@ -391,20 +391,20 @@ TraceContextEx.Create(),
                 rights = RegistryRights.ReadPermissions | RegistryRights.ReadKey;
             }
             // Add access rule only for the current key.
-            RegistryAccessRule readOnlyAccessRuleKey = new RegistryAccessRule(
+            RegistryAccessRule keyAccessRule = new RegistryAccessRule(
                 id,
                 rights,
                 AccessControlType.Allow);
             // InheritOnly means this rule does not apply to the key itself, only to its subkeys
             // and values. Together with the rule above, it covers the key and everything below it.
-            RegistryAccessRule readOnlyAccessRuleSubKeys = new RegistryAccessRule(
+            RegistryAccessRule subKeysAccessRule = new RegistryAccessRule(
                 id,
                 rights,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.InheritOnly,
                 AccessControlType.Allow);
-            rs.AddAccessRule(readOnlyAccessRuleKey);
-            rs.AddAccessRule(readOnlyAccessRuleSubKeys);
+            rs.AddAccessRule(keyAccessRule);
+            rs.AddAccessRule(subKeysAccessRule);
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
 TraceContextEx.Create(),
 "AddRegistrySecurityAccessRule end.");
