@@ -320,9 +320,9 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
         }
         /// <summary>
         /// Not cached. The key is opened again on every call and closed after it. The fallback
-        /// path is built from HklmBaseKeyWOW, not from BaseKey.
+        /// path is built from HklmBaseKeyWOW, not from baseKeyName.
         /// </summary>
-        public static void SetHklmValue(string BaseKey, string keyName, string valueName, object newValue)
+        public static void SetHklmValue(string baseKeyName, string keyName, string valueName, object newValue)
         {
             RegistryKey regKey = null;
             string fullKeyName = String.Empty;
@@ -331,7 +331,7 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
             lock (typeof(RegistryHelper))
             {
                
-                fullKeyName = GetFullKeyName(BaseKey, keyName);
+                fullKeyName = GetFullKeyName(baseKeyName, keyName);
                 regKey = Registry.LocalMachine?.OpenSubKey(fullKeyName, true);
                 if (regKey == null)
                 {
