@@ -249,7 +249,6 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
         {
             RegistryKey regKey = null;
             string fullKeyName = string.Empty;
-            string fullKeyNameWOW = string.Empty;
 
             lock (typeof(RegistryHelper))
             {
