@@ -151,8 +151,7 @@ namespace SessionRecording.Utils
         /// </summary>
         public static string GetHklmKeyName(string subKeyName)
         {
-            string fullKeyName = GetFullKeyName(HklmBaseKey, subKeyName);
-            return fullKeyName;
+            return GetFullKeyName(HklmBaseKey, subKeyName);
         }
 
         /// <summary>
@@ -250,7 +249,6 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
         {
             RegistryKey regKey = null;
             string fullKeyName = string.Empty;
-            string fullKeyNameWOW = string.Empty;
 
             lock (typeof(RegistryHelper))
             {
@@ -321,9 +319,9 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
         }
         /// <summary>
         /// Not cached. The key is opened again on every call and closed after it. The fallback
-        /// path is built from HklmBaseKeyWOW, not from BaseKey.
+        /// path is built from HklmBaseKeyWOW, not from baseKeyName.
         /// </summary>
-        public static void SetHklmValue(string BaseKey, string keyName, string valueName, object newValue)
+        public static void SetHklmValue(string baseKeyName, string keyName, string valueName, object newValue)
         {
             RegistryKey regKey = null;
             string fullKeyName = String.Empty;
@@ -332,7 +330,7 @@ string.Format("SetHklmKeySecurity exception: {0}", e.Message));
             lock (typeof(RegistryHelper))
             {
                
-                fullKeyName = GetFullKeyName(BaseKey, keyName);
+                fullKeyName = GetFullKeyName(baseKeyName, keyName);
                 regKey = Registry.LocalMachine?.OpenSubKey(fullKeyName, true);
                 if (regKey == null)
                 {
@@ -392,20 +390,20 @@ TraceContextEx.Create(),
                 rights = RegistryRights.ReadPermissions | RegistryRights.ReadKey;
             }
             // Add access rule only for the current key.
-            RegistryAccessRule readOnlyAccessRuleKey = new RegistryAccessRule(
+            RegistryAccessRule keyAccessRule = new RegistryAccessRule(
                 id,
                 rights,
                 AccessControlType.Allow);
             // InheritOnly means this rule does not apply to the key itself, only to its subkeys
             // and values. Together with the rule above, it covers the key and everything below it.
-            RegistryAccessRule readOnlyAccessRuleSubKeys = new RegistryAccessRule(
+            RegistryAccessRule subKeysAccessRule = new RegistryAccessRule(
                 id,
                 rights,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.InheritOnly,
                 AccessControlType.Allow);
-            rs.AddAccessRule(readOnlyAccessRuleKey);
-            rs.AddAccessRule(readOnlyAccessRuleSubKeys);
+            rs.AddAccessRule(keyAccessRule);
+            rs.AddAccessRule(subKeysAccessRule);
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
 TraceContextEx.Create(),
 "AddRegistrySecurityAccessRule end.");
@@ -444,17 +442,17 @@ TraceContextEx.Create(),
         /// </summary>
         private static string GetFullKeyName(string baseKeyName, string subKeyName)
         {
-            string FullkeyName = "";
+            string fullKeyName = "";
             if (string.IsNullOrEmpty(subKeyName))
             {
-                FullkeyName = baseKeyName;
+                fullKeyName = baseKeyName;
             }
             else
             {
-                FullkeyName = $@"{baseKeyName}\{subKeyName}";
+                fullKeyName = $@"{baseKeyName}\{subKeyName}";
             }
 
-            return FullkeyName;
+            return fullKeyName;
         }
 
 
@@ -498,12 +496,12 @@ TraceContextEx.Create(),
 
             // LocalMachine scope with no extra entropy: any process on this machine can decrypt
             // the result, and it cannot be decrypted on another machine.
-            byte[] chipherText = ProtectedData.Protect(originalText, null, DataProtectionScope.LocalMachine);
+            byte[] cipherText = ProtectedData.Protect(originalText, null, DataProtectionScope.LocalMachine);
 
             TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
 TraceContextEx.Create(),
 "LEAVING Encrypt");
-            return chipherText;
+            return cipherText;
         }
         public static byte[] DecryptString(byte[] encryptedText)
         {
