@@ -125,13 +125,13 @@ namespace SessionRecording.Tests
         /// </summary>
         private static string StoreInformation(RecordingServerHost server, string token, string correlationId = "") => JsonConvert.SerializeObject(new
         {
-            messageId = 1001,
+            messageId = C2S_Messages.C2S_StoreInformation,
             correlationId,
             storeUrl = "https://store.example.com/Citrix/Store",
             payload = new
             {
                 username = "alice",
-                storeType = 0,
+                storeType = C2S_StoreType.OnPremise,
                 srsecondaryDSAuthToken = token,
                 ngsCookie = "cookie",
                 srpolicyEndpoint = server.BaseUrl + "/SREndpointPolicy/policy",
