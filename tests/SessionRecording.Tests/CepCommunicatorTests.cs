@@ -62,17 +62,17 @@ namespace SessionRecording.Tests
             using var agent = new PipeAgent();
             agent.CepConnects(Client);
             var session = Guid.NewGuid();
-            (bool, CepRecordingErrorCode, string) Update(object payload) => Result(agent.CepAsks(Client, CepMessageActionType.UpdateSRAgent, payload));
+            (bool Success, CepRecordingErrorCode Code, string Message) Update(object payload) => Result(agent.CepAsks(Client, CepMessageActionType.UpdateSRAgent, payload));
 
-            Assert.Equal(CepRecordingErrorCode.InvalidSrContext, Update(new { sessionID = session, email = "bob@x", srContext = "" }).Item2);
+            Assert.Equal(CepRecordingErrorCode.InvalidSrContext, Update(new { sessionID = session, email = "bob@x", srContext = "" }).Code);
             var unsigned = Update(new { sessionID = session, email = "bob@x", srContext = SrContext("bob@x", "sr-1", certificate: "AAAA") });
-            Assert.Equal((false, CepRecordingErrorCode.InvalidCepMessage), (unsigned.Item1, unsigned.Item2));
-            Assert.Contains("Email in SrContext does not match", unsigned.Item3);
+            Assert.Equal((false, CepRecordingErrorCode.InvalidCepMessage), (unsigned.Success, unsigned.Code));
+            Assert.Contains("Email in SrContext does not match", unsigned.Message);
             Assert.Empty(SRAgentService.StoreHolder.StoresDic);
-            Assert.Equal(CepRecordingErrorCode.InvalidCepMessage, Update(new { sessionID = session, srContext = SrContext("bob@x", "sr-1") }).Item2);
+            Assert.Equal(CepRecordingErrorCode.InvalidCepMessage, Update(new { sessionID = session, srContext = SrContext("bob@x", "sr-1") }).Code);
             var wrongType = Update(new { sessionID = "not-a-guid", email = "bob@x", srContext = SrContext("bob@x", "sr-1") });
-            Assert.Equal(CepRecordingErrorCode.InvalidCepMessage, wrongType.Item2);
-            Assert.Contains("\"payload.sessionID\"", wrongType.Item3);
+            Assert.Equal(CepRecordingErrorCode.InvalidCepMessage, wrongType.Code);
+            Assert.Contains("\"payload.sessionID\"", wrongType.Message);
         }
 
         [Fact]
