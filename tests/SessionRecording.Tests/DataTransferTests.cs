@@ -53,10 +53,10 @@ namespace SessionRecording.Tests
             return datas.ToByteArray();
         }
 
-        private static DataTransfer WebSocket(string wsAddress, StaTicketSet t, C2S_StoreReachabilityMode mode,
+        private static DataTransfer WebSocket(string wsAddress, StaTicketSet tickets, C2S_StoreReachabilityMode mode,
             string ngsHost = "", int ngsPort = 443, string thumbprint = null) =>
-            new(new Uri(wsAddress), mode, ngsHost, ngsPort, default(Yove.Proxy.ProxyType), t.gatewaySTATickets,
-                t.srserverSTATickets, t.srserverSTATicketsTimeStamp, thumbprint, t.staTicketstLifetime, C2S_StoreType.Cloud, mode);
+            new(new Uri(wsAddress), mode, ngsHost, ngsPort, default(Yove.Proxy.ProxyType), tickets.gatewaySTATickets,
+                tickets.srserverSTATickets, tickets.srserverSTATicketsTimeStamp, thumbprint, tickets.staTicketstLifetime, C2S_StoreType.Cloud, mode);
 
         [Fact]
         public async Task WebSocketDirect_QuerySTARefreshesTickets_DataGetsResult_LateReplyGivesMinus3()
