@@ -25,7 +25,7 @@
 #define WIN_AF_INET6 23
 #define TCP_TABLE_OWNER_PID_ALL 5
 /* Rows added to the size a size query reports, so that a connection opened between the
- * caller's two calls still fits (PidLookupUtils does not retry after 122). */
+ * caller's two calls still fits (PidLookupUtils does not retry after ERROR_INSUFFICIENT_BUFFER). */
 #define SLACK_ROWS 16
 
 typedef struct { /* MIB_TCPROW_OWNER_PID, 24 bytes */
