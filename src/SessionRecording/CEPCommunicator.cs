@@ -256,7 +256,7 @@ namespace SessionRecording
             }
             catch (Exception ex)
             {
-                Log.LOG_ERROR(tracePrefix + " Exception occurred in HandlerResponseFromCEP : " + ex.ToString(), _logcontext);
+                Log.LOG_ERROR(tracePrefix + " Exception occurred in HandleResponseFromCEP : " + ex.ToString(), _logcontext);
             }
         }
 

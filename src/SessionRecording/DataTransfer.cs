@@ -465,7 +465,7 @@ namespace SessionRecording
 		/// </summary>
 		public int InitWs2(Uri wsServerUrl, string ngsHost, int ngsPort, ProxyType sockType, string ngsSta, string srSta, string srStaTimeStamp, int staTicketstLifetime)
 		{
-			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2 srStaTimeStamp:{srStaTimeStamp} m_dtStorebilityMode:{m_storeReachabilityMode}");
+			TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(Log.CreateTC(m_logContext), $"InitWs2 srStaTimeStamp:{srStaTimeStamp} m_storeReachabilityMode:{m_storeReachabilityMode}");
 
 			// If NetworkType is Unknown, try auto-detection
 			if (m_storeReachabilityMode == C2S_StoreReachabilityMode.Unknown)

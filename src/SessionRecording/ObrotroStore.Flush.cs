@@ -484,7 +484,7 @@ namespace SessionRecording
                 dequeueSuccessful = PeekDatas(out datas, ref sndCount);
 
                 TraceModuleEx<SREndPointTraceModuleInstaller>.TraceInformation(
-                                         Log.CreateTC(m_logContext), "dequeueSuccesful " + dequeueSuccessful.ToString());
+                                         Log.CreateTC(m_logContext), "dequeueSuccessful " + dequeueSuccessful.ToString());
                 // Stop() does not call FlushAllLogs, so DataSender may still be null here.
                 // Force-create a DataSender when there is pending data to flush. The data
                 // path below remains best-effort: if send fails, we still emit EndMetaData.
