@@ -632,7 +632,7 @@ namespace SessionRecording
         {
             EndPointPolicy = new RequestRecordPolicyResult();
             _cancelSource = new CancellationTokenSource();
-            _ = _cancelSource.Token;
+            _cancelToken = _cancelSource.Token;
             m_waitForDataTimer = new System.Timers.Timer(TimeSpan.FromSeconds(10).TotalMilliseconds);
             m_waitForDataTimer.AutoReset = true;
             m_waitForDataTimer.Elapsed += new ElapsedEventHandler((sender, e) =>
@@ -645,7 +645,6 @@ namespace SessionRecording
                     m_waitForDataTimer.Stop();
                     StoreResumeGatherData();
                 }
-                ;
             });
             IPAddress[] host;
             // The first IPv4 address returned for the local host name becomes LocalIPAddress. If
