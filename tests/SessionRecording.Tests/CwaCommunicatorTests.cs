@@ -54,7 +54,7 @@ namespace SessionRecording.Tests
             await using var server = await StartServer();
             using var agent = new PipeAgent();
             agent.CwaConnects(Client);
-            const string url = "https://Store.Example/Citrix/Store";
+            const string url = "https://Store.Example/Obrotro/Store";
 
             // The cookie and the token reach no trace.
             var traces = new StringWriter();

@@ -127,7 +127,7 @@ namespace SessionRecording.Tests
         {
             messageId = C2S_Messages.C2S_StoreInformation,
             correlationId,
-            storeUrl = "https://store.example.com/Citrix/Store",
+            storeUrl = "https://store.example.com/Obrotro/Store",
             payload = new
             {
                 username = "alice",

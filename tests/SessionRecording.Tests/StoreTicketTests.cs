@@ -13,7 +13,7 @@ namespace SessionRecording.Tests
     [Collection("Agent")]
     public class StoreTicketTests : IDisposable
     {
-        private const string StoreUrl = "https://storefront.example/Citrix/Store/";
+        private const string StoreUrl = "https://store.example/Obrotro/Store/";
         private readonly PipeAgent m_agent = new();
 
         public void Dispose()
