@@ -86,8 +86,8 @@ public sealed record DataBatch(DateTime At, string Transport, int ConnectionId, 
 
 /// <summary>
 /// Everything that reached the server. Kind: policy, sta, data, unknown (HTTP; Status is the HTTP
-/// status), ws-connect (101 or 401), ws-querysta (0), ws-data (the ResultCode, or -100 when not
-/// answered), ws-bad, ws-closed.
+/// status), ws-connect (101 or 401), ws-querysta (0), ws-data (the ResultCode), ws-bad,
+/// ws-closed.
 /// </summary>
 public sealed record ServerEvent(DateTime At, string Kind, string Method, string Path, int Status,
     string? Authorization, string? NscAaac, string? CustomerId, int ConnectionId, string? Detail);
